@@ -1,0 +1,24 @@
+namespace Elravik.App.Views;
+
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.VisualTree;
+using Elravik.App.ViewModels;
+
+public partial class SelectClassroomView : UserControl
+{
+    /// <summary>
+    /// The template builds a fresh WrapPanel per use because one control instance can have only one
+    /// parent.
+    /// </summary>
+    private static readonly FuncTemplate<Panel?> ClassroomItemsPanel = new(() => new WrapPanel
+    {
+        Orientation = Orientation.Horizontal,
+        HorizontalAlignment = HorizontalAlignment.Center,
+    });
+
+    public SelectClassroomView()
+        => InitializeComponent();
+}
