@@ -94,7 +94,7 @@ public static class DatabaseInitializer
         var sonuc = !dbFileExisted ? DatabaseInitResult.Created
                   : baselined      ? DatabaseInitResult.Baselined
                   : pending.Count > 0 ? DatabaseInitResult.Migrated
-                  : DatabaseInitResult.AlreadyUpToDate;
+                  : DatabaseInitResult.UpToDate;
 
         return new DatabaseInitReport(
             sonuc,

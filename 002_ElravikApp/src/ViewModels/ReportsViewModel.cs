@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Elravik.Shared.DTOs;
+using Elravik.Shared.Dtos;
 using System;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
