@@ -215,9 +215,7 @@ public class App : Application
         builder.Services.AddTransient<SelectClassroomView>();
         builder.Services.AddTransient<TestSelectView>();
         builder.Services.AddTransient<QuestionAnswerView>();
-        builder.Services.AddTransient<TestStartScreenView>();
         builder.Services.AddTransient<ReportsView>();
-        builder.Services.AddTransient<TestSonucuView>();
         builder.Services.AddTransient<VeritabaniView>();
 
         // ViewModels (Transient)
@@ -227,9 +225,7 @@ public class App : Application
         builder.Services.AddTransient<SelectClassroomViewModel>();
         builder.Services.AddTransient<TestSelectViewModel>();
         builder.Services.AddTransient<QuestionAnswerViewModel>();
-        builder.Services.AddTransient<TestStartScreenViewModel>();
         builder.Services.AddTransient<ReportsViewModel>();
-        builder.Services.AddTransient<TestSonucuViewModel>();
         builder.Services.AddTransient<VeritabaniViewModel>();
 
         return builder.Build();

@@ -20,10 +20,14 @@ public partial class InitViewModel : ViewModelBase
     private readonly ITokenProvider _tokenProvider;
     private readonly UpdateService _updateService;
     private readonly DesktopShortcutService _shortcutService;
+    private readonly GunlukSifirlamaService _gunlukSifirlama;
     private readonly SenkronService _senkron;
     private readonly AppSession _session;
     private readonly INavigationService _nav;
     private readonly ILogger<InitViewModel> _logger;
+
+    /// <summary>Gün sonu temizliği program açılışında bir kez yapılır ("Yeniden dene" tekrarlamaz).</summary>
+    private bool _gunSonuTemizlendi;
 
     /// <summary>Açılış otomatik senkronizasyonu üst sınırı — aşılırsa offline veriyle devam edilir.</summary>
     private static readonly TimeSpan SenkronAcilisSiniri = TimeSpan.FromSeconds(90);
@@ -41,6 +45,7 @@ public partial class InitViewModel : ViewModelBase
         ITokenProvider tokenProvider,
         UpdateService updateService,
         DesktopShortcutService shortcutService,
+        GunlukSifirlamaService gunlukSifirlama,
         SenkronService senkron,
         AppSession session,
         INavigationService nav,
@@ -50,6 +55,7 @@ public partial class InitViewModel : ViewModelBase
         _tokenProvider = tokenProvider;
         _updateService = updateService;
         _shortcutService = shortcutService;
+        _gunlukSifirlama = gunlukSifirlama;
         _senkron = senkron;
         _session = session;
         _nav = nav;
@@ -91,6 +97,14 @@ public partial class InitViewModel : ViewModelBase
 
             // 2b. Masaüstü kısayolu
             _shortcutService.EnsureDesktopShortcut();
+
+            // 2c. Gün sonu temizliği: bugüne ait olmayan kumanda atamaları ve "gelmedi" işaretleri
+            // düşer. Hata fırlatmaz (başarısızlık loglanır).
+            if (!_gunSonuTemizlendi)
+            {
+                _gunSonuTemizlendi = true;
+                await _gunlukSifirlama.EskiGunuTemizleAsync();
+            }
 
             // 3. Oturum kontrolü
             StatusText = "Oturum kontrol ediliyor...";

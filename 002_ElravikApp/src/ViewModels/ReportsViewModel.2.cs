@@ -234,7 +234,7 @@ public partial class ReportsViewModel : ViewModelBase
             TestDate = item.SolvedDateText;
 
             // YÖNTEM 1: Sunucudan detay (öğrenci + soru-doğru-cevap tek istekte)
-            var sunucu = await _api.GetSolvedTestQuestionsAsync(item.QuizId);
+            var sunucu = await SunucudanAsync(() => _api.GetSolvedTestQuestionsAsync(item.QuizId));
             // A null response, a failed response and an empty result all lead to the local
             // fallback.
             var satirlar = sunucu?.Success == true ? sunucu.ReturnData : null;
@@ -265,8 +265,8 @@ public partial class ReportsViewModel : ViewModelBase
             }
             else
             {
-                // Only an explicit failure is logged; a null response falls back without a
-                // warning.
+                // Only an explicit failure is logged here; an unreachable server is logged in
+                // SunucudanAsync.
                 if (sunucu != null && !sunucu.Success)
                     _logger.LogWarning("Detay sunucudan alınamadı, yerele düşülüyor: {Err}", sunucu.ErrorMessage);
                 await LoadDetailFromLocalAsync(item);
@@ -279,7 +279,7 @@ public partial class ReportsViewModel : ViewModelBase
             BosSatirlariEkle(item.TestId);
 
             // ---- Test geneli oranlar: sunucu ----
-            var oranRes = await _api.GetSolvedTestRatesAsync(item.QuizId);
+            var oranRes = await SunucudanAsync(() => _api.GetSolvedTestRatesAsync(item.QuizId));
             if (oranRes?.Success == true && oranRes.ReturnData is { } o)
             {
                 TestTotalQuestions = SoruSayisi(item.TestId, o.QuestionNumber);
@@ -328,6 +328,23 @@ public partial class ReportsViewModel : ViewModelBase
         finally
         {
             IsLoading = false;
+        }
+    }
+
+    /// <summary>
+    /// Detay için sunucu çağrısı: sunucuya ulaşılamazsa (çevrimdışı, zaman aşımı) null döner,
+    /// detay ve oranlar yerel kayıtlardan kurulur.
+    /// </summary>
+    private async Task<T?> SunucudanAsync<T>(Func<Task<T>> cagri) where T : class
+    {
+        try
+        {
+            return await cagri();
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            _logger.LogWarning("Sunucuya ulaşılamadı, detay yerelden kuruluyor: {Err}", ex.Message);
+            return null;
         }
     }
 

@@ -263,6 +263,7 @@ public partial class SettingsViewModel : ViewModelBase
             _session.CurrentSetting = setting;
             _session.TeacherJoystickSerial = data.JoystickSerialNumber;
             _session.OturumDusmesiBildirildi = false;
+            OturumBilgisiniYenile();
 
             if (_session.LisansExpired)
             {
@@ -270,7 +271,6 @@ public partial class SettingsViewModel : ViewModelBase
                 return;
             }
 
-            OturumBilgisiniYenile();
             StatusMessage = "Giriş başarılı, veriler senkronize ediliyor...";
             // Navigation happens only after the full pull finishes. If the pull throws, the catch
             // shows the error, but the setting and token saved above remain.
@@ -367,7 +367,7 @@ public partial class SettingsViewModel : ViewModelBase
         UpdateStatus = "Güncelleme kontrol ediliyor...";
         try
         {
-            var result = await _update.CheckForUpdateAsync(force: false);
+            var result = await _update.CheckForUpdateAsync(silent: false);
             // ErrorMessage is checked only when no update is available. A failed download is
             // reported by the result of DownloadUpdateAsync instead.
             if (result.IsUpdateAvailable)

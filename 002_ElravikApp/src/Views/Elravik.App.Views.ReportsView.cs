@@ -19,7 +19,7 @@ namespace Elravik.App.Views
                 global::Avalonia.Controls.Border badge = new global::Avalonia.Controls.Border();
                 // Bindings without a source resolve against the DataContext, so background, text
                 // and foreground all follow the bound item.
-                badge.Bind(global::Avalonia.Controls.Border.BackgroundProperty, new Binding("BadgeBackground"));
+                badge.Bind(global::Avalonia.Controls.Border.BackgroundProperty, new Binding("DurumBg"));
                 // The radius exceeds half of any realistic badge height, so both ends render as
                 // full semicircles whatever the label length or font size.
                 badge.CornerRadius = new CornerRadius(999, 999, 999, 999);
@@ -30,10 +30,10 @@ namespace Elravik.App.Views
 
                 global::Avalonia.Controls.TextBlock label = new global::Avalonia.Controls.TextBlock();
                 badge.Child = label;
-                label.Bind(global::Avalonia.Controls.TextBlock.TextProperty, new Binding("BadgeText"));
+                label.Bind(global::Avalonia.Controls.TextBlock.TextProperty, new Binding("CevapDurumu"));
                 label.FontSize = 11;
                 label.FontWeight = global::Avalonia.Media.FontWeight.Bold;
-                label.Bind(global::Avalonia.Controls.TextBlock.ForegroundProperty, new Binding("BadgeForeground"));
+                label.Bind(global::Avalonia.Controls.TextBlock.ForegroundProperty, new Binding("DurumColor"));
 
                 return badge;
             }

@@ -16,6 +16,85 @@ using Elravik.App.ViewModels;
 
 public partial class QuestionAnswerView : UserControl
 {
+    private void InitializeComponent() => BuildContent(App.Services, this);
+
+    /// <summary>
+    /// The student answer tile: name and answer time on the left, the pressed key and the
+    /// correct/wrong icon on the right, over the item's Background colour.
+    /// </summary>
+    private static class XamlClosure_3
+    {
+        public static object Build_1(IServiceProvider serviceProvider) => new Border
+        {
+            [!Border.BackgroundProperty] = new Binding("Background"),
+            CornerRadius = new CornerRadius(14),
+            Padding = new Thickness(12, 8, 12, 8),
+            Margin = new Thickness(0, 3, 0, 3),
+            Child = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+                Children =
+                {
+                    new StackPanel
+                    {
+                        VerticalAlignment = VerticalAlignment.Center,
+                        Children =
+                        {
+                            new TextBlock
+                            {
+                                [!TextBlock.TextProperty] = new Binding("NameSurname"),
+                                [!TextBlock.ForegroundProperty] = new Binding("Foreground"),
+                                FontWeight = FontWeight.Bold,
+                                FontSize = 14,
+                                TextTrimming = TextTrimming.CharacterEllipsis,
+                            },
+                            new TextBlock
+                            {
+                                [!TextBlock.TextProperty] = new Binding("AnswerTimeText"),
+                                [!TextBlock.ForegroundProperty] = new Binding("Foreground"),
+                                FontSize = 11,
+                                Opacity = 0.8,
+                            },
+                        },
+                    },
+                    new StackPanel
+                    {
+                        [Grid.ColumnProperty] = 1,
+                        Orientation = Orientation.Horizontal,
+                        Spacing = 6,
+                        VerticalAlignment = VerticalAlignment.Center,
+                        Children =
+                        {
+                            new MaterialIcon
+                            {
+                                Kind = MaterialIconKind.CheckCircle,
+                                Width = 18,
+                                Height = 18,
+                                Foreground = Brushes.White,
+                                [!Visual.IsVisibleProperty] = new Binding("ShowCorrectIcon"),
+                            },
+                            new MaterialIcon
+                            {
+                                Kind = MaterialIconKind.CloseCircle,
+                                Width = 18,
+                                Height = 18,
+                                Foreground = Brushes.White,
+                                [!Visual.IsVisibleProperty] = new Binding("ShowWrongIcon"),
+                            },
+                            new TextBlock
+                            {
+                                [!TextBlock.TextProperty] = new Binding("AnswerText"),
+                                [!TextBlock.ForegroundProperty] = new Binding("Foreground"),
+                                FontWeight = FontWeight.Black,
+                                FontSize = 20,
+                            },
+                        },
+                    },
+                },
+            },
+        };
+    }
+
     /// <summary>
     /// Builds the whole view tree in code and assigns it to Content; every value shown comes from
     /// bindings against the DataContext, so the property names in the Binding paths must match the

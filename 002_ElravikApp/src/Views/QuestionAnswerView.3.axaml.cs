@@ -20,11 +20,6 @@ namespace Elravik.App.Views
         internal static readonly FuncDataTemplate<object> AnswerItemTemplate =
             new FuncDataTemplate<object>((item, scope) => BuildAnswerItem());
 
-        public QuestionAnswerView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Expects item properties CardBackground, IsCorrect, IsWrong, QuestionText,
         /// TextForeground, CorrectAnswer and AnswerInfo.

@@ -13,6 +13,9 @@ namespace Elravik.App.Views
 {
     public partial class ReportsView : UserControl
     {
+        /// <summary>The screen's markup: the constructor's InitializeComponent builds this layout once.</summary>
+        private void InitializeComponent() => BuildLayout();
+
         private void BuildLayout()
         {
             // If the "Nunito" resource is missing or is not a FontFamily, this block is skipped
@@ -53,20 +56,20 @@ namespace Elravik.App.Views
                                 {
                                     // Both back buttons show the same arrow icon, and exactly one
                                     // of them is visible at a time. In list mode the button runs
-                                    // GoTestCenterCommand; in detail mode it runs BackCommand and
+                                    // GeriCommand; in detail mode it runs BackToListCommand and
                                     // returns to the report list.
                                     Classes = { "back-btn" },
-                                    [!Button.CommandProperty] = new Binding("GoTestCenterCommand"),
+                                    [!Button.CommandProperty] = new Binding("GeriCommand"),
                                     [ToolTip.TipProperty] = "Geri",
-                                    [!Visual.IsVisibleProperty] = new Binding("IsListMode"),
+                                    [!Visual.IsVisibleProperty] = new Binding("IsShowingList"),
                                     Content = new MaterialIcon { Kind = MaterialIconKind.ArrowLeft, Width = 24, Height = 24 }
                                 },
                                 new Button
                                 {
                                     Classes = { "back-btn" },
-                                    [!Button.CommandProperty] = new Binding("BackCommand"),
+                                    [!Button.CommandProperty] = new Binding("BackToListCommand"),
                                     [ToolTip.TipProperty] = "Rapor listesi",
-                                    [!Visual.IsVisibleProperty] = new Binding("IsDetailMode"),
+                                    [!Visual.IsVisibleProperty] = new Binding("IsShowingDetail"),
                                     Content = new MaterialIcon { Kind = MaterialIconKind.ArrowLeft, Width = 24, Height = 24 }
                                 },
                                 new Border
@@ -93,7 +96,7 @@ namespace Elravik.App.Views
                             Spacing = 10.0,
                             VerticalAlignment = VerticalAlignment.Center,
                             Margin = new Thickness(24.0, 0.0, 24.0, 0.0),
-                            [!Visual.IsVisibleProperty] = new Binding("IsDetailMode"),
+                            [!Visual.IsVisibleProperty] = new Binding("IsShowingDetail"),
                             Children =
                             {
                                 new Border
@@ -107,7 +110,7 @@ namespace Elravik.App.Views
                                     Padding = new Thickness(14.0, 7.0, 14.0, 7.0),
                                     Child = new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("DetailTitle"),
+                                        [!TextBlock.TextProperty] = new Binding("TestName"),
                                         FontWeight = FontWeight.Bold,
                                         FontSize = 14.0,
                                         Foreground = Brush.Parse("#4F46E5"),
@@ -122,7 +125,7 @@ namespace Elravik.App.Views
                                     Padding = new Thickness(14.0, 7.0, 14.0, 7.0),
                                     Child = new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("DetailDateText"),
+                                        [!TextBlock.TextProperty] = new Binding("TestDate"),
                                         FontWeight = FontWeight.Bold,
                                         FontSize = 14.0,
                                         Foreground = Brush.Parse("#0284C7")
@@ -135,7 +138,7 @@ namespace Elravik.App.Views
                                     Padding = new Thickness(14.0, 7.0, 14.0, 7.0),
                                     Child = new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("DetailSubtitle"),
+                                        [!TextBlock.TextProperty] = new Binding("TestClassroom"),
                                         FontSize = 13.0,
                                         Foreground = Brush.Parse("#64748B")
                                     }
@@ -157,9 +160,9 @@ namespace Elravik.App.Views
                                     // the "Geri" button runs the same command as the arrow on the
                                     // left.
                                     Classes = { "action-btn", "reset" },
-                                    [!Button.CommandProperty] = new Binding("RefreshCommand"),
+                                    [!Button.CommandProperty] = new Binding("YenileCommand"),
                                     [ToolTip.TipProperty] = "Raporları yenile",
-                                    [!Visual.IsVisibleProperty] = new Binding("IsListMode"),
+                                    [!Visual.IsVisibleProperty] = new Binding("IsShowingList"),
                                     Content = new StackPanel
                                     {
                                         Orientation = Orientation.Horizontal,
@@ -174,16 +177,16 @@ namespace Elravik.App.Views
                                 new Button
                                 {
                                     Classes = { "action-btn", "cancel" },
-                                    [!Button.CommandProperty] = new Binding("BackCommand"),
+                                    [!Button.CommandProperty] = new Binding("BackToListCommand"),
                                     Content = "Listeye Dön",
-                                    [!Visual.IsVisibleProperty] = new Binding("IsDetailMode")
+                                    [!Visual.IsVisibleProperty] = new Binding("IsShowingDetail")
                                 },
                                 new Button
                                 {
                                     Classes = { "action-btn", "cancel" },
-                                    [!Button.CommandProperty] = new Binding("GoTestCenterCommand"),
+                                    [!Button.CommandProperty] = new Binding("GeriCommand"),
                                     Content = "Geri",
-                                    [!Visual.IsVisibleProperty] = new Binding("IsListMode")
+                                    [!Visual.IsVisibleProperty] = new Binding("IsShowingList")
                                 }
                             }
                         }
@@ -202,13 +205,13 @@ namespace Elravik.App.Views
                 Padding = new Thickness(16.0),
                 ClipToBounds = true,
                 BoxShadow = BoxShadows.Parse("0 4 12 -4 #1A000000"),
-                [!Visual.IsVisibleProperty] = new Binding("IsListMode"),
+                [!Visual.IsVisibleProperty] = new Binding("IsShowingList"),
                 Child = new ScrollViewer
                 {
                     HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
                     Content = new ItemsControl
                     {
-                        [!ItemsControl.ItemsSourceProperty] = new Binding("Items"),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding("ReportList"),
                         ItemTemplate = new FuncDataTemplate<ReportListItem>((item, _) => new Elravik.App.Controls.ReportItemControl())
                     }
                 }
@@ -235,7 +238,7 @@ namespace Elravik.App.Views
                             new StackPanel
                             {
                                 // The totals bound below describe the whole test, unlike the
-                                // Detail* values further down, which describe the selected
+                                // Question* values further down, which describe the selected
                                 // question only.
                                 Spacing = 10.0,
                                 Children =
@@ -274,7 +277,7 @@ namespace Elravik.App.Views
                                                     Children =
                                                     {
                                                         new TextBlock { Text = "Doğru", FontSize = 11.0, FontWeight = FontWeight.Bold, Foreground = Brush.Parse("#047857"), TextAlignment = TextAlignment.Center },
-                                                        new TextBlock { [!TextBlock.TextProperty] = new Binding("CorrectStudents"), FontSize = 22.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#047857"), TextAlignment = TextAlignment.Center }
+                                                        new TextBlock { [!TextBlock.TextProperty] = new Binding("TestCorrectCount"), FontSize = 22.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#047857"), TextAlignment = TextAlignment.Center }
                                                     }
                                                 }
                                             },
@@ -291,7 +294,7 @@ namespace Elravik.App.Views
                                                     Children =
                                                     {
                                                         new TextBlock { Text = "Yanlış", FontSize = 11.0, FontWeight = FontWeight.Bold, Foreground = Brush.Parse("#BE123C"), TextAlignment = TextAlignment.Center },
-                                                        new TextBlock { [!TextBlock.TextProperty] = new Binding("WrongStudents"), FontSize = 22.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#BE123C"), TextAlignment = TextAlignment.Center }
+                                                        new TextBlock { [!TextBlock.TextProperty] = new Binding("TestWrongCount"), FontSize = 22.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#BE123C"), TextAlignment = TextAlignment.Center }
                                                     }
                                                 }
                                             },
@@ -308,7 +311,7 @@ namespace Elravik.App.Views
                                                     Children =
                                                     {
                                                         new TextBlock { Text = "Boş", FontSize = 11.0, FontWeight = FontWeight.Bold, Foreground = Brush.Parse("#64748B"), TextAlignment = TextAlignment.Center },
-                                                        new TextBlock { [!TextBlock.TextProperty] = new Binding("EmptyStudents"), FontSize = 22.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#64748B"), TextAlignment = TextAlignment.Center }
+                                                        new TextBlock { [!TextBlock.TextProperty] = new Binding("TestEmptyCount"), FontSize = 22.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#64748B"), TextAlignment = TextAlignment.Center }
                                                     }
                                                 }
                                             },
@@ -325,7 +328,7 @@ namespace Elravik.App.Views
                                                     Children =
                                                     {
                                                         new TextBlock { Text = "Soru", FontSize = 11.0, FontWeight = FontWeight.Bold, Foreground = Brush.Parse("#1E40AF"), TextAlignment = TextAlignment.Center },
-                                                        new TextBlock { [!TextBlock.TextProperty] = new Binding("QuestionCount"), FontSize = 22.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#1E40AF"), TextAlignment = TextAlignment.Center }
+                                                        new TextBlock { [!TextBlock.TextProperty] = new Binding("TestTotalQuestions"), FontSize = 22.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#1E40AF"), TextAlignment = TextAlignment.Center }
                                                     }
                                                 }
                                             }
@@ -348,7 +351,7 @@ namespace Elravik.App.Views
                                                     // With Auto,* columns and right-aligned text, the
                                                     // value is pushed to the right edge. The format puts
                                                     // the percent sign before the number, so a
-                                                    // SuccessRate of 75 shows as "%75".
+                                                    // TestSuccessRate of 75 shows as "%75".
                                                     ColumnDefinitions = new ColumnDefinitions("Auto,*"),
                                                     Children =
                                                     {
@@ -356,7 +359,7 @@ namespace Elravik.App.Views
                                                         new TextBlock
                                                         {
                                                             [Grid.ColumnProperty] = 1,
-                                                            [!TextBlock.TextProperty] = new Binding("SuccessRate") { StringFormat = "%{0}" },
+                                                            [!TextBlock.TextProperty] = new Binding("TestSuccessRate") { StringFormat = "%{0}" },
                                                             FontSize = 13.0,
                                                             FontWeight = FontWeight.Black,
                                                             Foreground = Brush.Parse("#334155"),
@@ -382,8 +385,8 @@ namespace Elravik.App.Views
                                     new StackPanel
                                     {
                                         // This section shows figures for a single question. The
-                                        // hint and the details below it swap on HasSelection: the
-                                        // hint binds to "!HasSelection", the negated value, so
+                                        // hint and the details below it swap on HasSelectedQuestion: the
+                                        // hint binds to "!HasSelectedQuestion", the negated value, so
                                         // exactly one of the two is visible.
                                         Orientation = Orientation.Horizontal,
                                         Spacing = 8.0,
@@ -401,12 +404,12 @@ namespace Elravik.App.Views
                                         Foreground = Brush.Parse("#94A3B8"),
                                         TextWrapping = TextWrapping.Wrap,
                                         Margin = new Thickness(4.0, 0.0, 4.0, 0.0),
-                                        [!Visual.IsVisibleProperty] = new Binding("!HasSelection")
+                                        [!Visual.IsVisibleProperty] = new Binding("!HasSelectedQuestion")
                                     },
                                     new StackPanel
                                     {
                                         Spacing = 10.0,
-                                        [!Visual.IsVisibleProperty] = new Binding("HasSelection"),
+                                        [!Visual.IsVisibleProperty] = new Binding("HasSelectedQuestion"),
                                         Children =
                                         {
                                             new Border
@@ -421,7 +424,7 @@ namespace Elravik.App.Views
                                                 Padding = new Thickness(14.0, 12.0, 14.0, 12.0),
                                                 Child = new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("SelectedQuestionText"),
+                                                    [!TextBlock.TextProperty] = new Binding("SelectedQuestionTitle"),
                                                     FontSize = 13.0,
                                                     FontWeight = FontWeight.Bold,
                                                     Foreground = Brush.Parse("#5B21B6"),
@@ -448,7 +451,7 @@ namespace Elravik.App.Views
                                                             Children =
                                                             {
                                                                 new TextBlock { Text = "Doğru", FontSize = 10.0, FontWeight = FontWeight.Bold, Foreground = Brush.Parse("#047857"), TextAlignment = TextAlignment.Center },
-                                                                new TextBlock { [!TextBlock.TextProperty] = new Binding("DetailCorrectStudents"), FontSize = 18.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#047857"), TextAlignment = TextAlignment.Center }
+                                                                new TextBlock { [!TextBlock.TextProperty] = new Binding("QuestionCorrectCount"), FontSize = 18.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#047857"), TextAlignment = TextAlignment.Center }
                                                             }
                                                         }
                                                     },
@@ -464,7 +467,7 @@ namespace Elravik.App.Views
                                                             Children =
                                                             {
                                                                 new TextBlock { Text = "Yanlış", FontSize = 10.0, FontWeight = FontWeight.Bold, Foreground = Brush.Parse("#BE123C"), TextAlignment = TextAlignment.Center },
-                                                                new TextBlock { [!TextBlock.TextProperty] = new Binding("DetailWrongStudents"), FontSize = 18.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#BE123C"), TextAlignment = TextAlignment.Center }
+                                                                new TextBlock { [!TextBlock.TextProperty] = new Binding("QuestionWrongCount"), FontSize = 18.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#BE123C"), TextAlignment = TextAlignment.Center }
                                                             }
                                                         }
                                                     },
@@ -480,7 +483,7 @@ namespace Elravik.App.Views
                                                             Children =
                                                             {
                                                                 new TextBlock { Text = "Boş", FontSize = 10.0, FontWeight = FontWeight.Bold, Foreground = Brush.Parse("#64748B"), TextAlignment = TextAlignment.Center },
-                                                                new TextBlock { [!TextBlock.TextProperty] = new Binding("DetailEmptyStudents"), FontSize = 18.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#64748B"), TextAlignment = TextAlignment.Center }
+                                                                new TextBlock { [!TextBlock.TextProperty] = new Binding("QuestionEmptyCount"), FontSize = 18.0, FontWeight = FontWeight.Black, Foreground = Brush.Parse("#64748B"), TextAlignment = TextAlignment.Center }
                                                             }
                                                         }
                                                     }
@@ -496,7 +499,7 @@ namespace Elravik.App.Views
                                                     new TextBlock
                                                     {
                                                         [Grid.ColumnProperty] = 1,
-                                                        [!TextBlock.TextProperty] = new Binding("DetailSuccessRate") { StringFormat = "%{0}" },
+                                                        [!TextBlock.TextProperty] = new Binding("QuestionSuccessRate") { StringFormat = "%{0}" },
                                                         FontSize = 13.0,
                                                         FontWeight = FontWeight.Black,
                                                         Foreground = Brush.Parse("#334155"),
@@ -531,21 +534,16 @@ namespace Elravik.App.Views
                     {
                         Header = "",
                         Width = new DataGridLength(10),
+                        // Seçilen sorunun satırlarını işaretleyen sarı çubuk (IsHighlighted).
                         CellTemplate = new FuncDataTemplate<ReportDetailItem>((item, _) => new Border
                         {
-                            Background = Brush.Parse("#F3E5F5"),
-                            CornerRadius = new CornerRadius(12.0),
-                            Padding = new Thickness(8.0),
-                            Child = new StackPanel
-                            {
-                                Orientation = Orientation.Horizontal,
-                                HorizontalAlignment = HorizontalAlignment.Center,
-                                Children =
-                                {
-                                    new MaterialIcon { Kind = MaterialIconKind.FileDocumentOutline, Width = 16, Height = 16, Foreground = Brush.Parse("#7E57C2"), Margin = new Thickness(0.0, 0.0, 4.0, 0.0) },
-                                    new TextBlock { FontSize = 11.0, FontWeight = FontWeight.Bold, Foreground = Brush.Parse("#7E57C2") }
-                                }
-                            }
+                            Background = Brush.Parse("#FBBF24"),
+                            Width = 4,
+                            CornerRadius = new CornerRadius(2.0),
+                            HorizontalAlignment = HorizontalAlignment.Center,
+                            VerticalAlignment = VerticalAlignment.Stretch,
+                            Margin = new Thickness(0.0, 2.0, 0.0, 2.0),
+                            [!Visual.IsVisibleProperty] = new Binding("IsHighlighted")
                         })
                     },
                     new DataGridTextColumn
@@ -558,22 +556,8 @@ namespace Elravik.App.Views
                     {
                         Header = "Durum",
                         Width = new DataGridLength(100),
-                        CellTemplate = new FuncDataTemplate<ReportDetailItem>((item, _) => new Border
-                        {
-                            Background = Brush.Parse("#F3E5F5"),
-                            CornerRadius = new CornerRadius(12.0),
-                            Padding = new Thickness(8.0),
-                            Child = new StackPanel
-                            {
-                                Orientation = Orientation.Horizontal,
-                                HorizontalAlignment = HorizontalAlignment.Center,
-                                Children =
-                                {
-                                    new MaterialIcon { Kind = MaterialIconKind.FileDocumentOutline, Width = 16, Height = 16, Foreground = Brush.Parse("#7E57C2"), Margin = new Thickness(0.0, 0.0, 4.0, 0.0) },
-                                    new TextBlock { FontSize = 11.0, FontWeight = FontWeight.Bold, Foreground = Brush.Parse("#7E57C2") }
-                                }
-                            }
-                        })
+                        // Doğru / Yanlış / Boş rozeti (CevapDurumu, DurumColor, DurumBg).
+                        CellTemplate = new FuncDataTemplate<ReportDetailItem>((item, _) => (Control)StatusBadgeTemplate.Build(App.Services))
                     },
                     new DataGridTextColumn
                     {
@@ -590,13 +574,13 @@ namespace Elravik.App.Views
                     new DataGridTextColumn
                     {
                         Header = "Süre",
-                        Binding = new Binding("DurationText"),
+                        Binding = new Binding("AnswerTimeText"),
                         Width = new DataGridLength(80)
                     },
                     new DataGridTextColumn
                     {
                         Header = "Soru",
-                        Binding = new Binding("QuestionText"),
+                        Binding = new Binding("QuestionTitle"),
                         Width = new DataGridLength(1, DataGridLengthUnitType.Star)
                     }
                 }
@@ -609,7 +593,7 @@ namespace Elravik.App.Views
             {
                 [Grid.RowProperty] = 1,
                 ColumnDefinitions = new ColumnDefinitions("340,*"),
-                [!Visual.IsVisibleProperty] = new Binding("IsDetailMode"),
+                [!Visual.IsVisibleProperty] = new Binding("IsShowingDetail"),
                 Children =
                 {
                     statistics,
@@ -632,7 +616,7 @@ namespace Elravik.App.Views
                 }
             };
 
-            // The footer is in row 2 and is visible in both modes. It shows StatusMessage, and a
+            // The footer is in row 2 and is visible in both modes. It shows Status, and a
             // long message is not wrapped.
             var footer = new Border
             {
@@ -666,7 +650,7 @@ namespace Elravik.App.Views
                                 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("StatusMessage"),
+                                    [!TextBlock.TextProperty] = new Binding("Status"),
                                     FontSize = 13.0,
                                     Foreground = Brush.Parse("#64748B"),
                                     VerticalAlignment = VerticalAlignment.Center
@@ -750,7 +734,7 @@ namespace Elravik.App.Views
                     {
                         // Row 0 holds the header, row 1 the content and row 2 the footer. The
                         // report list and the detail grid both sit in row 1, and only their
-                        // IsListMode and IsDetailMode bindings keep them from overlapping.
+                        // IsShowingList and IsShowingDetail bindings keep them from overlapping.
                         RowDefinitions = new RowDefinitions("Auto,*,Auto"),
                         Margin = new Thickness(24.0),
                         Children =

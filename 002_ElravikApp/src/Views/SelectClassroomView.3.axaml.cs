@@ -19,6 +19,9 @@ public partial class SelectClassroomView : UserControl
         HorizontalAlignment = HorizontalAlignment.Center,
     });
 
-    public SelectClassroomView()
-        => InitializeComponent();
+    /// <summary>InitializeComponent'in öğrenci listesi için kullandığı panel.</summary>
+    private Panel? BuildStudentsPanel() => ClassroomItemsPanel.Build();
+
+    /// <summary>Öğrenci kartı; DataContext'i ItemsControl'ün verdiği StudentCard'dır.</summary>
+    private Control? BuildStudentCard(StudentCard card, INameScope scope) => (Control)StudentCardTemplate.Build();
 }

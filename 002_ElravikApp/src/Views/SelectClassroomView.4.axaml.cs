@@ -33,7 +33,7 @@ public partial class SelectClassroomView : UserControl
         /// whose DataContext exposes those members. Returns object so it can serve as a template
         /// factory.
         /// </summary>
-        public static object Build(IServiceProvider serviceProvider)
+        public static object Build()
         {
             var cardButton = new Button();
             cardButton.Classes.Add("student-card-btn");
@@ -52,11 +52,11 @@ public partial class SelectClassroomView : UserControl
             card.Classes.Add("student-card");
             // Classes toggle with bound flags so that styles keyed on student-card can restyle the
             // card; several classes can be active at once.
-            card.BindClass("active", new Binding("IsActive"), null);
+            card.BindClass("active", new Binding("IsHere"), null);
             card.BindClass("selected", new Binding("IsSelected"), null);
             card.BindClass("absent", new Binding("IsAbsent"), null);
-            card.BindClass("nokumanda", new Binding("HasNoRemote"), null);
-            card.BindClass("sirada", new Binding("IsNext"), null);
+            card.BindClass("nokumanda", new Binding("KumandaEksik"), null);
+            card.BindClass("sirada", new Binding("IsNextInQueue"), null);
             cardButton.Content = card;
 
             // Row 0 is Star, so it takes what is left of the 300px card after the name banner and
@@ -74,13 +74,13 @@ public partial class SelectClassroomView : UserControl
             };
             card.Child = layout;
 
-            layout.Children.Add(BuildHeader(serviceProvider));
-            layout.Children.Add(BuildNameBanner(serviceProvider));
+            layout.Children.Add(BuildHeader());
+            layout.Children.Add(BuildNameBanner());
             layout.Children.Add(BuildRemoteFooter());
             // Both footers are placed in row 2 by CreateFooter, so they share one cell. If
-            // ShowRemoteInfo and IsPairingMode are both true, the pairing footer is drawn over the
+            // IsYoklamaModu and IsPairingMode are both true, the pairing footer is drawn over the
             // remote footer because it is added later.
-            layout.Children.Add(BuildPairingFooter(serviceProvider));
+            layout.Children.Add(BuildPairingFooter());
 
             return cardButton;
         }
@@ -128,7 +128,7 @@ public partial class SelectClassroomView : UserControl
         /// top-left, so a student who is next and absent shows both badges stacked in the same
         /// place.
         /// </summary>
-        private static Grid BuildHeader(IServiceProvider serviceProvider)
+        private static Grid BuildHeader()
         {
             // MinHeight 140 keeps the 96px avatar plus the badges from being squeezed when the
             // banner takes two lines.
@@ -148,11 +148,11 @@ public partial class SelectClassroomView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Top
             };
-            activeIcon.Bind(Visual.IsVisibleProperty, new Binding("IsActive"));
+            activeIcon.Bind(Visual.IsVisibleProperty, new Binding("IsHere"));
             header.Children.Add(activeIcon);
 
             // Badge order sets z-order: a later child draws above an earlier one.
-            header.Children.Add(BuildBadge("SIRADAKİ", new ImmutableSolidColorBrush(0xFF4F46E5), "IsNext"));
+            header.Children.Add(BuildBadge("SIRADAKİ", new ImmutableSolidColorBrush(0xFF4F46E5), "IsNextInQueue"));
             header.Children.Add(BuildBadge("GELMEDİ", Rose, "IsAbsent"));
 
             var selectedMark = new Border
@@ -187,11 +187,11 @@ public partial class SelectClassroomView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            // Background follows IsActive through a converter resource, so active and inactive
+            // Background follows IsHere through a converter resource, so active and inactive
             // cards can differ in colour.
-            avatar.Bind(Border.BackgroundProperty, new Binding("IsActive")
+            avatar.Bind(Border.BackgroundProperty, new Binding("IsHere")
             {
-                Converter = Converter(serviceProvider, "StudentAvatarBgConverter")
+                Converter = Converter("StudentAvatarBgConverter")
             });
 
             var avatarContent = new Panel();
@@ -201,12 +201,12 @@ public partial class SelectClassroomView : UserControl
             {
                 Stretch = Stretch.UniformToFill
             };
-            photo.Bind(Image.SourceProperty, new Binding("Photo"));
-            // Photo and defaultAvatar use the same converter, with the "invert" parameter on the
-            // avatar, so that exactly one of them is visible for a given Photo value.
-            photo.Bind(Visual.IsVisibleProperty, new Binding("Photo")
+            photo.Bind(Image.SourceProperty, new Binding("AvatarImage"));
+            // photo and defaultAvatar use the same converter, with the "invert" parameter on the
+            // avatar, so that exactly one of them is visible for a given AvatarImage value.
+            photo.Bind(Visual.IsVisibleProperty, new Binding("AvatarImage")
             {
-                Converter = Converter(serviceProvider, "NullOrEmptyToBoolConverter")
+                Converter = Converter("NullOrEmptyToBoolConverter")
             });
             avatarContent.Children.Add(photo);
 
@@ -218,13 +218,13 @@ public partial class SelectClassroomView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            defaultAvatar.Bind(MaterialIcon.ForegroundProperty, new Binding("IsActive")
+            defaultAvatar.Bind(MaterialIcon.ForegroundProperty, new Binding("IsHere")
             {
-                Converter = Converter(serviceProvider, "StudentIconColorConverter")
+                Converter = Converter("StudentIconColorConverter")
             });
-            defaultAvatar.Bind(Visual.IsVisibleProperty, new Binding("Photo")
+            defaultAvatar.Bind(Visual.IsVisibleProperty, new Binding("AvatarImage")
             {
-                Converter = Converter(serviceProvider, "NullOrEmptyToBoolConverter"),
+                Converter = Converter("NullOrEmptyToBoolConverter"),
                 ConverterParameter = "invert"
             });
             avatarContent.Children.Add(defaultAvatar);
@@ -254,16 +254,16 @@ public partial class SelectClassroomView : UserControl
             return badge;
         }
 
-        private static Border BuildNameBanner(IServiceProvider serviceProvider)
+        private static Border BuildNameBanner()
         {
             var banner = new Border
             {
                 Padding = new Thickness(12, 10, 12, 10)
             };
             Grid.SetRow(banner, 1);
-            banner.Bind(Border.BackgroundProperty, new Binding("IsActive")
+            banner.Bind(Border.BackgroundProperty, new Binding("IsHere")
             {
-                Converter = Converter(serviceProvider, "StudentBannerBgConverter")
+                Converter = Converter("StudentBannerBgConverter")
             });
 
             // MaxLines 2 with wrapping bounds the Auto banner row. A long name cannot push the
@@ -277,7 +277,7 @@ public partial class SelectClassroomView : UserControl
                 TextWrapping = TextWrapping.Wrap,
                 MaxLines = 2
             };
-            name.Bind(TextBlock.TextProperty, new Binding("FullName"));
+            name.Bind(TextBlock.TextProperty, new Binding("NameSurname"));
             banner.Child = name;
 
             return banner;
@@ -286,7 +286,7 @@ public partial class SelectClassroomView : UserControl
         private static Border BuildRemoteFooter()
         {
             var footer = CreateFooter();
-            footer.Bind(Visual.IsVisibleProperty, new Binding("ShowRemoteInfo"));
+            footer.Bind(Visual.IsVisibleProperty, new Binding("IsYoklamaModu"));
 
             var content = new StackPanel
             {
@@ -303,9 +303,9 @@ public partial class SelectClassroomView : UserControl
                 Height = 14,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            // The icon and the text share RemoteBrush so they always change colour together. The
-            // battery parts use BatteryBrush in the same way.
-            remoteIcon.Bind(MaterialIcon.ForegroundProperty, new Binding("RemoteBrush"));
+            // The icon and the text share YoklamaKumandaColor so they always change colour together. The
+            // battery parts use BatteryColor in the same way.
+            remoteIcon.Bind(MaterialIcon.ForegroundProperty, new Binding("YoklamaKumandaColor"));
             content.Children.Add(remoteIcon);
 
             var remoteText = new TextBlock
@@ -314,8 +314,8 @@ public partial class SelectClassroomView : UserControl
                 FontWeight = FontWeight.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            remoteText.Bind(TextBlock.TextProperty, new Binding("RemoteText"));
-            remoteText.Bind(TextBlock.ForegroundProperty, new Binding("RemoteBrush"));
+            remoteText.Bind(TextBlock.TextProperty, new Binding("YoklamaKumandaText"));
+            remoteText.Bind(TextBlock.ForegroundProperty, new Binding("YoklamaKumandaColor"));
             content.Children.Add(remoteText);
 
             var battery = new StackPanel
@@ -336,7 +336,7 @@ public partial class SelectClassroomView : UserControl
                 Height = 12,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            batteryIcon.Bind(MaterialIcon.ForegroundProperty, new Binding("BatteryBrush"));
+            batteryIcon.Bind(MaterialIcon.ForegroundProperty, new Binding("BatteryColor"));
             battery.Children.Add(batteryIcon);
 
             var batteryText = new TextBlock
@@ -346,13 +346,13 @@ public partial class SelectClassroomView : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             batteryText.Bind(TextBlock.TextProperty, new Binding("BatteryText"));
-            batteryText.Bind(TextBlock.ForegroundProperty, new Binding("BatteryBrush"));
+            batteryText.Bind(TextBlock.ForegroundProperty, new Binding("BatteryColor"));
             battery.Children.Add(batteryText);
 
             return footer;
         }
 
-        private static Border BuildPairingFooter(IServiceProvider serviceProvider)
+        private static Border BuildPairingFooter()
         {
             var footer = CreateFooter();
             footer.Bind(Visual.IsVisibleProperty, FromClassroom("IsPairingMode"));
@@ -372,7 +372,7 @@ public partial class SelectClassroomView : UserControl
                 Height = 14,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            remoteIcon.Bind(MaterialIcon.ForegroundProperty, new Binding("PairingBrush"));
+            remoteIcon.Bind(MaterialIcon.ForegroundProperty, new Binding("JoystickSerialLabelColor"));
             content.Children.Add(remoteIcon);
 
             var pairingText = new TextBlock
@@ -381,8 +381,8 @@ public partial class SelectClassroomView : UserControl
                 FontWeight = FontWeight.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            pairingText.Bind(TextBlock.TextProperty, new Binding("PairingText"));
-            pairingText.Bind(TextBlock.ForegroundProperty, new Binding("PairingBrush"));
+            pairingText.Bind(TextBlock.TextProperty, new Binding("JoystickSerialLabel"));
+            pairingText.Bind(TextBlock.ForegroundProperty, new Binding("JoystickSerialLabelColor"));
             content.Children.Add(pairingText);
 
             var removeButton = new Button
@@ -398,9 +398,9 @@ public partial class SelectClassroomView : UserControl
             ToolTip.SetTip(removeButton, "Kumandayı kaldır");
             // Shows the remove button only for a student that has a remote serial; the visibility
             // depends on NullOrEmptyToBoolConverter mapping empty to false.
-            removeButton.Bind(Visual.IsVisibleProperty, new Binding("RemoteSerial")
+            removeButton.Bind(Visual.IsVisibleProperty, new Binding("CurrentJoystickSerial")
             {
-                Converter = Converter(serviceProvider, "NullOrEmptyToBoolConverter")
+                Converter = Converter("NullOrEmptyToBoolConverter")
             });
             removeButton.Bind(Button.CommandProperty, FromClassroom("RemoveRemoteCommand"));
             // Passes the student item, not the serial, to the classroom-level remove command.
@@ -438,11 +438,10 @@ public partial class SelectClassroomView : UserControl
         };
 
         /// <summary>
-        /// Resolves a StaticResource by key through the given service provider at build time. The
-        /// cast throws if the resource is not an IValueConverter, and ProvideValue fails if the key
-        /// cannot be found from this provider.
+        /// Resolves a converter by key from the application's resources (App.axaml) at build time.
+        /// The cast throws if the resource is missing or not an IValueConverter.
         /// </summary>
-        private static IValueConverter Converter(IServiceProvider serviceProvider, string key) =>
-            (IValueConverter)new StaticResourceExtension(key).ProvideValue(serviceProvider);
+        private static IValueConverter Converter(string key) =>
+            (IValueConverter)Application.Current!.FindResource(key)!;
     }
 }

@@ -24,6 +24,8 @@ public partial class SettingsView : UserControl
     /// </summary>
     private const string CardShadow = "0 4 12 -4 #1A000000";
 
+    private void InitializeComponent() => BuildLayout(this);
+
     /// <summary>
     /// Builds the whole visual tree in code. The root grid has rows header (Auto), scrolling body
     /// (*) and footer (Auto), plus the logout overlay laid over all three.
@@ -83,13 +85,13 @@ public partial class SettingsView : UserControl
             Spacing = 16,
             VerticalAlignment = VerticalAlignment.Center
         };
-        // The back button and the header's "Ana Sayfa" button share GoHomeCommand and CanGoHome,
+        // The back button and the header's "Ana Sayfa" button share AnaSayfaCommand and IsLogged,
         // so both are enabled and disabled together.
         title.Children.Add(new Button
         {
             Classes = { "back-btn" },
-            [!Button.CommandProperty] = new Binding("GoHomeCommand"),
-            [!InputElement.IsEnabledProperty] = new Binding("CanGoHome"),
+            [!Button.CommandProperty] = new Binding("AnaSayfaCommand"),
+            [!InputElement.IsEnabledProperty] = new Binding("IsLogged"),
             [ToolTip.TipProperty] = "Ana Sayfa",
             Content = Icon((MaterialIconKind)534, 24)
         });
@@ -125,20 +127,20 @@ public partial class SettingsView : UserControl
         {
             Width = 10,
             Height = 10,
-            [!Shape.FillProperty] = new Binding("ConnectionStatusBrush"),
+            [!Shape.FillProperty] = new Binding("KumandaDurumColor"),
             VerticalAlignment = VerticalAlignment.Center
         });
         connection.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("ConnectionStatusText"),
+            [!TextBlock.TextProperty] = new Binding("KumandaDurumText"),
             FontWeight = FontWeight.Bold,
             FontSize = 13,
-            [!TextBlock.ForegroundProperty] = new Binding("ConnectionStatusBrush"),
+            [!TextBlock.ForegroundProperty] = new Binding("KumandaDurumColor"),
             VerticalAlignment = VerticalAlignment.Center
         });
         status.Children.Add(new Border
         {
-            [!Border.BackgroundProperty] = new Binding("ConnectionStatusBackground"),
+            [!Border.BackgroundProperty] = new Binding("KumandaDurumBg"),
             CornerRadius = new CornerRadius(999),
             Padding = new Thickness(14, 7),
             Child = connection
@@ -172,8 +174,8 @@ public partial class SettingsView : UserControl
         {
             [Grid.ColumnProperty] = 2,
             Classes = { "action-btn", "cancel" },
-            [!Button.CommandProperty] = new Binding("GoHomeCommand"),
-            [!InputElement.IsEnabledProperty] = new Binding("CanGoHome"),
+            [!Button.CommandProperty] = new Binding("AnaSayfaCommand"),
+            [!InputElement.IsEnabledProperty] = new Binding("IsLogged"),
             Content = "Ana Sayfa",
             VerticalAlignment = VerticalAlignment.Center
         });
@@ -204,7 +206,7 @@ public partial class SettingsView : UserControl
         };
 
         // A plain Panel stacks both children in the same cell. Their IsVisible bindings on
-        // IsLoggedIn and !IsLoggedIn make exactly one of them show at a time.
+        // OturumAcik and !OturumAcik make exactly one of them show at a time.
         var accountPanel = new Panel();
         accountPanel.Children.Add(BuildSessionPanel());
         accountPanel.Children.Add(BuildLoginPanel(nameScope));
@@ -247,7 +249,7 @@ public partial class SettingsView : UserControl
         var panel = new StackPanel
         {
             Spacing = 16,
-            [!Visual.IsVisibleProperty] = new Binding("IsLoggedIn")
+            [!Visual.IsVisibleProperty] = new Binding("OturumAcik")
         };
         panel.Children.Add(SectionTitle((MaterialIconKind)40, 0xFFD1FAE5, 0xFF047857, "Oturum Açık"));
 
@@ -263,7 +265,7 @@ public partial class SettingsView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         userInfo.Children.Add(FieldLabel("Kullanıcı"));
-        userInfo.Children.Add(InfoValue("UserName"));
+        userInfo.Children.Add(InfoValue("OturumAdSoyad"));
         details.Children.Add(InfoRow((MaterialIconKind)14, 0xFFE0E7FF, 0xFF4F46E5, userInfo));
 
         details.Children.Add(new Border { Height = 1, Background = Brush(0xFFE2E8F0) });
@@ -276,15 +278,15 @@ public partial class SettingsView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         schoolInfo.Children.Add(FieldLabel("Okul"));
-        schoolInfo.Children.Add(InfoValue("SchoolName"));
-        // Hidden unless HasInstitutionCode is true, so the "Kurum kodu:" prefix never appears
+        schoolInfo.Children.Add(InfoValue("OturumOkulAdi"));
+        // Hidden unless OturumOkulKoduVar is true, so the "Kurum kodu:" prefix never appears
         // without a code.
         schoolInfo.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("InstitutionCode") { StringFormat = "Kurum kodu: {0}" },
+            [!TextBlock.TextProperty] = new Binding("OturumOkulKodu") { StringFormat = "Kurum kodu: {0}" },
             FontSize = 12,
             Foreground = Brush(0xFF64748B),
-            [!Visual.IsVisibleProperty] = new Binding("HasInstitutionCode")
+            [!Visual.IsVisibleProperty] = new Binding("OturumOkulKoduVar")
         });
         details.Children.Add(InfoRow((MaterialIconKind)5843, 0xFFFEF3C7, 0xFFD97706, schoolInfo));
 
@@ -301,7 +303,7 @@ public partial class SettingsView : UserControl
         panel.Children.Add(new Button
         {
             Classes = { "action-btn", "cancel" },
-            [!Button.CommandProperty] = new Binding("RequestLogoutCommand"),
+            [!Button.CommandProperty] = new Binding("CikisYapCommand"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center,
             Content = IconText((MaterialIconKind)4372, 18, "Çıkış Yap", FontWeight.Bold, 14, 8)
@@ -315,7 +317,7 @@ public partial class SettingsView : UserControl
         var panel = new StackPanel
         {
             Spacing = 16,
-            [!Visual.IsVisibleProperty] = new Binding("!IsLoggedIn")
+            [!Visual.IsVisibleProperty] = new Binding("!OturumAcik")
         };
         panel.Children.Add(SectionTitle((MaterialIconKind)45, 0xFFDBEAFE, 0xFF2563EB, "Öğretmen Girişi"));
 
@@ -323,7 +325,7 @@ public partial class SettingsView : UserControl
         identifierField.Children.Add(FieldLabel("Kurum Kodu / Telefon"));
         identifierField.Children.Add(new TextBox
         {
-            [!TextBox.TextProperty] = new Binding("LoginIdentifier"),
+            [!TextBox.TextProperty] = new Binding("KurumKodu"),
             Height = 46,
             Watermark = "Kurum kodu veya telefon numarası"
         });
@@ -336,7 +338,7 @@ public partial class SettingsView : UserControl
         var passwordBox = new TextBox
         {
             Name = "SifreBox",
-            [!TextBox.TextProperty] = new Binding("Password"),
+            [!TextBox.TextProperty] = new Binding("Sifre"),
             PasswordChar = '●',
             Height = 46,
             Watermark = "Şifreniz"
@@ -345,13 +347,13 @@ public partial class SettingsView : UserControl
         passwordField.Children.Add(passwordBox);
         panel.Children.Add(passwordField);
 
-        // Disabled while IsLoggingIn is true, so the login command cannot be fired again until the
+        // Disabled while IsBusy is true, so the login command cannot be fired again until the
         // current attempt finishes. The progress bar below is shown on the same flag.
         panel.Children.Add(new Button
         {
             Classes = { "start-test-btn" },
             [!Button.CommandProperty] = new Binding("LoginCommand"),
-            [!InputElement.IsEnabledProperty] = new Binding("!IsLoggingIn"),
+            [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center,
             Content = IconText((MaterialIconKind)4370, 20, "Giriş Yap", FontWeight.Black, 15, 8)
@@ -364,7 +366,7 @@ public partial class SettingsView : UserControl
             IsIndeterminate = true,
             Foreground = Brush(0xFF2563EB),
             Background = Brush(0xFFE2E8F0),
-            [!Visual.IsVisibleProperty] = new Binding("IsLoggingIn")
+            [!Visual.IsVisibleProperty] = new Binding("IsBusy")
         });
 
         var error = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
@@ -373,14 +375,14 @@ public partial class SettingsView : UserControl
         error.Children.Add(errorIcon);
         error.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("LoginErrorMessage"),
+            [!TextBlock.TextProperty] = new Binding("LoginError"),
             FontSize = 13,
             FontWeight = FontWeight.Bold,
             Foreground = Brush(0xFFB91C1C),
             TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VerticalAlignment.Center
         });
-        // Shown only when HasLoginError is true, so an empty LoginErrorMessage does not leave an
+        // Shown only when HasLoginError is true, so an empty LoginError does not leave an
         // empty red box.
         panel.Children.Add(new Border
         {
@@ -423,7 +425,7 @@ public partial class SettingsView : UserControl
         });
         connectedText.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("ReceiverPortName") { StringFormat = "Port: {0}" },
+            [!TextBlock.TextProperty] = new Binding("KumandaPortAdi") { StringFormat = "Port: {0}" },
             FontSize = 12,
             Foreground = Brush(0xFF047857),
             TextWrapping = TextWrapping.Wrap
@@ -434,12 +436,12 @@ public partial class SettingsView : UserControl
         {
             [Grid.ColumnProperty] = 2,
             Classes = { "action-btn", "cancel" },
-            [!Button.CommandProperty] = new Binding("DisconnectReceiverCommand"),
+            [!Button.CommandProperty] = new Binding("KumandaKapatCommand"),
             VerticalAlignment = VerticalAlignment.Center,
             Content = IconText((MaterialIconKind)5398, 17, "Bağlantıyı Kes", FontWeight.Bold, 14, 6)
         });
 
-        // Shown while IsReceiverConnected is true. The port picker and Bağlan button below use the
+        // Shown while KumandaBagli is true. The port picker and Bağlan button below use the
         // negated flag, so only one state is visible at a time.
         section.Children.Add(new Border
         {
@@ -448,7 +450,7 @@ public partial class SettingsView : UserControl
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(16),
             Padding = new Thickness(14, 12),
-            [!Visual.IsVisibleProperty] = new Binding("IsReceiverConnected"),
+            [!Visual.IsVisibleProperty] = new Binding("KumandaBagli"),
             Child = connectedGrid
         });
 
@@ -456,7 +458,7 @@ public partial class SettingsView : UserControl
         var portField = new StackPanel
         {
             Spacing = 6,
-            [!Visual.IsVisibleProperty] = new Binding("!IsReceiverConnected")
+            [!Visual.IsVisibleProperty] = new Binding("!KumandaBagli")
         };
         portField.Children.Add(FieldLabel("Seri Port"));
 
@@ -465,7 +467,7 @@ public partial class SettingsView : UserControl
         {
             [Grid.ColumnProperty] = 0,
             Classes = { "filtre" },
-            [!ItemsControl.ItemsSourceProperty] = new Binding("AvailablePorts"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Portlar"),
             [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedPort"),
             PlaceholderText = "Port seçiniz",
             PlaceholderForeground = Brush(0xFF94A3B8),
@@ -476,7 +478,7 @@ public partial class SettingsView : UserControl
         {
             [Grid.ColumnProperty] = 1,
             Classes = { "action-btn", "reset" },
-            [!Button.CommandProperty] = new Binding("RefreshPortsCommand"),
+            [!Button.CommandProperty] = new Binding("PortlariYenileCommand"),
             [ToolTip.TipProperty] = "Portları yeniden tara",
             Margin = new Thickness(8, 0, 0, 0),
             Content = Icon((MaterialIconKind)5628, 18)
@@ -487,9 +489,9 @@ public partial class SettingsView : UserControl
         section.Children.Add(new Button
         {
             Classes = { "action-btn", "complete" },
-            [!Button.CommandProperty] = new Binding("ConnectReceiverCommand"),
+            [!Button.CommandProperty] = new Binding("KumandaBaglanCommand"),
             HorizontalAlignment = HorizontalAlignment.Left,
-            [!Visual.IsVisibleProperty] = new Binding("!IsReceiverConnected"),
+            [!Visual.IsVisibleProperty] = new Binding("!KumandaBagli"),
             Content = IconText((MaterialIconKind)5391, 17, "Bağlan", FontWeight.Bold, 14, 6)
         });
 
@@ -507,7 +509,7 @@ public partial class SettingsView : UserControl
         });
         lastKey.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("LastKeyPressText"),
+            [!TextBlock.TextProperty] = new Binding("LastKeyPress"),
             FontSize = 13,
             FontWeight = FontWeight.Bold,
             Foreground = Brush(0xFF4F46E5),
@@ -542,7 +544,7 @@ public partial class SettingsView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("AppVersionText"),
+                [!TextBlock.TextProperty] = new Binding("CurrentVersionText"),
                 FontSize = 11,
                 FontWeight = FontWeight.Bold,
                 Foreground = Brush(0xFF64748B)
@@ -550,13 +552,13 @@ public partial class SettingsView : UserControl
         });
         section.Children.Add(title);
 
-        // Disabled while IsCheckingForUpdates is true, so a second check cannot start over a
+        // Disabled while IsCheckingUpdate is true, so a second check cannot start over a
         // running one.
         section.Children.Add(new Button
         {
             Classes = { "action-btn", "reset" },
-            [!Button.CommandProperty] = new Binding("CheckForUpdatesCommand"),
-            [!InputElement.IsEnabledProperty] = new Binding("!IsCheckingForUpdates"),
+            [!Button.CommandProperty] = new Binding("GuncellemeKontrolCommand"),
+            [!InputElement.IsEnabledProperty] = new Binding("!IsCheckingUpdate"),
             HorizontalAlignment = HorizontalAlignment.Left,
             Content = IconText((MaterialIconKind)7014, 18, "Güncelleme Kontrol Et", FontWeight.Bold, 14, 8)
         });
@@ -568,12 +570,12 @@ public partial class SettingsView : UserControl
             IsIndeterminate = true,
             Foreground = Brush(0xFFD97706),
             Background = Brush(0xFFE2E8F0),
-            [!Visual.IsVisibleProperty] = new Binding("IsCheckingForUpdates")
+            [!Visual.IsVisibleProperty] = new Binding("IsCheckingUpdate")
         });
 
         section.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("UpdateStatusText"),
+            [!TextBlock.TextProperty] = new Binding("UpdateStatus"),
             FontSize = 13,
             Foreground = Brush(0xFF4F46E5),
             TextWrapping = TextWrapping.Wrap
@@ -587,7 +589,7 @@ public partial class SettingsView : UserControl
         var section = new StackPanel { Spacing = 16 };
 
         var title = SectionTitle((MaterialIconKind)2302, 0xFFE0F2FE, 0xFF0284C7, "Veritabanı");
-        // The red badge appears only when IsLocalApi is true. The API address below is always
+        // The red badge appears only when YerelApi is true. The API address below is always
         // shown.
         title.Children.Add(new Border
         {
@@ -595,7 +597,7 @@ public partial class SettingsView : UserControl
             CornerRadius = new CornerRadius(999),
             Padding = new Thickness(10, 4),
             VerticalAlignment = VerticalAlignment.Center,
-            [!Visual.IsVisibleProperty] = new Binding("IsLocalApi"),
+            [!Visual.IsVisibleProperty] = new Binding("YerelApi"),
             Child = new TextBlock
             {
                 Text = "YEREL API",
@@ -608,7 +610,7 @@ public partial class SettingsView : UserControl
 
         section.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("ApiBaseUrl") { StringFormat = "API: {0}" },
+            [!TextBlock.TextProperty] = new Binding("ApiAdresi") { StringFormat = "API: {0}" },
             FontSize = 12,
             Foreground = Brush(0xFF64748B),
             TextWrapping = TextWrapping.Wrap
@@ -617,7 +619,7 @@ public partial class SettingsView : UserControl
         section.Children.Add(new Button
         {
             Classes = { "action-btn", "reset" },
-            [!Button.CommandProperty] = new Binding("OpenLocalDatabaseCommand"),
+            [!Button.CommandProperty] = new Binding("VeritabaniCommand"),
             HorizontalAlignment = HorizontalAlignment.Left,
             [ToolTip.TipProperty] = "Senkronla gelen yerel veriyi görüntüle (salt okunur)",
             Content = IconText((MaterialIconKind)6527, 18, "Yerel Veritabanını Görüntüle", FontWeight.Bold, 14, 8)
@@ -688,11 +690,11 @@ public partial class SettingsView : UserControl
             Foreground = Brush(0xFF1E293B),
             TextAlignment = TextAlignment.Center
         });
-        // The prompt formats UserName into the sentence. The pending-sync box below appears only
-        // when HasPendingSyncWarning is true.
+        // The prompt formats OturumAdSoyad into the sentence. The pending-sync box below appears only
+        // when CikisUyariVar is true.
         texts.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("UserName") { StringFormat = "{0} oturumu kapatılacak. Emin misiniz?" },
+            [!TextBlock.TextProperty] = new Binding("OturumAdSoyad") { StringFormat = "{0} oturumu kapatılacak. Emin misiniz?" },
             FontSize = 16,
             Foreground = Brush(0xFF475569),
             TextAlignment = TextAlignment.Center,
@@ -703,10 +705,10 @@ public partial class SettingsView : UserControl
             Background = Brush(0xFFFEF3C7),
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(14, 10),
-            [!Visual.IsVisibleProperty] = new Binding("HasPendingSyncWarning"),
+            [!Visual.IsVisibleProperty] = new Binding("CikisUyariVar"),
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("PendingSyncWarning"),
+                [!TextBlock.TextProperty] = new Binding("CikisUyari"),
                 FontSize = 13,
                 FontWeight = FontWeight.Bold,
                 Foreground = Brush(0xFFB45309),
@@ -724,17 +726,17 @@ public partial class SettingsView : UserControl
             Margin = new Thickness(0, 8, 0, 0)
         };
         // Both dialog buttons only invoke commands. Hiding the overlay depends on the view model
-        // changing IsLogoutConfirmVisible.
+        // changing CikisOnayVisible.
         buttons.Children.Add(new Button
         {
             Classes = { "veli-btn", "no" },
-            [!Button.CommandProperty] = new Binding("CancelLogoutCommand"),
+            [!Button.CommandProperty] = new Binding("CikisOnayHayirCommand"),
             Content = "Vazgeç"
         });
         buttons.Children.Add(new Button
         {
             Classes = { "veli-btn", "yes" },
-            [!Button.CommandProperty] = new Binding("ConfirmLogoutCommand"),
+            [!Button.CommandProperty] = new Binding("CikisOnayEvetCommand"),
             Content = "Evet, Çıkış Yap"
         });
         dialog.Children.Add(buttons);
@@ -746,7 +748,7 @@ public partial class SettingsView : UserControl
             [Grid.RowProperty] = 0,
             [Grid.RowSpanProperty] = 3,
             Margin = new Thickness(-24),
-            [!Visual.IsVisibleProperty] = new Binding("IsLogoutConfirmVisible"),
+            [!Visual.IsVisibleProperty] = new Binding("CikisOnayVisible"),
             Background = Brush(0x99000000),
             ZIndex = 200,
             Child = new Border

@@ -13,13 +13,30 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Material.Icons;
+using Avalonia.Interactivity;
 using Material.Icons.Avalonia;
+using Microsoft.Extensions.DependencyInjection;
 using Elravik.App.ViewModels;
 
 namespace Elravik.App.Views;
 
 public partial class TestSelectView : UserControl
 {
+    private readonly TestSelectViewModel _viewModel;
+
+    public TestSelectView()
+    {
+        Populate(App.Services, this);
+        _viewModel = App.Services.GetRequiredService<TestSelectViewModel>();
+        DataContext = _viewModel;
+    }
+
+    protected override async void OnLoaded(RoutedEventArgs e)
+    {
+        base.OnLoaded(e);
+        await _viewModel.LoadAsync();
+    }
+
     /// <summary>
     /// Builds the whole view in code: resources first, then styles, then the element tree, and last
     /// the name scope. Styles read brushes back out of view.Resources, so the resources must be
@@ -314,7 +331,7 @@ public partial class TestSelectView : UserControl
                                         Classes = { "filtre" },
                                         [!ItemsControl.ItemsSourceProperty] = new Binding("Siniflar"),
                                         [!SelectingItemsControl.SelectedItemProperty] = new Binding("SeciliSinifFiltresi"),
-                                        DisplayMemberBinding = new Binding("Ad"),
+                                        DisplayMemberBinding = new Binding("Name"),
                                         PlaceholderText = "Sınıf seçiniz",
                                         PlaceholderForeground = Solid(0xFF94A3B8),
                                         MinWidth = 185,
@@ -347,7 +364,7 @@ public partial class TestSelectView : UserControl
                                         Classes = { "filtre" },
                                         [!ItemsControl.ItemsSourceProperty] = new Binding("Kategoriler"),
                                         [!SelectingItemsControl.SelectedItemProperty] = new Binding("SeciliKategori"),
-                                        DisplayMemberBinding = new Binding("Ad"),
+                                        DisplayMemberBinding = new Binding("DisplayName"),
                                         PlaceholderText = "Tüm Kategoriler",
                                         PlaceholderForeground = Solid(0xFF94A3B8),
                                         MinWidth = 185,
@@ -735,12 +752,12 @@ public partial class TestSelectView : UserControl
             Columns =
             {
                 new DataGridTextColumn { Header = "#", Binding = new Binding("Sira"), Width = new DataGridLength(50) },
-                new DataGridTextColumn { Header = "Soru", Binding = new Binding("SoruMetni"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) },
-                new DataGridTextColumn { Header = "Doğru Cevap", Binding = new Binding("DogruCevap"), Width = new DataGridLength(130) },
-                new DataGridTextColumn { Header = "Süre", Binding = new Binding("Sure"), Width = new DataGridLength(80) },
-                new DataGridTextColumn { Header = "Zorluk", Binding = new Binding("Zorluk"), Width = new DataGridLength(90) },
-                new DataGridTextColumn { Header = "Medya", Binding = new Binding("Medya"), Width = new DataGridLength(120) },
-                new DataGridTextColumn { Header = "Soru Id", Binding = new Binding("SoruId"), Width = new DataGridLength(80) }
+                new DataGridTextColumn { Header = "Soru", Binding = new Binding("Title"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) },
+                new DataGridTextColumn { Header = "Doğru Cevap", Binding = new Binding("Answer"), Width = new DataGridLength(130) },
+                new DataGridTextColumn { Header = "Süre", Binding = new Binding("SureText"), Width = new DataGridLength(80) },
+                new DataGridTextColumn { Header = "Zorluk", Binding = new Binding("Level"), Width = new DataGridLength(90) },
+                new DataGridTextColumn { Header = "Medya", Binding = new Binding("MedyaText"), Width = new DataGridLength(120) },
+                new DataGridTextColumn { Header = "Soru Id", Binding = new Binding("QuestionId"), Width = new DataGridLength(80) }
             }
         };
         // Also registered by name. It sits in the same scope as TestsGrid, so the two names have
@@ -1055,5 +1072,110 @@ public partial class TestSelectView : UserControl
         // Each call creates a new immutable brush. Since it is immutable, setters and controls can
         // share the same instance without side effects.
         static IBrush Solid(uint color) => new ImmutableSolidColorBrush(color);
+    }
+
+    /// <summary>
+    /// The view's brushes (Build_1..5) and the six cell templates of the tests grid (Build_6..11).
+    /// Each cell binds to its row, a TestListItem.
+    /// </summary>
+    private static class XamlClosure_6
+    {
+        // Focus and current-cell marks are hidden by the styles; their brushes stay transparent.
+        public static object Build_1(IServiceProvider _) => Brushes.Transparent;
+        public static object Build_2(IServiceProvider _) => Brushes.Transparent;
+        public static object Build_3(IServiceProvider _) => Brushes.Transparent;
+        public static object Build_4(IServiceProvider _) => Solid(0xFFE0E7FF);
+        public static object Build_5(IServiceProvider _) => Solid(0xFFC7D2FE);
+
+        /// <summary>Test name, led by the green check of the legend when the chosen class solved it.</summary>
+        public static object Build_6(IServiceProvider _) => new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            VerticalAlignment = VerticalAlignment.Center,
+            Children =
+            {
+                new MaterialIcon
+                {
+                    [!Visual.IsVisibleProperty] = new Binding("IsSolved"),
+                    Kind = MaterialIconKind.CheckCircle,
+                    Width = 18,
+                    Height = 18,
+                    Foreground = Solid(0xFF16A34A),
+                    VerticalAlignment = VerticalAlignment.Center
+                },
+                new TextBlock
+                {
+                    Classes = { "test-adi" },
+                    [!TextBlock.TextProperty] = new Binding("TestName"),
+                    FontWeight = FontWeight.Bold,
+                    FontSize = 15,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    TextTrimming = TextTrimming.CharacterEllipsis
+                }
+            }
+        };
+
+        public static object Build_7(IServiceProvider _) => new TextBlock
+        {
+            Classes = { "kategori" },
+            [!TextBlock.TextProperty] = new Binding("CategoryNames"),
+            [!ToolTip.TipProperty] = new Binding("CategoryNames"),
+            FontSize = 13,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+
+        public static object Build_8(IServiceProvider _) => Metin("GradeLevel");
+
+        public static object Build_9(IServiceProvider _) => Metin("Level");
+
+        public static object Build_10(IServiceProvider _) => new Border
+        {
+            Classes = { "soru-rozet" },
+            CornerRadius = new CornerRadius(999),
+            Padding = new Thickness(10, 3, 10, 3),
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Center,
+            Child = new TextBlock
+            {
+                Classes = { "soru-rozet-metin" },
+                [!TextBlock.TextProperty] = new Binding("QuestionCount"),
+                FontSize = 13,
+                FontWeight = FontWeight.Bold
+            }
+        };
+
+        /// <summary>"See questions": the command lives on the grid's DataContext, the row goes as parameter.</summary>
+        public static object Build_11(IServiceProvider _) => new Button
+        {
+            Classes = { "gor-sorular" },
+            [!Button.CommandProperty] = new Binding("DataContext.SorulariGosterCommand")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(DataGrid) }
+            },
+            [!Button.CommandParameterProperty] = new Binding("."),
+            HorizontalAlignment = HorizontalAlignment.Center,
+            Content = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 6,
+                Children =
+                {
+                    new MaterialIcon { Kind = MaterialIconKind.EyeOutline, Width = 16, Height = 16 },
+                    new TextBlock { Text = "Soruları Gör", FontWeight = FontWeight.Bold, FontSize = 13 }
+                }
+            }
+        };
+
+        private static TextBlock Metin(string yol) => new()
+        {
+            Classes = { "hucre-metin" },
+            [!TextBlock.TextProperty] = new Binding(yol),
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+
+        private static IBrush Solid(uint color) => new ImmutableSolidColorBrush(color);
     }
 }
