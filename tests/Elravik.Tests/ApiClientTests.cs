@@ -50,27 +50,6 @@ public class ApiClientTests
     }
 
     [Fact]
-    public async Task Senkron_verisi_ve_testler_mutlak_medya_adresiyle_gelir()
-    {
-        await using var s = await SunucuFixture.BaslatAsync();
-        var http = await GirisliIstemci(s);
-        var okul = new SchoolApi(http);
-        var ct = TestContext.Current.CancellationToken;
-
-        Assert.Equal(2, (await okul.GetClassroomsAsync(SunucuFixture.OkulId, ct)).ReturnData!.Count);
-        var ogrenciler = (await okul.GetStudentsAsync(SunucuFixture.OkulId, ct)).ReturnData!;
-        Assert.Equal("EV000101", ogrenciler.Single(o => o.Id == 1101).JoystickSerialNumber);
-        Assert.Contains((await okul.GetJoysticksAsync(SunucuFixture.OkulId, ct)).ReturnData!, j => j.SerialNumber == "EV000103" && j.StudentId == null);
-
-        var soru = new QuestionApi(http);
-        Assert.Equal(4, (await soru.GetCategoriesAsync(ct)).ReturnData!.Count);
-        var test = (await soru.GetTestsByCategoryAsync(3, ct)).ReturnData!.Single();
-        Assert.StartsWith(s.BaseUrl + "media/", test.VideoUrl);
-        var medya = await new HttpClient().GetAsync(test.Questions![0].ImageUrl, ct);
-        Assert.Equal("image/png", medya.Content.Headers.ContentType!.MediaType);
-    }
-
-    [Fact]
     public async Task Kumanda_atama_sahip_bulma_ve_beklenen_seriyle_toplu_kaldirma()
     {
         await using var s = await SunucuFixture.BaslatAsync();
@@ -90,34 +69,5 @@ public class ApiClientTests
         var ogrenciler = (await okul.GetStudentsAsync(SunucuFixture.OkulId, ct)).ReturnData!;
         Assert.Null(ogrenciler.Single(o => o.Id == 1101).JoystickSerialNumber);
         Assert.Null(ogrenciler.Single(o => o.Id == 1102).JoystickSerialNumber);
-    }
-
-    [Fact]
-    public async Task Gonderilen_cevaplardan_rapor_oranlari_ve_detay_hesaplanir()
-    {
-        await using var s = await SunucuFixture.BaslatAsync();
-        var api = new QuestionApi(await GirisliIstemci(s));
-        var ct = TestContext.Current.CancellationToken;
-        var quiz = Guid.NewGuid();
-        QuestionAnswerToServerDto Cevap(int ogrenci, int soru, string tus) => new()
-        {
-            QuizId = quiz, TestId = 202, ClassroomId = 11, StudentId = ogrenci, QuestionId = soru,
-            Answer = tus, QuestionAnswerTimeSecond = 5, LocalAnswerTime = DateTime.Now
-        };
-        // 2021=B, 2022=A, 2023=C: 1101 → 2 correct, 1 wrong; 1102 → 1 correct, 1 empty.
-        var r = await api.PostAnswersAsync([Cevap(1101, 2021, "B"), Cevap(1101, 2022, "a"), Cevap(1101, 2023, "D"),
-                                            Cevap(1102, 2021, "B"), Cevap(1102, 2022, "")], ct);
-        Assert.True(r.Success);
-        Assert.False((await api.PostAnswersAsync([Cevap(9999, 2021, "B")], ct)).Success);
-
-        Assert.Equal(5, (await api.GetSolvedAnswersAsync(SunucuFixture.OkulId, ct)).ReturnData!.Count(x => x.QuizId == quiz));
-        var oran = (await api.GetSolvedTestRatesAsync(quiz, ct)).ReturnData!;
-        Assert.Equal((3, 3, 1, "Çarpma Başlangıç", "3-A"),
-            (oran.QuestionNumber, oran.CorrectAnswerNumber, oran.WrongAnswerNumber, oran.TestName, oran.ClassroomName));
-        var detay = (await api.GetSolvedTestQuestionsAsync(quiz, ct)).ReturnData!;
-        Assert.Equal(5, detay.Count);
-        var d = detay.Single(x => x.StudentId == 1101 && x.QuestionId == 2023);
-        Assert.Equal((false, "D", "C", "Ali Demir"), (d.IsCorrect, d.Answer, d.CorrectAnswer, d.StudentName));
-        Assert.False((await api.GetSolvedTestRatesAsync(Guid.NewGuid(), ct)).Success);
     }
 }

@@ -134,18 +134,7 @@ public class SenkronService : IHostedService, IDisposable
                 if (paket.Count == 0)
                     return gonderilen;
 
-                var dto = paket.Select(a => new QuestionAnswerToServerDto
-                {
-                    QuizId = a.QuizId,
-                    TestId = a.TestId,
-                    ClassroomId = a.ClassroomId,
-                    StudentId = a.StudentId,
-                    QuestionId = a.QuestionId,
-                    Answer = a.Answer,
-                    CorrectAnswer = a.CorrectAnswer,
-                    QuestionAnswerTimeSecond = a.QuestionAnswerTimeSecond,
-                    LocalAnswerTime = a.LocalAnswerTime
-                }).ToList();
+                var dto = paket.Select(SunucuDtosu).ToList();
                 var res = await _question.PostAnswersAsync(dto, ct).ConfigureAwait(false);
                 if (res?.Success != true)
                 {
@@ -164,6 +153,20 @@ public class SenkronService : IHostedService, IDisposable
             _gonderimKilidi.Release();
         }
     }
+
+    /// <summary>Yerel cevabın sunucuya gönderilen biçimi.</summary>
+    public static QuestionAnswerToServerDto SunucuDtosu(QuestionAnswer a) => new()
+    {
+        QuizId = a.QuizId,
+        TestId = a.TestId,
+        ClassroomId = a.ClassroomId,
+        StudentId = a.StudentId,
+        QuestionId = a.QuestionId,
+        Answer = a.Answer,
+        CorrectAnswer = a.CorrectAnswer,
+        QuestionAnswerTimeSecond = a.QuestionAnswerTimeSecond,
+        LocalAnswerTime = a.LocalAnswerTime
+    };
 
     /// <summary>UI thread'inde çağrılır: döngüyü thread pool'da başlatıp hemen döner.</summary>
     public Task StartAsync(CancellationToken cancellationToken)

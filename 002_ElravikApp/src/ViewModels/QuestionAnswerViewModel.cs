@@ -364,18 +364,7 @@ public partial class QuestionAnswerViewModel : ViewModelBase
             await using var ctx = await _dbFactory.CreateDbContextAsync();
             var satirlar = await ctx.QuestionAnswers.Where(a => a.QuizId == quizId && !a.IsTransferred).ToListAsync();
             if (satirlar.Count == 0) return;
-            var sonuc = await _questionApi.PostAnswersAsync(satirlar.Select(a => new QuestionAnswerToServerDto
-            {
-                QuizId = a.QuizId,
-                TestId = a.TestId,
-                ClassroomId = a.ClassroomId,
-                StudentId = a.StudentId,
-                QuestionId = a.QuestionId,
-                Answer = a.Answer,
-                CorrectAnswer = a.CorrectAnswer,
-                QuestionAnswerTimeSecond = a.QuestionAnswerTimeSecond,
-                LocalAnswerTime = a.LocalAnswerTime
-            }).ToList());
+            var sonuc = await _questionApi.PostAnswersAsync(satirlar.Select(SenkronService.SunucuDtosu).ToList());
             if (!sonuc.Success)
             {
                 _logger.LogWarning("Cevaplar gönderilemedi, senkronla gidecek: {Hata}", sonuc.ErrorMessage);
