@@ -5,46 +5,29 @@ using Material.Icons;
 
 namespace Elravik.App.Converters;
 
+/// <summary>true için bir fırça, diğer her değer için öteki.</summary>
+public abstract class IkiDurumFircaConverter(string acik, string kapali) : IValueConverter
+{
+    private readonly IBrush _acik = new SolidColorBrush(Color.Parse(acik));
+    private readonly IBrush _kapali = new SolidColorBrush(Color.Parse(kapali));
+
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => value is true ? _acik : _kapali;
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
 // Ana sayfadaki alıcı hapı: girdi HomeViewModel.AliciBagliMi (true = alıcı bağlı).
 
 /// <summary>Hap arka planı: bağlı açık yeşil, değil açık kırmızı.</summary>
-public class AliciStatusBgConverter : IValueConverter
-{
-    private static readonly IBrush Bagli = new SolidColorBrush(Color.Parse("#D1FAE5"));
-    private static readonly IBrush Degil = new SolidColorBrush(Color.Parse("#FFE4E6"));
-
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => value is true ? Bagli : Degil;
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => throw new NotSupportedException();
-}
+public class AliciStatusBgConverter() : IkiDurumFircaConverter("#D1FAE5", "#FFE4E6");
 
 /// <summary>Durum noktası: bağlı yeşil, değil kırmızı.</summary>
-public class AliciStatusDotConverter : IValueConverter
-{
-    private static readonly IBrush Bagli = new SolidColorBrush(Color.Parse("#10B981"));
-    private static readonly IBrush Degil = new SolidColorBrush(Color.Parse("#F43F5E"));
-
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => value is true ? Bagli : Degil;
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => throw new NotSupportedException();
-}
+public class AliciStatusDotConverter() : IkiDurumFircaConverter("#10B981", "#F43F5E");
 
 /// <summary>Yazı ve simge rengi: bağlı koyu yeşil, değil koyu kırmızı.</summary>
-public class AliciStatusTextConverter : IValueConverter
-{
-    private static readonly IBrush Bagli = new SolidColorBrush(Color.Parse("#047857"));
-    private static readonly IBrush Degil = new SolidColorBrush(Color.Parse("#BE123C"));
-
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => value is true ? Bagli : Degil;
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => throw new NotSupportedException();
-}
+public class AliciStatusTextConverter() : IkiDurumFircaConverter("#047857", "#BE123C");
 
 /// <summary>Simge: bağlı / bağlı değil.</summary>
 public class AliciStatusIconConverter : IValueConverter
