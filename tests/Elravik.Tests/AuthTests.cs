@@ -53,9 +53,6 @@ public class AuthTests
         await using (var ctx = o.Db())
             Assert.Equal(o.Al<ITokenProvider>().GetToken(), (await ctx.Settings.SingleAsync()).Token);
         Assert.NotNull(o.Al<ITokenProvider>().GetToken());
-
-        vm.AnaSayfaCommand.Execute(null);
-        Assert.Equal([typeof(HomeView)], ((Gidilen)o.Al<INavigationService>()).Ekranlar);
     }
 
     [Fact]

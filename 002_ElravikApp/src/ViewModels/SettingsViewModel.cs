@@ -263,7 +263,6 @@ public partial class SettingsViewModel : ViewModelBase
             _session.CurrentSetting = setting;
             _session.TeacherJoystickSerial = data.JoystickSerialNumber;
             _session.OturumDusmesiBildirildi = false;
-            OturumBilgisiniYenile();
 
             if (_session.LisansExpired)
             {
@@ -271,6 +270,7 @@ public partial class SettingsViewModel : ViewModelBase
                 return;
             }
 
+            OturumBilgisiniYenile();
             StatusMessage = "Giriş başarılı, veriler senkronize ediliyor...";
             // Navigation happens only after the full pull finishes. If the pull throws, the catch
             // shows the error, but the setting and token saved above remain.

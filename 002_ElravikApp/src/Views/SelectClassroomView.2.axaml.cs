@@ -66,7 +66,7 @@ public partial class SelectClassroomView : UserControl
     /// </summary>
     private Border BuildHeader()
     {
-        var backButton = new Button { Content = Icon((MaterialIconKind)534, 24) };
+        var backButton = new Button { Content = Icon((MaterialIconKind)538, 24) };
         backButton.Classes.Add("back-btn");
         // Every Binding path in this view is resolved by name against the DataContext at runtime.
         // Renaming a view-model member breaks the binding without a compile error.
@@ -78,7 +78,7 @@ public partial class SelectClassroomView : UserControl
         // for any value of IsAssignMode.
         attendanceTitle.Bind(Visual.IsVisibleProperty, new Binding("!IsAssignMode"));
 
-        var assignTitle = ModeTitle((MaterialIconKind)3443, "#EDE9FE", "#7C3AED", "Kumanda Ata");
+        var assignTitle = ModeTitle((MaterialIconKind)3447, "#EDE9FE", "#7C3AED", "Kumanda Ata");
         assignTitle.Bind(Visual.IsVisibleProperty, new Binding("IsAssignMode"));
 
         var classroomBox = new ComboBox
@@ -136,7 +136,7 @@ public partial class SelectClassroomView : UserControl
                 CountChip("#D1FAE5", "#6EE7B7", Dot("#10B981"), "PresentCount", "Mevcut: {0}", "#047857"),
                 CountChip("#FFE4E6", "#FDA4AF", Dot("#F43F5E"), "PendingCount", "Bekleyen: {0}", "#BE123C"),
                 CountChip("#FEE2E2", "#FCA5A5", ChipIcon((MaterialIconKind)34, "#B91C1C"), "AbsentCount", "Gelmedi: {0}", "#B91C1C", "HasAbsent"),
-                CountChip("#FEF3C7", "#FCD34D", ChipIcon((MaterialIconKind)3443, "#B45309"), "NoRemoteCount", "Kumandasız: {0}", "#B45309", "HasNoRemote"),
+                CountChip("#FEF3C7", "#FCD34D", ChipIcon((MaterialIconKind)3447, "#B45309"), "NoRemoteCount", "Kumandasız: {0}", "#B45309", "HasNoRemote"),
                 CountChip("#DBEAFE", "#93C5FD", Dot("#3B82F6"), "TotalCount", "Toplam: {0}", "#1E40AF")
             }
         };
@@ -147,7 +147,7 @@ public partial class SelectClassroomView : UserControl
             HorizontalAlignment = HorizontalAlignment.Left,
             Children =
             {
-                CountChip("#D1FAE5", "#6EE7B7", ChipIcon((MaterialIconKind)3443, "#047857"), "AssignedCount", "Atanmış: {0}", "#047857"),
+                CountChip("#D1FAE5", "#6EE7B7", ChipIcon((MaterialIconKind)3447, "#047857"), "AssignedCount", "Atanmış: {0}", "#047857"),
                 CountChip("#FFE4E6", "#FDA4AF", Dot("#F43F5E"), "UnassignedCount", "Atamasız: {0}", "#BE123C"),
                 CountChip("#FEE2E2", "#FCA5A5", ChipIcon((MaterialIconKind)34, "#B91C1C"), "AbsentCount", "Gelmedi: {0}", "#B91C1C"),
                 CountChip("#DBEAFE", "#93C5FD", Dot("#3B82F6"), "TotalCount", "Toplam: {0}", "#1E40AF")
@@ -173,7 +173,7 @@ public partial class SelectClassroomView : UserControl
             Spacing = 8,
             Children =
             {
-                Icon((MaterialIconKind)5311, 20),
+                Icon((MaterialIconKind)5315, 20),
                 new TextBlock { Text = "Tamamla", FontWeight = FontWeight.Black, FontSize = 15 }
             }
         };
@@ -247,7 +247,7 @@ public partial class SelectClassroomView : UserControl
         {
             Children =
             {
-                EmptyCard("ShowNoClassrooms", (MaterialIconKind)3559,
+                EmptyCard("ShowNoClassrooms", (MaterialIconKind)3563,
                     "Bu okulda kayıtlı sınıf yok",
                     "Sınıf eklemek için web panelini kullanın, ardından Ayarlar → Senkron ile veriyi buraya çekin"),
                 EmptyCard("ShowNoStudents", (MaterialIconKind)70,
@@ -278,7 +278,7 @@ public partial class SelectClassroomView : UserControl
                     Background = Solid("#E0E7FF"),
                     CornerRadius = new CornerRadius(10),
                     Padding = new Thickness(6),
-                    Child = Icon((MaterialIconKind)3443, 22, "#4F46E5")
+                    Child = Icon((MaterialIconKind)3447, 22, "#4F46E5")
                 },
                 new TextBlock
                 {
@@ -302,11 +302,11 @@ public partial class SelectClassroomView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Children =
             {
-                InfoPill("#EEF2FF", "#C7D2FE", (MaterialIconKind)3906, "#4F46E5", "LastRemoteNumber", "No: {0}", "#3730A3"),
-                InfoPill("#CCFBF1", "#5EEAD4", (MaterialIconKind)1145, "#0F766E", "LastBagNumber", "Çanta: {0}", "#0F766E"),
-                InfoPill("#F1F5F9", "#CBD5E1", (MaterialIconKind)7345, "#475569", "LastReceiverId", "Alıcı: {0}", "#334155"),
-                InfoPill("#FEF3C7", "#FCD34D", (MaterialIconKind)3503, "#B45309", "LastKey", "Tuş: {0}", "#92400E"),
-                InfoPill("#D1FAE5", "#6EE7B7", (MaterialIconKind)793, "#047857", "LastBattery", "Pil: %{0}", "#047857")
+                InfoPill("#EEF2FF", "#C7D2FE", (MaterialIconKind)3910, "#4F46E5", "LastRemoteNumber", "No: {0}", "#3730A3"),
+                InfoPill("#CCFBF1", "#5EEAD4", (MaterialIconKind)1149, "#0F766E", "LastBagNumber", "Çanta: {0}", "#0F766E"),
+                InfoPill("#F1F5F9", "#CBD5E1", (MaterialIconKind)7349, "#475569", "LastReceiverId", "Alıcı: {0}", "#334155"),
+                InfoPill("#FEF3C7", "#FCD34D", (MaterialIconKind)3507, "#B45309", "LastKey", "Tuş: {0}", "#92400E"),
+                InfoPill("#D1FAE5", "#6EE7B7", (MaterialIconKind)797, "#047857", "LastBattery", "Pil: %{0}", "#047857")
             }
         };
         // The pills and the hint share column 1. HasLastRemote and its negation make sure only one
@@ -426,7 +426,7 @@ public partial class SelectClassroomView : UserControl
             Spacing = 24,
             Children =
             {
-                DialogBadge("#E0E7FF", (MaterialIconKind)3739, "#4F46E5"),
+                DialogBadge("#E0E7FF", (MaterialIconKind)3743, "#4F46E5"),
                 new StackPanel
                 {
                     Spacing = 12,

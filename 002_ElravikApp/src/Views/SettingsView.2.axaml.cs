@@ -93,14 +93,14 @@ public partial class SettingsView : UserControl
             [!Button.CommandProperty] = new Binding("AnaSayfaCommand"),
             [!InputElement.IsEnabledProperty] = new Binding("IsLogged"),
             [ToolTip.TipProperty] = "Ana Sayfa",
-            Content = Icon((MaterialIconKind)534, 24)
+            Content = Icon((MaterialIconKind)538, 24)
         });
         title.Children.Add(new Border
         {
             Background = Brush(0xFFE0E7FF),
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(8),
-            Child = Icon((MaterialIconKind)2002, 28, 0xFF4F46E5)
+            Child = Icon((MaterialIconKind)2006, 28, 0xFF4F46E5)
         });
         title.Children.Add(new TextBlock
         {
@@ -147,25 +147,25 @@ public partial class SettingsView : UserControl
         });
 
         var offline = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        var offlineIcon = Icon((MaterialIconKind)1597, 15, 0xFFB45309);
+        var offlineIcon = Icon((MaterialIconKind)1601, 15, 0xFFB45309);
         offlineIcon.VerticalAlignment = VerticalAlignment.Center;
         offline.Children.Add(offlineIcon);
         offline.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("OfflineModeText"),
+            [!TextBlock.TextProperty] = new Binding("LisansBilgisi"),
             FontWeight = FontWeight.Bold,
             FontSize = 13,
             Foreground = Brush(0xFFB45309),
             VerticalAlignment = VerticalAlignment.Center
         });
-        // The offline pill is shown only when IsOfflineMode is true. The connection pill is always
+        // The licence pill is shown only when LisansVar is true. The connection pill is always
         // shown.
         status.Children.Add(new Border
         {
             Background = Brush(0xFFFEF3C7),
             CornerRadius = new CornerRadius(999),
             Padding = new Thickness(14, 7),
-            [!Visual.IsVisibleProperty] = new Binding("IsOfflineMode"),
+            [!Visual.IsVisibleProperty] = new Binding("LisansVar"),
             Child = offline
         });
         grid.Children.Add(status);
@@ -288,7 +288,7 @@ public partial class SettingsView : UserControl
             Foreground = Brush(0xFF64748B),
             [!Visual.IsVisibleProperty] = new Binding("OturumOkulKoduVar")
         });
-        details.Children.Add(InfoRow((MaterialIconKind)5843, 0xFFFEF3C7, 0xFFD97706, schoolInfo));
+        details.Children.Add(InfoRow((MaterialIconKind)5847, 0xFFFEF3C7, 0xFFD97706, schoolInfo));
 
         panel.Children.Add(new Border
         {
@@ -306,7 +306,7 @@ public partial class SettingsView : UserControl
             [!Button.CommandProperty] = new Binding("CikisYapCommand"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center,
-            Content = IconText((MaterialIconKind)4372, 18, "Çıkış Yap", FontWeight.Bold, 14, 8)
+            Content = IconText((MaterialIconKind)4376, 18, "Çıkış Yap", FontWeight.Bold, 14, 8)
         });
 
         return panel;
@@ -356,7 +356,7 @@ public partial class SettingsView : UserControl
             [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center,
-            Content = IconText((MaterialIconKind)4370, 20, "Giriş Yap", FontWeight.Black, 15, 8)
+            Content = IconText((MaterialIconKind)4374, 20, "Giriş Yap", FontWeight.Black, 15, 8)
         });
 
         panel.Children.Add(new ProgressBar
@@ -401,10 +401,10 @@ public partial class SettingsView : UserControl
     private static StackPanel BuildReceiverSection()
     {
         var section = new StackPanel { Spacing = 16 };
-        section.Children.Add(SectionTitle((MaterialIconKind)3443, 0xFFEDE9FE, 0xFF7C3AED, "Kumanda Alıcısı"));
+        section.Children.Add(SectionTitle((MaterialIconKind)3447, 0xFFEDE9FE, 0xFF7C3AED, "Kumanda Alıcısı"));
 
         var connectedGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
-        var connectedIcon = Icon((MaterialIconKind)1686, 24, 0xFF047857);
+        var connectedIcon = Icon((MaterialIconKind)1690, 24, 0xFF047857);
         connectedIcon[Grid.ColumnProperty] = 0;
         connectedIcon.VerticalAlignment = VerticalAlignment.Center;
         connectedGrid.Children.Add(connectedIcon);
@@ -438,7 +438,7 @@ public partial class SettingsView : UserControl
             Classes = { "action-btn", "cancel" },
             [!Button.CommandProperty] = new Binding("KumandaKapatCommand"),
             VerticalAlignment = VerticalAlignment.Center,
-            Content = IconText((MaterialIconKind)5398, 17, "Bağlantıyı Kes", FontWeight.Bold, 14, 6)
+            Content = IconText((MaterialIconKind)5402, 17, "Bağlantıyı Kes", FontWeight.Bold, 14, 6)
         });
 
         // Shown while KumandaBagli is true. The port picker and Bağlan button below use the
@@ -481,7 +481,7 @@ public partial class SettingsView : UserControl
             [!Button.CommandProperty] = new Binding("PortlariYenileCommand"),
             [ToolTip.TipProperty] = "Portları yeniden tara",
             Margin = new Thickness(8, 0, 0, 0),
-            Content = Icon((MaterialIconKind)5628, 18)
+            Content = Icon((MaterialIconKind)5632, 18)
         });
         portField.Children.Add(portGrid);
         section.Children.Add(portField);
@@ -492,7 +492,7 @@ public partial class SettingsView : UserControl
             [!Button.CommandProperty] = new Binding("KumandaBaglanCommand"),
             HorizontalAlignment = HorizontalAlignment.Left,
             [!Visual.IsVisibleProperty] = new Binding("!KumandaBagli"),
-            Content = IconText((MaterialIconKind)5391, 17, "Bağlan", FontWeight.Bold, 14, 6)
+            Content = IconText((MaterialIconKind)5395, 17, "Bağlan", FontWeight.Bold, 14, 6)
         });
 
         // The hint and the key-press text bind to HasLastKeyPress and its negation, so the box
@@ -533,7 +533,7 @@ public partial class SettingsView : UserControl
     {
         var section = new StackPanel { Spacing = 16 };
 
-        var title = SectionTitle((MaterialIconKind)1928, 0xFFFEF3C7, 0xFFD97706, "Güncelleme");
+        var title = SectionTitle((MaterialIconKind)1932, 0xFFFEF3C7, 0xFFD97706, "Güncelleme");
         // This relies on SectionTitle returning a horizontal StackPanel. The version badge is
         // added after the title text and sits on the same line.
         title.Children.Add(new Border
@@ -560,7 +560,7 @@ public partial class SettingsView : UserControl
             [!Button.CommandProperty] = new Binding("GuncellemeKontrolCommand"),
             [!InputElement.IsEnabledProperty] = new Binding("!IsCheckingUpdate"),
             HorizontalAlignment = HorizontalAlignment.Left,
-            Content = IconText((MaterialIconKind)7014, 18, "Güncelleme Kontrol Et", FontWeight.Bold, 14, 8)
+            Content = IconText((MaterialIconKind)7018, 18, "Güncelleme Kontrol Et", FontWeight.Bold, 14, 8)
         });
 
         section.Children.Add(new ProgressBar
@@ -588,7 +588,7 @@ public partial class SettingsView : UserControl
     {
         var section = new StackPanel { Spacing = 16 };
 
-        var title = SectionTitle((MaterialIconKind)2302, 0xFFE0F2FE, 0xFF0284C7, "Veritabanı");
+        var title = SectionTitle((MaterialIconKind)2306, 0xFFE0F2FE, 0xFF0284C7, "Veritabanı");
         // The red badge appears only when YerelApi is true. The API address below is always
         // shown.
         title.Children.Add(new Border
@@ -622,7 +622,7 @@ public partial class SettingsView : UserControl
             [!Button.CommandProperty] = new Binding("VeritabaniCommand"),
             HorizontalAlignment = HorizontalAlignment.Left,
             [ToolTip.TipProperty] = "Senkronla gelen yerel veriyi görüntüle (salt okunur)",
-            Content = IconText((MaterialIconKind)6527, 18, "Yerel Veritabanını Görüntüle", FontWeight.Bold, 14, 8)
+            Content = IconText((MaterialIconKind)6531, 18, "Yerel Veritabanını Görüntüle", FontWeight.Bold, 14, 8)
         });
 
         return section;
@@ -641,7 +641,7 @@ public partial class SettingsView : UserControl
             Background = Brush(0xFFE0E7FF),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(6),
-            Child = Icon((MaterialIconKind)3984, 20, 0xFF4F46E5)
+            Child = Icon((MaterialIconKind)3988, 20, 0xFF4F46E5)
         });
         content.Children.Add(new TextBlock
         {
@@ -668,7 +668,7 @@ public partial class SettingsView : UserControl
     {
         var dialog = new StackPanel { Spacing = 24 };
 
-        var logoutIcon = Icon((MaterialIconKind)4372, 38, 0xFFBE123C);
+        var logoutIcon = Icon((MaterialIconKind)4376, 38, 0xFFBE123C);
         logoutIcon.HorizontalAlignment = HorizontalAlignment.Center;
         logoutIcon.VerticalAlignment = VerticalAlignment.Center;
         dialog.Children.Add(new Border
