@@ -1,69 +1,69 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.VisualTree;
-using Elravik.App;
 using Elravik.App.Services;
-using Elravik.App.Services.Api;
 using Elravik.App.ViewModels;
 using Elravik.App.Views;
 using Elravik.Data.Entities;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Elravik.Tests;
 
+/// <summary>Login, logout and the session's end, on the Settings screen of the running program.</summary>
 public class AuthTests
 {
-    /// <summary>Records where the screens ask to go.</summary>
-    private sealed class Gidilen : INavigationService
+    [AvaloniaFact]
+    public async Task GirisHatalariSunucununMesajiLisansReddiOturumuSaklar()
     {
-        public List<Type> Ekranlar { get; } = new();
-        public void NavigateTo<TView>() where TView : Control => Ekranlar.Add(typeof(TView));
-        public void GoBack() { }
-        public event Action<Control>? Navigated { add { } remove { } }
-    }
+        var view = await TestUygulamasi.AcAsync();
+        var vm = (SettingsViewModel)view.DataContext!;
+        var w = TestUygulamasi.Pencere;
+        var sifre = view.FindControl<TextBox>("SifreBox")!;
+        void Enter()
+        {
+            sifre.Focus();
+            w.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        }
 
-    private static Task<SenkronOrtami> KurAsync() => SenkronOrtami.KurAsync(s =>
-    {
-        s.AddSingleton<INavigationService, Gidilen>();
-        s.AddTransient<SettingsViewModel>();
-    });
-
-    [Fact]
-    public async Task GirisHatalariSunucununMesajiVeLisansKontrolu()
-    {
-        await using var o = await KurAsync();
-        var vm = o.Al<SettingsViewModel>();
-
-        await vm.LoginCommand.ExecuteAsync(null);
+        Enter();
         Assert.Equal("Kurum kodu ve şifre gerekli.", vm.LoginError);
+        Assert.True(TestUygulamasi.Gorunur(vm.LoginError));
 
-        vm.KurumKodu = SunucuFixture.Telefon;
-        vm.Sifre = "yanlis";
-        await vm.LoginCommand.ExecuteAsync(null);
-        Assert.Equal("Telefon numarası veya şifre hatalı.", vm.LoginError);
+        view.GetVisualDescendants().OfType<TextBox>().First().Focus();
+        w.KeyTextInput(SunucuFixture.Telefon);
+        sifre.Focus();
+        w.KeyTextInput("yanlis");
+        Enter();
+        await TestUygulamasi.BekleAsync(() => vm.LoginError == "Telefon numarası veya şifre hatalı.");
         Assert.False(vm.IsLogged);
 
         vm.Sifre = SunucuFixture.Sifre;
-        await vm.LoginCommand.ExecuteAsync(null);
-        Assert.StartsWith("Lisans süresi dolmuş", vm.LoginError);
-        Assert.True(vm.OturumAcik);
-        Assert.Equal(("Ayşe Yılmaz", "ELR-0007"), (vm.OturumAdSoyad, vm.OturumOkulKodu));
-        await using (var ctx = o.Db())
-            Assert.Equal(o.Al<ITokenProvider>().GetToken(), (await ctx.Settings.SingleAsync()).Token);
-        Assert.NotNull(o.Al<ITokenProvider>().GetToken());
+        TestUygulamasi.Tikla(TestUygulamasi.Dugme("Giriş Yap"));
+        await TestUygulamasi.BekleAsync(() => vm.LoginError.StartsWith("Lisans süresi dolmuş"));
+        // Refused for the licence: the login form stays and "Ana Sayfa" is not offered yet.
+        Assert.False(TestUygulamasi.Dugme("Ana Sayfa").IsEffectivelyEnabled);
+        Assert.True(TestUygulamasi.Gorunur(vm.LoginError));
+        await using (var ctx = TestUygulamasi.Db())
+            Assert.Equal(TestUygulamasi.Al<ITokenProvider>().GetToken(), (await ctx.Settings.SingleAsync()).Token);
+        Assert.NotNull(TestUygulamasi.Al<ITokenProvider>().GetToken());
+
+        // The session is stored: Settings shows it when it loads again, with the licence pill, and opens Home.
+        var (_, yeni) = TestUygulamasi.Git<SettingsView, SettingsViewModel>();
+        await TestUygulamasi.BekleAsync(() => TestUygulamasi.Gorunur("Lisans bitişi: 30.06.2025 — SÜRESİ DOLDU"));
+        Assert.Equal(("Ayşe Yılmaz", "ELR-0007"), (yeni.OturumAdSoyad, yeni.OturumOkulKodu));
+        TestUygulamasi.Tikla(TestUygulamasi.Dugme("Ana Sayfa"));
+        Assert.IsType<HomeView>(TestUygulamasi.Ekran);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task CikisBekleyenCevaplariSayarVeOturumuKapatir()
     {
-        await using var o = await KurAsync();
-        var vm = o.Al<SettingsViewModel>();
-        vm.KurumKodu = SunucuFixture.Telefon;
-        vm.Sifre = SunucuFixture.Sifre;
-        await vm.LoginCommand.ExecuteAsync(null);
-        await using (var ctx = o.Db())
+        await TestUygulamasi.AcAsync();
+        await TestUygulamasi.GirisAsync();
+        var vm = (SettingsViewModel)((SettingsView)TestUygulamasi.Ekran!).DataContext!;
+        await using (var ctx = TestUygulamasi.Db())
         {
             ctx.QuestionAnswers.AddRange(new QuestionAnswer { StudentId = 1 }, new QuestionAnswer { StudentId = 2 }, new QuestionAnswer { StudentId = 3, IsTransferred = true });
             await ctx.SaveChangesAsync();
@@ -75,50 +75,22 @@ public class AuthTests
 
         vm.CikisOnayEvetCommand.Execute(null);
         Assert.False(vm.IsLogged);
-        Assert.Null(o.Al<ITokenProvider>().GetToken());
-    }
-
-    [Fact]
-    public async Task Yanit401TokenInvalidatedYukseltirVeAyarlarUyarir()
-    {
-        await using var o = await KurAsync();
-        var okul = await o.GirisAsync();
-        var sayac = 0;
-        void Say() => Interlocked.Increment(ref sayac);
-        AuthHandler.TokenInvalidated += Say;
-        try
-        {
-            Assert.True((await o.Al<ISchoolApi>().GetClassroomsAsync(okul)).Success); // Bearer token sent
-            Assert.Equal(0, sayac);
-            o.Al<ITokenProvider>().SetToken("sunucunun-tanimadigi", DateTime.Now.AddHours(1));
-            Assert.False((await o.Al<ISchoolApi>().GetClassroomsAsync(okul)).Success);
-            Assert.Equal(1, sayac);
-        }
-        finally { AuthHandler.TokenInvalidated -= Say; }
-
-        // App.axaml.cs sets the flag and opens Settings, which then tells the user.
-        var sess = o.Al<AppSession>();
-        sess.CurrentSetting = new Setting { Token = "x" };
-        sess.OturumDusmesiBildirildi = true;
-        var vm = o.Al<SettingsViewModel>();
-        vm.LoadPorts();
-        Assert.Equal("Oturumunuz sona erdi. Lütfen tekrar giriş yapın.", vm.StatusMessage);
-        Assert.False(vm.OturumAcik);
+        Assert.Null(TestUygulamasi.Al<ITokenProvider>().GetToken());
     }
 
     [AvaloniaFact]
-    public async Task AyarlarEkraniAlanlariViewModeleBaglarEnterGirisYapar()
+    public async Task SunucuTokeniReddedinceAyarlarAcilirOturumunSonaErdigiSoylenir()
     {
-        await using var o = await KurAsync();
-        var vm = o.Al<SettingsViewModel>();
-        var view = new SettingsView(vm);
-        new Window { Content = view }.Show();
+        await TestUygulamasi.AcAsync();
+        await TestUygulamasi.GirisAsync();
+        TestUygulamasi.Git<HomeView, HomeViewModel>();
+        await TestUygulamasi.Sunucu.YenidenBaslatAsync();   // the server forgets its tokens
 
-        var sifre = view.FindControl<TextBox>("SifreBox")!;
-        sifre.Text = "gizli";
-        Assert.Equal("gizli", vm.Sifre);
-        sifre.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
-        Assert.Equal("Kurum kodu ve şifre gerekli.", vm.LoginError);
-        Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == vm.LoginError && t.IsEffectivelyVisible);
+        TestUygulamasi.Tikla(TestUygulamasi.Dugme("Verileri Eşitle"));
+
+        await TestUygulamasi.BekleAsync(() => TestUygulamasi.Ekran is SettingsView);
+        var vm = (SettingsViewModel)((SettingsView)TestUygulamasi.Ekran!).DataContext!;
+        await TestUygulamasi.BekleAsync(() => vm.StatusMessage == "Oturumunuz sona erdi. Lütfen tekrar giriş yapın.");
+        Assert.False(vm.OturumAcik);
     }
 }

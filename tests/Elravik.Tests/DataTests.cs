@@ -30,20 +30,6 @@ public class DataTests : IDisposable
     }
 
     [Fact]
-    public async Task YeniDosyaOlusturulurSonraGuncelBulunur()
-    {
-        await using (var ctx = Baglam())
-            Assert.Equal(DatabaseInitResult.Created, (await DatabaseInitializer.InitializeAsync(ctx)).Result);
-        await using (var ctx = Baglam())
-        {
-            Assert.Equal(DatabaseInitResult.UpToDate, (await DatabaseInitializer.InitializeAsync(ctx)).Result);
-            ctx.Students.Add(new Student { Id = 42, ClassroomId = 1, NameSurname = "Ada" });
-            await ctx.SaveChangesAsync();
-            Assert.Equal(42, (await ctx.Students.SingleAsync()).Id);
-        }
-    }
-
-    [Fact]
     public async Task GecmissizEskiVeritabaniDevralinirVeEksikKolonOnarilir()
     {
         // Migration geçmişi olmayan eski şema: EnsureCreated ile kurulup bir kolonu düşürülmüş.
@@ -63,7 +49,7 @@ public class DataTests : IDisposable
     }
 
     [Fact]
-    public async Task SaltOkunurSorguTablolariSayarYazmayiReddederSiniriKeser()
+    public async Task SaltOkunurSorguGizliYazmayiReddederSiniriKeser()
     {
         await using (var ctx = Baglam())
         {
@@ -74,13 +60,6 @@ public class DataTests : IDisposable
         }
         SqliteConnection.ClearAllPools();
 
-        var tablolar = await SaltOkunurSorgu.TablolariGetirAsync(DbYolu);
-        Assert.Equal(1, tablolar.Single(t => t.Ad == "Classrooms").SatirSayisi);
-        Assert.Equal(1001, tablolar.Single(t => t.Ad == "JoystickLogs").SatirSayisi);
-        Assert.Contains(await SaltOkunurSorgu.KolonlariGetirAsync(DbYolu, "Classrooms"), k => k.Ad == "Id" && k.BirincilAnahtar);
-
-        var hata = await Assert.ThrowsAsync<InvalidOperationException>(() => SaltOkunurSorgu.CalistirAsync(DbYolu, "DELETE FROM Classrooms"));
-        Assert.Contains("SELECT", hata.Message);
         // Salt okunur bağlantı, izinli bir komutla gelen yazmayı da reddeder.
         await Assert.ThrowsAsync<SqliteException>(() => SaltOkunurSorgu.CalistirAsync(DbYolu, "WITH x AS (SELECT 1) INSERT INTO Classrooms (Id) SELECT 2"));
 

@@ -1,135 +1,92 @@
-using System.Net.Http.Headers;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Elravik.App;
-using Elravik.App.Services;
 using Elravik.App.Services.Api;
 using Elravik.App.ViewModels;
 using Elravik.App.Views;
-using Elravik.Data;
-using Elravik.Data.Context;
 using Elravik.Data.Entities;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Elravik.Tests;
 
 /// <summary>
-/// SelectClassroomViewModel against the stand-in server (SchoolApi) and a local SQLite db filled
-/// from the server as the sync does. Seed: 3-A (id 11) = Ali Demir (EV000101), Elif Şahin,
+/// The handout and attendance screen of the running program, after a sync with the stand-in, with
+/// key presses coming in through a receiver. Seed: 3-A (id 11) = Ali Demir (EV000101), Elif Şahin,
 /// Mert Çelik, Zeynep Kaya (EV000102); 3-B holds Can Öztürk (EV000105).
 /// </summary>
-public class SelectClassroomTests : IAsyncDisposable
+public class SelectClassroomTests
 {
-    private readonly string _klasor = Directory.CreateTempSubdirectory("elravik-yoklama-").FullName;
-    private SunucuFixture? _sunucu;
-    private IDbContextFactory<ElravikDbContext> _factory = null!;
-    private SchoolApi _api = null!;
-    private readonly AppSession _session = new() { TeacherJoystickSerial = "EV0000FF" };
-    private readonly KayitNav _nav = new();
-
-    private sealed class KayitNav : INavigationService
-    {
-        public List<string> Gidilen { get; } = new();
-        public void NavigateTo<TView>() where TView : Avalonia.Controls.Control => Gidilen.Add(typeof(TView).Name);
-        public void GoBack() => Gidilen.Add("Geri");
-        public event Action<Avalonia.Controls.Control>? Navigated { add { } remove { } }
-    }
-
-    private async Task<SelectClassroomViewModel> HazirlaAsync()
-    {
-        _sunucu = await SunucuFixture.BaslatAsync();
-        var http = new HttpClient { BaseAddress = new Uri(_sunucu.BaseUrl) };
-        var giris = await new AuthApi(http).LoginAsync(SunucuFixture.Telefon, SunucuFixture.Sifre);
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", giris.ReturnData!.Token);
-        _api = new SchoolApi(http);
-        _session.CurrentSetting = new Setting { SchoolId = SunucuFixture.OkulId, Token = giris.ReturnData.Token };
-
-        _factory = new PooledDbContextFactory<ElravikDbContext>(new DbContextOptionsBuilder<ElravikDbContext>()
-            .UseSqlite($"Data Source={Path.Combine(_klasor, "elravik.db")}").Options);
-        await using (var ctx = await _factory.CreateDbContextAsync())
-        {
-            await DatabaseInitializer.InitializeAsync(ctx);
-            ctx.Classrooms.AddRange((await _api.GetClassroomsAsync(SunucuFixture.OkulId)).ReturnData!);
-            var ogrenciler = (await _api.GetStudentsAsync(SunucuFixture.OkulId)).ReturnData!;
-            ogrenciler.ForEach(o => { o.ImageUrl = null; o.JoystickAssignedDate = o.JoystickSerialNumber is null ? null : DateTime.Now; });
-            ctx.Students.AddRange(ogrenciler);
-            await ctx.SaveChangesAsync();
-        }
-        return YeniVm();
-    }
-
-    private SelectClassroomViewModel YeniVm()
-    {
-        var media = new MediaCacheService(new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>(),
-            NullLogger<MediaCacheService>.Instance);
-        return new SelectClassroomViewModel(_factory, _session, _nav, _api, media, NullLogger<SelectClassroomViewModel>.Instance);
-    }
-
-    private static async Task BekleAsync(Func<bool> kosul)
-    {
-        for (var i = 0; i < 200 && !kosul(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
-        Assert.True(kosul());
-    }
-
-    private static async Task SinifSecAsync(SelectClassroomViewModel vm, string ad)
-    {
-        vm.SelectedClassroom = vm.Classrooms.Single(c => c.Name == ad);
-        await BekleAsync(() => vm.StudentCards.Count > 0);
-    }
-
-    private static KumandaResponseData Bas(string seri, string tus = "A", int pil = 80) =>
-        new() { AliciNo = 1, KumandaNo = 3, SeriNo = seri, BasilanTus = tus, BataryaDurumu = pil };
-
     private static StudentCard Kart(SelectClassroomViewModel vm, string ad) => vm.StudentCards.Single(c => c.NameSurname == ad);
 
-    private async Task<Student> YerelAsync(int id)
+    private static async Task<Student> YerelAsync(int id)
     {
-        await using var ctx = await _factory.CreateDbContextAsync();
+        await using var ctx = TestUygulamasi.Db();
         return await ctx.Students.AsNoTracking().SingleAsync(s => s.Id == id);
     }
 
-    private async Task<int?> SunucudaSahipAsync(string seri) =>
-        (await _api.FindJoystickOwnersAsync(SunucuFixture.OkulId, seri)).SingleOrDefault()?.StudentId;
+    private static async Task<int?> SunucudaSahipAsync(string seri) =>
+        (await TestUygulamasi.Al<ISchoolApi>().FindJoystickOwnersAsync(SunucuFixture.OkulId, seri)).SingleOrDefault()?.StudentId;
+
+    /// <summary>Picks 3-A on the screen that is open and waits for its students.</summary>
+    private static async Task<SelectClassroomViewModel> SinifSecAsync()
+    {
+        var vm = (SelectClassroomViewModel)((SelectClassroomView)TestUygulamasi.Ekran!).DataContext!;
+        await TestUygulamasi.BekleAsync(() => vm.Classrooms.Count == 2);
+        vm.SelectedClassroom = vm.Classrooms.Single(c => c.Name == "3-A");
+        await TestUygulamasi.BekleAsync(() => vm.StudentCards.Count == 4);
+        return vm;
+    }
+
+    /// <summary>Logged in and synced, a receiver plugged in, Home's "KUMANDA DAĞIT" with 3-A chosen.</summary>
+    private static async Task<(SelectClassroomViewModel Vm, SeriCift Alici)> DagitimAcAsync()
+    {
+        await TestUygulamasi.GirisVeSenkronAsync();
+        var alici = SeriCift.Bagla();
+        TestUygulamasi.Git<HomeView, HomeViewModel>();
+        TestUygulamasi.Tikla(TestUygulamasi.Dugme("KUMANDA DAĞIT"));
+        return (await SinifSecAsync(), alici);
+    }
+
+    /// <summary>Logged in and synced, a receiver plugged in, the test started on "SORU ÇÖZ": attendance for 3-A.</summary>
+    internal static async Task<(SelectClassroomViewModel Vm, SeriCift Alici)> YoklamaAcAsync(int testId)
+    {
+        var (test, alici) = (await TestSelectTests.AcAsync(), SeriCift.Bagla());
+        test.SeciliTest = test.Testler.Single(t => t.TestId == testId);
+        TestUygulamasi.Tikla(TestUygulamasi.Dugme("Oyuna Başla"));
+        await TestUygulamasi.BekleAsync(() => TestUygulamasi.Ekran is SelectClassroomView);
+        return (await SinifSecAsync(), alici);
+    }
 
     [AvaloniaFact]
     public async Task KumandaDagit_SiradakiVeSeciliOgrenciAlir_KaldirilirGeriAtamaModunuKapatir()
     {
-        var vm = await HazirlaAsync();
-        _session.IsKumandaAtamaModu = true;
-        await vm.LoadClassroomsAsync();
-        await SinifSecAsync(vm, "3-A");
+        var (vm, alici) = await DagitimAcAsync();
+        using var _ = alici;
         Assert.True(vm.IsAssignMode);
         Assert.True(Kart(vm, "Elif Şahin").IsNextInQueue);
         Assert.Equal((2, 2), (vm.AssignedCount, vm.UnassignedCount));
 
         // Nobody selected: the head of the queue gets the remote.
-        vm.OnKumandaTusGeldi(Bas("EV000103", pil: 35));
-        await BekleAsync(() => Kart(vm, "Elif Şahin").CurrentJoystickSerial == "EV000103");
+        alici.Bas("EV000103", "A", 35);
+        await TestUygulamasi.BekleAsync(() => Kart(vm, "Elif Şahin").CurrentJoystickSerial == "EV000103");
         Assert.Equal(35, Kart(vm, "Elif Şahin").BatteryPercent);
         Assert.True(Kart(vm, "Mert Çelik").IsNextInQueue);
 
         // A selected student gets the next remote instead of the queue head.
         vm.SelectStudentCommand.Execute(Kart(vm, "Zeynep Kaya"));
-        vm.OnKumandaTusGeldi(Bas("EV000104"));
-        await BekleAsync(() => Kart(vm, "Zeynep Kaya").CurrentJoystickSerial == "EV000104");
+        alici.Bas("EV000104", "A");
+        await TestUygulamasi.BekleAsync(() => Kart(vm, "Zeynep Kaya").CurrentJoystickSerial == "EV000104");
         Assert.Null(Kart(vm, "Mert Çelik").CurrentJoystickSerial);
         Assert.Equal(1104, await SunucudaSahipAsync("EV000103"));
         var zeynep = await YerelAsync(1102);
         Assert.Equal("EV000104", zeynep.JoystickSerialNumber);
         Assert.Equal(DateTime.Today, zeynep.JoystickAssignedDate?.Date);
 
-        // The teacher's remote is nobody's.
-        vm.OnKumandaTusGeldi(Bas("EV0000FF"));
-        Assert.Equal("Öğretmen kumandası", vm.LastRemoteStatus);
-        Assert.Null(Kart(vm, "Mert Çelik").CurrentJoystickSerial);
+        // The teacher's remote is nobody's: the queue head still gets the next remote.
+        alici.Bas("EV0000FF", "A");
+        await TestUygulamasi.BekleAsync(() => vm.LastRemoteStatus == "Öğretmen kumandası");
+        alici.Bas("EV000106", "A");
+        await TestUygulamasi.BekleAsync(() => vm.LastRemoteStatus.StartsWith('✓'));
+        Assert.Equal("EV000106", Kart(vm, "Mert Çelik").CurrentJoystickSerial);
 
         await vm.RemoveRemoteCommand.ExecuteAsync(Kart(vm, "Elif Şahin"));
         Assert.Null(Kart(vm, "Elif Şahin").CurrentJoystickSerial);
@@ -137,31 +94,27 @@ public class SelectClassroomTests : IAsyncDisposable
         Assert.Null((await YerelAsync(1104)).JoystickSerialNumber);
 
         vm.BackCommand.Execute(null);
-        Assert.False(_session.IsKumandaAtamaModu);
-        Assert.Equal(["HomeView"], _nav.Gidilen);
-        await vm.LoadClassroomsAsync();
-        Assert.False(vm.IsAssignMode);
+        Assert.False(TestUygulamasi.Al<AppSession>().IsKumandaAtamaModu);
+        Assert.IsType<HomeView>(TestUygulamasi.Ekran);
     }
 
     [AvaloniaFact]
     public async Task BaskasininKumandasi_OnaylaninceTasinir()
     {
-        var vm = await HazirlaAsync();
-        _session.IsKumandaAtamaModu = true;
-        await vm.LoadClassroomsAsync();
-        await SinifSecAsync(vm, "3-A");
+        var (vm, alici) = await DagitimAcAsync();
+        using var _ = alici;
 
         // EV000105 belongs to Can Öztürk (3-B).
-        vm.OnKumandaTusGeldi(Bas("EV000105"));
-        await BekleAsync(() => vm.ShowConfirmDialog);
+        alici.Bas("EV000105", "A");
+        await TestUygulamasi.BekleAsync(() => vm.ShowConfirmDialog);
         Assert.Contains("Can Öztürk", vm.ConfirmMessage);
         Assert.Null(Kart(vm, "Elif Şahin").CurrentJoystickSerial);
 
         vm.CancelConfirmCommand.Execute(null);
         Assert.Equal(1201, await SunucudaSahipAsync("EV000105"));
 
-        vm.OnKumandaTusGeldi(Bas("EV000105"));
-        await BekleAsync(() => vm.ShowConfirmDialog);
+        alici.Bas("EV000105", "A");
+        await TestUygulamasi.BekleAsync(() => vm.ShowConfirmDialog);
         await vm.ConfirmCommand.ExecuteAsync(null);
         Assert.Equal("EV000105", Kart(vm, "Elif Şahin").CurrentJoystickSerial);
         Assert.Equal(1104, await SunucudaSahipAsync("EV000105"));
@@ -171,17 +124,15 @@ public class SelectClassroomTests : IAsyncDisposable
     [AvaloniaFact]
     public async Task Yoklama_BasanBurada_GelmediSayilir_TamamlaTesteGider_TekrarAcinca_Sorar()
     {
-        var vm = await HazirlaAsync();
-        _session.PostYoklamaFlow = PostYoklamaFlow.StartTest;
-        await vm.LoadClassroomsAsync();
-        await SinifSecAsync(vm, "3-A");
+        var (vm, alici) = await YoklamaAcAsync(202);
+        using var _ = alici;
         Assert.False(vm.IsAssignMode);
         Assert.Equal((0, 4, 4, 2), (vm.PresentCount, vm.PendingCount, vm.TotalCount, vm.NoRemoteCount));
 
-        vm.OnKumandaTusGeldi(Bas("EV000101"));
-        Assert.True(Kart(vm, "Ali Demir").IsHere);
+        alici.Bas("EV000101", "A");
+        await TestUygulamasi.BekleAsync(() => Kart(vm, "Ali Demir").IsHere);
         Kart(vm, "Mert Çelik").ToggleAbsentCommand.Execute(null);
-        await BekleAsync(() => vm.AbsentCount == 1);
+        await TestUygulamasi.BekleAsync(() => vm.AbsentCount == 1);
         Assert.Equal(DateTime.Today, (await YerelAsync(1103)).AbsentDate);
         Assert.Equal((1, 2, 1, 1), (vm.PresentCount, vm.PendingCount, vm.AbsentCount, vm.NoRemoteCount));
         Assert.True(vm.HasAbsent);
@@ -189,28 +140,20 @@ public class SelectClassroomTests : IAsyncDisposable
         // Students still pending: Tamamla asks first.
         await vm.CompleteCommand.ExecuteAsync(null);
         Assert.True(vm.ShowConfirmDialog);
-        Assert.Empty(_nav.Gidilen);
+        Assert.IsType<SelectClassroomView>(TestUygulamasi.Ekran);
         await vm.ConfirmCommand.ExecuteAsync(null);
-        Assert.Equal(["QuestionAnswerView"], _nav.Gidilen);
-        Assert.Equal(11, _session.SelectedClassroom?.Id);
-        Assert.Equal([1101], _session.SelectedStudents.Select(s => s.Id));
-        Assert.Contains(11, _session.YoklamaAlinanSiniflarBuOturum);
+        Assert.IsType<QuestionAnswerView>(TestUygulamasi.Ekran);
+        var session = TestUygulamasi.Al<AppSession>();
+        Assert.Equal(11, session.SelectedClassroom?.Id);
+        Assert.Equal([1101], session.SelectedStudents.Select(s => s.Id));
 
         // Same classroom again in this session: offers retake / continue.
-        var vm2 = YeniVm();
-        await vm2.LoadClassroomsAsync();
-        Assert.True(vm2.ShowExistingAttendanceDialog);
+        var (_, vm2) = TestUygulamasi.Git<SelectClassroomView, SelectClassroomViewModel>();
+        await TestUygulamasi.BekleAsync(() => vm2.ShowExistingAttendanceDialog);
         Assert.True(Kart(vm2, "Mert Çelik").IsAbsent);
         vm2.ContinueAttendanceCommand.Execute(null);
         Assert.Equal((1, 2), (vm2.PresentCount, vm2.PendingCount));
         vm2.RetakeAttendanceCommand.Execute(null);
         Assert.Equal(0, vm2.PresentCount);
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        if (_sunucu is not null) await _sunucu.DisposeAsync();
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_klasor, true); } catch { }
     }
 }

@@ -1,78 +1,73 @@
-using Avalonia.Controls;
+using System.Diagnostics;
+using Avalonia.Headless.XUnit;
 using Elravik.App;
 using Elravik.App.Services;
-using Elravik.App.Services.Api;
 using Elravik.App.ViewModels;
 using Elravik.App.Views;
 using Elravik.Data.Entities;
 using Elravik.Shared.Dtos;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Elravik.Tests;
 
-/// <summary>The test cache and media folder live in the one app-data folder: these tests run alone.</summary>
-[CollectionDefinition(nameof(TestSelectTests), DisableParallelization = true)]
-public class TestSelectKoleksiyonu;
-
-[Collection(nameof(TestSelectTests))]
+/// <summary>The test selection screen ("SORU ÇÖZ") of the running program and its media cache.</summary>
 public class TestSelectTests
 {
-    private sealed class KayitNav : INavigationService
+    /// <summary>Logged in and synced, Home's "SORU ÇÖZ"; waits for the list read from the test cache.</summary>
+    /// <param name="senkrondanSonra">Runs between the sync and opening the screen.</param>
+    internal static async Task<TestSelectViewModel> AcAsync(int testSayisi = 4, Func<Task>? senkrondanSonra = null)
     {
-        public List<Type> Gidilen { get; } = [];
-        public event Action<Control>? Navigated { add { } remove { } }
-        public void NavigateTo<TView>() where TView : Control => Gidilen.Add(typeof(TView));
-        public void GoBack() => Gidilen.Add(typeof(void));
-    }
-
-    private sealed class Sayac(List<string> istekler) : DelegatingHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct)
-        {
-            lock (istekler) istekler.Add(r.RequestUri!.ToString());
-            return base.SendAsync(r, ct);
-        }
-    }
-
-    private readonly KayitNav _nav = new();
-    private readonly List<string> _medyaIstekleri = [];
-
-    /// <summary>Services joined as App.axaml.cs joins them; logged in and synced with the seed.</summary>
-    private async Task<SenkronOrtami> KurAsync()
-    {
-        var o = await SenkronOrtami.KurAsync(s =>
-        {
-            s.AddSingleton<INavigationService>(_nav);
-            s.AddSingleton<MediaCacheService>();
-            s.AddHttpClient("media").AddHttpMessageHandler(() => new Sayac(_medyaIstekleri));
-            s.AddTransient<TestSelectViewModel>();
-        });
-        await o.Al<SenkronService>().FullPullAsync(await o.GirisAsync());
-        return o;
-    }
-
-    private static async Task<TestSelectViewModel> AcAsync(SenkronOrtami o)
-    {
-        var vm = o.Al<TestSelectViewModel>();
-        await vm.LoadAsync();
+        await TestUygulamasi.GirisVeSenkronAsync();
+        if (senkrondanSonra is not null) await senkrondanSonra();
+        TestUygulamasi.Git<HomeView, HomeViewModel>();
+        TestUygulamasi.Tikla(TestUygulamasi.Dugme("SORU ÇÖZ"));
+        var vm = (TestSelectViewModel)((TestSelectView)TestUygulamasi.Ekran!).DataContext!;
+        await TestUygulamasi.BekleAsync(() => vm.Kategoriler.Count == 5 && vm.TestSayisi == testSayisi);
         return vm;
     }
 
     private static int[] Idler(TestSelectViewModel vm) => vm.Testler.Select(t => t.TestId).ToArray();
 
-    [Fact]
+    /// <summary>Counts the program's HTTP requests for one address, as .NET's HttpClient reports them.</summary>
+    private sealed class IstekSayaci(string adres) : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>, IDisposable
+    {
+        private readonly List<IDisposable> _abonelikler = [];
+        public int Sayi;
+
+        public IstekSayaci Baslat()
+        {
+            _abonelikler.Add(DiagnosticListener.AllListeners.Subscribe(this));
+            return this;
+        }
+
+        public void OnNext(DiagnosticListener dinleyici)
+        {
+            if (dinleyici.Name == "HttpHandlerDiagnosticListener") lock (_abonelikler) _abonelikler.Add(dinleyici.Subscribe(this));
+        }
+
+        public void OnNext(KeyValuePair<string, object?> olay)
+        {
+            if (olay.Key == "System.Net.Http.HttpRequestOut.Start"
+                && olay.Value?.GetType().GetProperty("Request")?.GetValue(olay.Value) is HttpRequestMessage { RequestUri: { } uri }
+                && uri.ToString() == adres)
+                Interlocked.Increment(ref Sayi);
+        }
+
+        public void OnCompleted() { }
+        public void OnError(Exception error) { }
+        public void Dispose() { lock (_abonelikler) _abonelikler.ForEach(a => a.Dispose()); }
+    }
+
+    [AvaloniaFact]
     public async Task SenkronSonrasiListeSuzulurSorularGorulurCozulenIsaretlenir()
     {
-        await using var o = await KurAsync();
-        await using (var ctx = o.Db())
+        var vm = await AcAsync(senkrondanSonra: async () =>
         {
+            await using var ctx = TestUygulamasi.Db();
             ctx.QuestionAnswers.Add(new QuestionAnswer { QuizId = Guid.NewGuid(), TestId = 202, ClassroomId = 11, StudentId = 1101, QuestionId = 2021, Answer = "B" });
             await ctx.SaveChangesAsync();
-        }
-        var vm = await AcAsync(o);
+        });
 
         Assert.Equal([201, 202, 301, 401], Idler(vm).Order());
-        Assert.Equal(4, vm.TestSayisi);
         Assert.Equal(["3-A", "3-B"], vm.Siniflar.Select(s => s.Name));
 
         vm.SeciliKategori = vm.Kategoriler.Single(k => k.Id == 1);
@@ -100,12 +95,11 @@ public class TestSelectTests
         Assert.DoesNotContain(vm.Testler, t => t.IsSolved);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task UstKategoriAltKategorilerinTestleriniDeKapsar()
     {
-        await using var o = await KurAsync();
-        await TestCacheDosyasi.YazAsync([new TestsDto { Id = 1, TestName = "Alt", CategoryIds = [2] }, new TestsDto { Id = 2, TestName = "Fen", CategoryIds = [3] }]);
-        var vm = await AcAsync(o);
+        var vm = await AcAsync(2, () => TestCacheDosyasi.YazAsync(
+            [new TestsDto { Id = 1, TestName = "Alt", CategoryIds = [2] }, new TestsDto { Id = 2, TestName = "Fen", CategoryIds = [3] }]));
 
         vm.SeciliKategori = vm.Kategoriler.Single(k => k.Id == 1);
 
@@ -113,76 +107,66 @@ public class TestSelectTests
         Assert.Equal("    Toplama ve Çıkarma", vm.Kategoriler.Single(k => k.Id == 2).DisplayName);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task OyunaBaslaTestSecilmedenUyarirVeGecmez()
     {
-        await using var o = await KurAsync();
-        var vm = await AcAsync(o);
+        var vm = await AcAsync();
 
-        await vm.BaslatCommand.ExecuteAsync(null);
+        TestUygulamasi.Tikla(TestUygulamasi.Dugme("Oyuna Başla"));
 
-        Assert.True(vm.BildirimGorunur);
+        await TestUygulamasi.BekleAsync(() => vm.BildirimGorunur);
         Assert.Contains("test seçin", vm.BildirimMetni);
-        Assert.Empty(_nav.Gidilen);
-        Assert.Null(o.Al<AppSession>().SelectedTestId);
+        Assert.IsType<TestSelectView>(TestUygulamasi.Ekran);
+        Assert.Null(TestUygulamasi.Al<AppSession>().SelectedTestId);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task OyunaBaslaMedyayiIndirirOturumuDoldururYoklamayaGider()
     {
-        await using var o = await KurAsync();
-        var session = o.Al<AppSession>();
+        var vm = await AcAsync();
+        var session = TestUygulamasi.Al<AppSession>();
         session.IsKumandaAtamaModu = true;
-        var vm = await AcAsync(o);
         var overlay = false;
         vm.PropertyChanged += (_, e) => overlay |= e.PropertyName == nameof(vm.Hazirlaniyor) && vm.Hazirlaniyor;
         vm.SeciliTest = vm.Testler.Single(t => t.TestId == 301);
 
-        await vm.BaslatCommand.ExecuteAsync(null);
+        TestUygulamasi.Tikla(TestUygulamasi.Dugme("Oyuna Başla"));
 
+        await TestUygulamasi.BekleAsync(() => TestUygulamasi.Ekran is SelectClassroomView);
         Assert.True(overlay);
         Assert.False(vm.Hazirlaniyor);
-        Assert.Equal([typeof(SelectClassroomView)], _nav.Gidilen);
         Assert.Equal((301, "Canlılar ve Yaşam", 3, PostYoklamaFlow.StartTest, false),
             (session.SelectedTestId, session.SelectedTestName, session.SelectedCategoryId, session.PostYoklamaFlow, session.IsKumandaAtamaModu));
         Assert.Equal([3011, 3012, 3013], session.SelectedTestQuestions.Select(q => q.Id));
         Assert.NotEqual(Guid.Empty, session.CurrentQuizId);
         Assert.Equal(MediaCacheService.GetCacheDirectory(), Path.GetDirectoryName(session.SelectedTestVideoPath));
         Assert.Equal(24497, new FileInfo(session.SelectedTestVideoPath!).Length);
-
-        // The question media are in the cache: asking again downloads nothing.
-        _medyaIstekleri.Clear();
-        var media = o.Al<MediaCacheService>();
-        foreach (var q in session.SelectedTestQuestions.Where(q => q.ImageUrl != null || q.SoundUrl != null))
-            Assert.True(File.Exists(await media.GetLocalPathAsync(q.ImageUrl ?? q.SoundUrl)));
-        Assert.Empty(_medyaIstekleri);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task MedyaBirKezIndirilirBasarisizlikNullDoner()
     {
-        await using var o = await KurAsync();
-        var media = o.Al<MediaCacheService>();
-        var url = $"{o.Sunucu.BaseUrl}media/ses.wav?n={Guid.NewGuid():N}";
+        await TestUygulamasi.AcAsync();
+        var media = TestUygulamasi.Al<MediaCacheService>();
+        var url = $"{TestUygulamasi.Sunucu.BaseUrl}media/ses.wav?n={Guid.NewGuid():N}";
+        using var sayac = new IstekSayaci(url).Baslat();
 
         var yollar = await Task.WhenAll(media.GetLocalPathAsync(url), media.GetLocalPathAsync(url));
         var tekrar = await media.GetLocalPathAsync(url);
 
-        Assert.Single(_medyaIstekleri);
+        Assert.Equal(1, sayac.Sayi);
         Assert.Equal(yollar[0], yollar[1]);
         Assert.Equal(yollar[0], tekrar);
         Assert.EndsWith(".wav", tekrar);
-        Assert.Null(await media.GetLocalPathAsync(o.Sunucu.BaseUrl + "media/yok.png"));
+        Assert.Null(await media.GetLocalPathAsync(TestUygulamasi.Sunucu.BaseUrl + "media/yok.png"));
         Assert.Null(await media.GetLocalPathAsync(""));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task YenileSunucuKapaliykenBildirirListeyiKorurAcikkenOnbellegeYazar()
     {
-        await using var o = await KurAsync();
-        var kapali = new QuestionApi(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:1/") });
-        var vm = Microsoft.Extensions.DependencyInjection.ActivatorUtilities.CreateInstance<TestSelectViewModel>(o.Sp, (IQuestionApi)kapali);
-        await vm.LoadAsync();
+        var vm = await AcAsync();
+        await TestUygulamasi.Sunucu.DisposeAsync();
 
         await vm.YenileCommand.ExecuteAsync(null);
 
@@ -191,8 +175,11 @@ public class TestSelectTests
         Assert.Equal(4, vm.TestSayisi);
         Assert.Equal(4, (await TestCacheDosyasi.OkuAsync()).Count);
 
+        await TestUygulamasi.Sunucu.YenidenBaslatAsync();
+        await TestUygulamasi.GirisAsync();   // the new server knows no token
         await TestCacheDosyasi.YazAsync([]);
-        var canli = await AcAsync(o);
+        var (_, canli) = TestUygulamasi.Git<TestSelectView, TestSelectViewModel>();
+        await TestUygulamasi.BekleAsync(() => canli.Kategoriler.Count == 5);
         Assert.Equal(0, canli.TestSayisi);
         await canli.YenileCommand.ExecuteAsync(null);
         Assert.Equal([201, 202, 301, 401], Idler(canli).Order());

@@ -39,9 +39,6 @@ public sealed class KumandaService : IDisposable
     private string? _acilamayan;
     private bool _disposed;
 
-    /// <summary>Monitörün alıcıyı aradığı yer (testler kendi portunu verir).</summary>
-    internal Func<string?> PortBul { get; init; } = AliciPortBulucu.Bul;
-
     public event Action<KumandaResponseData>? TusGeldi;
     public event Action<string>? PortError;
     public event Action? StateChanged;
@@ -62,7 +59,7 @@ public sealed class KumandaService : IDisposable
     /// </summary>
     public bool Baslat(string? portName)
     {
-        portName ??= PortBul();
+        portName ??= AliciPortBulucu.Bul();
         if (string.IsNullOrEmpty(portName)) return false;
         lock (_kilit)
         {
@@ -121,7 +118,7 @@ public sealed class KumandaService : IDisposable
             }
             if (_otomatik)
             {
-                var aday = _sonPort != null && PortVar(_sonPort) ? _sonPort : PortBul();
+                var aday = _sonPort != null && PortVar(_sonPort) ? _sonPort : AliciPortBulucu.Bul();
                 acildi = aday != null && Ac(aday);
             }
         }

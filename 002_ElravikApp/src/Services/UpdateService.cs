@@ -32,7 +32,7 @@ namespace Elravik.App.Services;
 /// 4. update.pending flag yaz, kullanıcıya uyar
 /// 5. Kullanıcı (veya otomatik) uygulamayı kapatınca güncelleme uygulanır
 /// </summary>
-public class UpdateService
+public class UpdateService : IDisposable
 {
     private static readonly string PendingDir = Path.Combine(
         DbPaths.GetAppDataDirectory(), "pending_update");
@@ -596,6 +596,9 @@ public class UpdateService
         _logger.LogInformation("Periyodik güncelleme kontrolü başlatıldı ({Min} dk)",
             _settings.UpdateCheckIntervalMinutes);
     }
+
+    /// <summary>Stops the periodic check when the host's container is disposed.</summary>
+    public void Dispose() => _periodicTimer?.Dispose();
 
     /// <summary>
     /// Every platform other than Windows and macOS looks up the "pardus" key in the manifest.

@@ -1,0 +1,64 @@
+using System.Diagnostics;
+using System.Text;
+using Elravik.App.Services;
+
+namespace Elravik.Tests;
+
+/// <summary>
+/// A receiver made with socat: a pty pair whose one end is linked at <c>alici</c> (where the program
+/// opens it); the lines written go to the program as the receiver's frames. The test keeps both
+/// ends open (so the program can close and open its end). Dispose = the receiver is unplugged.
+/// </summary>
+public sealed class SeriCift : IDisposable
+{
+    private readonly Process _socat;
+    private readonly FileStream _yaz;
+    private readonly FileStream _tut;
+    private readonly string _yazYolu = Path.Combine(Path.GetTempPath(), "alici-" + Guid.NewGuid().ToString("N"));
+    public string Yol { get; }
+
+    public SeriCift(string alici)
+    {
+        Yol = alici;
+        var yaz = _yazYolu;
+        File.Delete(alici);
+        _socat = Process.Start(new ProcessStartInfo("socat",
+            ["pty,raw,echo=0,link=" + alici, "pty,raw,echo=0,link=" + yaz]) { RedirectStandardError = true })!;
+        var sw = Stopwatch.StartNew();
+        while (!(File.Exists(alici) && File.Exists(yaz)))
+        {
+            Assert.True(sw.ElapsedMilliseconds < 5000, "socat başlamadı");
+            Thread.Sleep(20);
+        }
+        _tut = new FileStream(alici, FileMode.Open, FileAccess.Read);
+        _yaz = new FileStream(yaz, FileMode.Open, FileAccess.Write);
+    }
+
+    /// <summary>A receiver at a temp path, opened by the program's KumandaService as Settings' "Bağlan" opens a port.</summary>
+    public static SeriCift Bagla()
+    {
+        var alici = new SeriCift(Path.Combine(Directory.CreateTempSubdirectory("alici-").FullName, "ttyUSB0"));
+        Assert.True(TestUygulamasi.Al<KumandaService>().Baslat(alici.Yol));
+        return alici;
+    }
+
+    public void Bas(string satir)
+    {
+        _yaz.Write(Encoding.ASCII.GetBytes(satir + "\n"));
+        _yaz.Flush();
+    }
+
+    /// <summary>One key press of a remote, as receiver 1 sends it.</summary>
+    public void Bas(string seri, string tus, int pil = 80) => Bas($"K;1;3;{seri};{tus};{pil}");
+
+    public void Dispose()
+    {
+        if (_socat.HasExited) return;
+        _socat.Kill();
+        _socat.WaitForExit();
+        _yaz.Dispose();
+        _tut.Dispose();
+        File.Delete(Yol);
+        File.Delete(_yazYolu);
+    }
+}
