@@ -11,6 +11,8 @@ namespace Elravik.Tests;
 /// </summary>
 public sealed class SeriCift : IDisposable
 {
+    /// <summary>The receivers still plugged in; a failed test's are unplugged before the next test.</summary>
+    private static readonly List<SeriCift> Takili = [];
     private readonly Process _socat;
     private readonly FileStream _yaz;
     private readonly FileStream _tut;
@@ -32,6 +34,12 @@ public sealed class SeriCift : IDisposable
         }
         _tut = new FileStream(alici, FileMode.Open, FileAccess.Read);
         _yaz = new FileStream(yaz, FileMode.Open, FileAccess.Write);
+        lock (Takili) Takili.Add(this);
+    }
+
+    public static void HepsiniCikar()
+    {
+        lock (Takili) foreach (var c in Takili.ToList()) c.Dispose();
     }
 
     /// <summary>A receiver at a temp path, opened by the program's KumandaService as Settings' "Bağlan" opens a port.</summary>
@@ -53,6 +61,7 @@ public sealed class SeriCift : IDisposable
 
     public void Dispose()
     {
+        lock (Takili) Takili.Remove(this);
         if (_socat.HasExited) return;
         _socat.Kill();
         _socat.WaitForExit();

@@ -16,6 +16,7 @@ using Elravik.Data;
 using Elravik.Data.Context;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 [assembly: AvaloniaTestApplication(typeof(Elravik.Tests.TestUygulamasi))]
 // One program, one data folder, one receiver path: the tests run one after another.
@@ -35,6 +36,8 @@ public static class TestUygulamasi
 {
     public static string Masaustu { get; private set; } = string.Empty;
 
+    private static readonly ClassicDesktopStyleApplicationLifetime Omur = new();
+
     /// <summary>The stand-in server this test's App is pointed at.</summary>
     public static SunucuFixture Sunucu { get; private set; } = null!;
 
@@ -50,6 +53,7 @@ public static class TestUygulamasi
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ayar);
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
+            SeriCift.HepsiniCikar();
             try { File.Delete(Path.Combine(AppContext.BaseDirectory, "appsettings.local.json")); } catch { }
             try { Directory.Delete(kok, true); } catch { }
         };
@@ -70,19 +74,23 @@ public static class TestUygulamasi
         // branch only under one; the headless session sets up without one, so the builder is given
         // it as SetupWithLifetime would.
         typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
+            .SetValue(builder, Omur);
         return builder;
     }
 
     private static void Hazirla()
     {
-        try
+        // The previous test's program is stopped as the program stops (App.axaml.cs): the receiver
+        // closed, the hosted services stopped; and its update timer. Its host is not disposed, as
+        // the program's is not.
+        if (Elravik.App.App.Host is { } host)
         {
-            Elravik.App.App.Host?.StopAsync().GetAwaiter().GetResult();
-            Elravik.App.App.Host?.Dispose();
+            host.Services.GetRequiredService<KumandaService>().Dispose();
+            host.Services.GetRequiredService<UpdateService>().Dispose();
+            host.StopAsync().GetAwaiter().GetResult();
         }
-        catch { /* the next test gets a new host anyway */ }
         Sunucu?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        SeriCift.HepsiniCikar();
 
         SqliteConnection.ClearAllPools();
         foreach (var yol in Directory.EnumerateFileSystemEntries(DbPaths.GetAppDataDirectory()).Where(y => Path.GetFileName(y) != "logs"))
@@ -103,7 +111,7 @@ public static class TestUygulamasi
 
     public static ElravikDbContext Db() => Al<IDbContextFactory<ElravikDbContext>>().CreateDbContext();
 
-    public static MainWindow Pencere => (MainWindow)((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow!;
+    public static MainWindow Pencere => (MainWindow)Omur.MainWindow!;
 
     public static object? Ekran => Pencere.FindControl<ContentControl>("RootContent")!.Content;
 
