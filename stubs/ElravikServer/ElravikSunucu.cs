@@ -14,14 +14,10 @@ namespace ElravikServer;
 public class SunucuSecenekleri
 {
     public int Port { get; set; } = 5080;
-    public string SeedPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "seed.json");
     /// <summary>Manifestte sunulan sürüm.</summary>
     public string UpdateVersion { get; set; } = "1.0.0";
     /// <summary>true: manifest zip'in gerçek SHA-256'sı yerine yanlış bir değer verir.</summary>
     public bool WrongSha { get; set; }
-    /// <summary>&gt; 0: the zip is sent in 10 pieces with this delay between them, so the download progress can be watched.</summary>
-    public int DownloadDelayMs { get; set; }
-    public string ModuleName { get; set; } = "elravik";
     public TimeSpan TokenLifetime { get; set; } = TimeSpan.FromHours(8);
     public bool Sessiz { get; set; }
 
@@ -34,11 +30,8 @@ public class SunucuSecenekleri
             switch (args[i])
             {
                 case "--port": s.Port = int.Parse(v); break;
-                case "--seed": s.SeedPath = Path.GetFullPath(v); break;
                 case "--update-version": s.UpdateVersion = v; break;
                 case "--update-sha": s.WrongSha = v == "wrong"; break;
-                case "--download-delay-ms": s.DownloadDelayMs = int.Parse(v); break;
-                case "--module": s.ModuleName = v; break;
                 case "--token-minutes": s.TokenLifetime = TimeSpan.FromMinutes(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)); break;
             }
         }
@@ -51,24 +44,21 @@ public static class ElravikSunucu
     /// <summary>Sunucuyu 127.0.0.1 üzerinde başlatır (port 0 = boş port); dinlenen adresi "http://127.0.0.1:N/" döner.</summary>
     public static async Task<(WebApplication App, string Address)> BaslatAsync(SunucuSecenekleri secenek)
     {
-        var kok = Path.GetDirectoryName(Path.GetFullPath(secenek.SeedPath))!;
+        var kok = AppContext.BaseDirectory;
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = kok });
         if (secenek.Sessiz)
         {
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
         }
         builder.WebHost.UseUrls($"http://127.0.0.1:{secenek.Port}");
-        var durum = new SunucuDurumu(Seed.Yukle(secenek.SeedPath), secenek, kok);
+        var durum = new SunucuDurumu(Seed.Yukle(Path.Combine(kok, "seed.json")), secenek, kok);
         builder.Services.AddSingleton(durum);
 
         var app = builder.Build();
         app.MapGet("/media/{name}", (string name) => durum.Medya(name));
         app.MapGet("/updates/manifest.json", (HttpRequest r) => durum.Manifest(r));
         app.MapGet("/updates/{name}", (string name, HttpResponse r) => durum.Paket(name, r));
-        // The clients' routes are relative, so they are served both at the root and under api/,
-        // whichever base address the settings give.
         Rotalar(app.MapGroup(""), durum);
-        Rotalar(app.MapGroup("/api"), durum);
 
         await app.StartAsync();
         var adres = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
@@ -78,8 +68,6 @@ public static class ElravikSunucu
     private static void Rotalar(RouteGroupBuilder g, SunucuDurumu d)
     {
         g.MapPost("auth/login", (GirisIstegi? istek) => d.Giris(istek));
-        // UpdateApi (IUpdateApi) asks here; UpdateService reads /updates/manifest.json instead.
-        g.MapGet("CheckUpdate", (string? moduleName, string? version, HttpRequest r) => d.SurumDenetle(moduleName, version, r));
 
         var y = g.MapGroup("").AddEndpointFilter(async (ctx, next) =>
         {
@@ -440,9 +428,7 @@ public class SunucuDurumu
         var tur = Path.GetExtension(name).ToLowerInvariant() switch
         {
             ".png" => "image/png",
-            ".jpg" or ".jpeg" => "image/jpeg",
             ".wav" => "audio/wav",
-            ".mp3" => "audio/mpeg",
             ".mp4" => "video/mp4",
             _ => "application/octet-stream"
         };
@@ -451,7 +437,10 @@ public class SunucuDurumu
 
     // ---------- Güncelleme ----------
 
-    private string PaketAdi => $"{_secenek.ModuleName}-{_secenek.UpdateVersion}.zip";
+    /// <summary>The program's UpdaterSettings:ModuleName.</summary>
+    private const string Modul = "elravik";
+
+    private string PaketAdi => $"{Modul}-{_secenek.UpdateVersion}.zip";
 
     /// <summary>update/ klasöründeki dosyalar + sunulan sürümü taşıyan version.txt.</summary>
     private static byte[] PaketOlustur(string klasor, string surum)
@@ -483,23 +472,8 @@ public class SunucuDurumu
         {
             Apps = new Dictionary<string, Dictionary<string, object>>
             {
-                [_secenek.ModuleName] = new() { ["pardus"] = giris, ["windows"] = giris, ["macos"] = giris }
+                [Modul] = new() { ["pardus"] = giris, ["windows"] = giris, ["macos"] = giris }
             }
-        });
-    }
-
-    public IResult SurumDenetle(string? moduleName, string? version, HttpRequest r)
-    {
-        if (!string.Equals(moduleName, _secenek.ModuleName, StringComparison.OrdinalIgnoreCase)) return Hata(404, "Modül bulunamadı.");
-        var yeni = Version.TryParse(_secenek.UpdateVersion, out var uzak) && Version.TryParse(version?.Split('+')[0], out var yerel)
-            ? uzak > yerel
-            : string.CompareOrdinal(_secenek.UpdateVersion, version) > 0;
-        return Tamam(new VersionControlDto
-        {
-            ModuleName = _secenek.ModuleName,
-            Version = _secenek.UpdateVersion,
-            FilePath = $"{r.Scheme}://{r.Host}/updates/{PaketAdi}",
-            HasUpdate = yeni
         });
     }
 
@@ -512,13 +486,7 @@ public class SunucuDurumu
         }
         r.ContentType = "application/zip";
         r.ContentLength = _paket.Length;
-        var parca = _secenek.DownloadDelayMs > 0 ? (_paket.Length + 9) / 10 : _paket.Length;
-        for (int i = 0; i < _paket.Length; i += parca)
-        {
-            await r.Body.WriteAsync(_paket.AsMemory(i, Math.Min(parca, _paket.Length - i)));
-            await r.Body.FlushAsync();
-            if (_secenek.DownloadDelayMs > 0) await Task.Delay(_secenek.DownloadDelayMs);
-        }
+        await r.Body.WriteAsync(_paket);
     }
 }
 

@@ -1,5 +1,5 @@
 // Stand-in for the school server (not the real one). Usage:
-//   dotnet run --project stubs/ElravikServer -- [--port 5080] [--seed path] [--update-version X] [--update-sha wrong] [--token-minutes N]
+//   dotnet run --project stubs/ElravikServer -- [--port 5080] [--update-version X] [--update-sha wrong] [--token-minutes N]
 using ElravikServer;
 
 var secenek = SunucuSecenekleri.Oku(args);

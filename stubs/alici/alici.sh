@@ -4,24 +4,23 @@
 # receiver on Linux) and writes one key-press frame per press to the other end, in the frame format
 # KumandaService reads:  K;<alıcıNo>;<kumandaNo>;<seriNo>;<tuş>;<pil%>\n
 #
-#   alici.sh [-n N] [-a ALICI_NO] [SERI TUS PIL]...
+#   alici.sh [-n N] [SERI TUS PIL]...
 #       Plugs a receiver in at /dev/ttyUSB<N> (default: the first free N), presses the keys given on
 #       the command line, then one press per stdin line "SERI TUS PIL". It stays plugged in until it
 #       is stopped (Ctrl-C, kill): stopping it unplugs the receiver.
 #   alici.sh bas [-n N] SERI TUS PIL [SERI TUS PIL]...
 #       Presses keys on the stand-in already running at /dev/ttyUSB<N> (default: the only one).
-# The receiver numbers remotes in the order it first hears them (1, 2, ...), like a pairing table.
+# It is receiver 1 and numbers remotes in the order it first hears them (1, 2, ...), like a pairing table.
 set -euo pipefail
 
 usage() { sed -n '2,15p' "$0" | sed 's/^# \{0,1\}//' >&2; exit 2; }
 
 MOD=tak
 if [[ ${1:-} == bas ]]; then MOD=bas; shift; fi
-N=""; ALICI=1
-while getopts "n:a:h" o; do
+N=""
+while getopts "n:h" o; do
   case $o in
     n) N=$OPTARG ;;
-    a) ALICI=$OPTARG ;;
     *) usage ;;
   esac
 done
@@ -41,8 +40,8 @@ bas() {
     no=$(( $(wc -l < "$tablo" 2>/dev/null || echo 0) + 1 ))
     echo "$seri $no" >> "$tablo"
   fi
-  printf 'K;%s;%s;%s;%s;%s\n' "$(cat "$D.alici")" "$no" "$seri" "$tus" "$pil" >&3
-  echo "alici: /dev/ttyUSB${D##*ttyUSB} <- K;$(cat "$D.alici");$no;$seri;$tus;$pil" >&2
+  printf 'K;1;%s;%s;%s;%s\n' "$no" "$seri" "$tus" "$pil" >&3
+  echo "alici: /dev/ttyUSB${D##*ttyUSB} <- K;1;$no;$seri;$tus;$pil" >&2
 }
 
 if [[ $MOD == bas ]]; then
@@ -66,7 +65,6 @@ fi
 [[ -e /dev/ttyUSB$N || -L /dev/ttyUSB$N ]] && { echo "alici: /dev/ttyUSB$N zaten var" >&2; exit 1; }
 D=$(durum "$N")
 rm -f "$D".*
-echo "$ALICI" > "$D.alici"
 : > "$D.kumandalar"
 
 socat pty,raw,echo=0,link="$D.pty" pty,raw,echo=0,link="$D.yaz" 2>"$D.socat.log" &
@@ -89,7 +87,7 @@ for _ in $(seq 50); do [[ -e $D.pty && -e $D.yaz ]] && break; sleep 0.1; done
 exec 3>"$D.yaz" 4<"$D.pty"
 ln -s "$(readlink -f "$D.pty")" "/dev/ttyUSB$N"
 echo $$ > "$D.pid"
-echo "alici: takıldı /dev/ttyUSB$N (alıcı $ALICI); basış: 'SERI TUS PIL' satırları, Ctrl-C çıkarır" >&2
+echo "alici: takıldı /dev/ttyUSB$N (alıcı 1); basış: 'SERI TUS PIL' satırları, Ctrl-C çıkarır" >&2
 
 while (( $# )); do bas "$1" "$2" "$3"; shift 3; done
 while read -r seri tus pil _; do
