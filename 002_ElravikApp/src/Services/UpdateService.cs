@@ -597,7 +597,7 @@ public class UpdateService : IDisposable
             _settings.UpdateCheckIntervalMinutes);
     }
 
-    /// <summary>Stops the periodic check when the host's container is disposed.</summary>
+    /// <summary>Stops the periodic check.</summary>
     public void Dispose() => _periodicTimer?.Dispose();
 
     /// <summary>
