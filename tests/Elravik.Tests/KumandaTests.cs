@@ -82,7 +82,7 @@ public sealed class KumandaTests
     [AvaloniaFact]
     public async Task Acilis_kapanis_olaylari_UI_threadinde()
     {
-        using var alici = new SeriCift(Path.Combine(Directory.CreateTempSubdirectory("alici-").FullName, "ttyUSB0"));
+        using var alici = SeriCift.Gecici();
         var s = Servis;
         var olaylar = new List<(bool Acik, bool UiThread)>();
         var thread = new List<bool>();

@@ -42,10 +42,13 @@ public sealed class SeriCift : IDisposable
         lock (Takili) foreach (var c in Takili.ToList()) c.Dispose();
     }
 
+    /// <summary>A receiver at a temp path.</summary>
+    public static SeriCift Gecici() => new(Path.Combine(Directory.CreateTempSubdirectory("alici-").FullName, "ttyUSB0"));
+
     /// <summary>A receiver at a temp path, opened by the program's KumandaService as Settings' "Bağlan" opens a port.</summary>
     public static SeriCift Bagla()
     {
-        var alici = new SeriCift(Path.Combine(Directory.CreateTempSubdirectory("alici-").FullName, "ttyUSB0"));
+        var alici = Gecici();
         Assert.True(TestUygulamasi.Al<KumandaService>().Baslat(alici.Yol));
         return alici;
     }
