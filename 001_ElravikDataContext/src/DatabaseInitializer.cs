@@ -137,6 +137,19 @@ public static class DatabaseInitializer
                 // create-index and create-table operations. Any other operation keeps it pending.
                 if (await AtlanmaliMiAsync(conn, instance.UpOperations, ct))
                 {
+                    // The objects of a migration met only in part are created first: each
+                    // operation whose own object is missing runs alone.
+                    List<MigrationOperation> eksikler = new();
+                    foreach (MigrationOperation op in instance.UpOperations)
+                    {
+                        if (!await AtlanmaliMiAsync(conn, [op], ct)) eksikler.Add(op);
+                    }
+                    if (eksikler.Count > 0)
+                    {
+                        await ctx.GetService<IMigrationCommandExecutor>().ExecuteNonQueryAsync(
+                            ctx.GetService<IMigrationsSqlGenerator>().Generate(eksikler),
+                            ctx.GetService<IRelationalConnection>(), ct);
+                    }
                     await HistoryKaydiEkleAsync(ctx, giris.Key, ct);
                     atlananlar.Add(giris.Key);
                 }
@@ -152,7 +165,7 @@ public static class DatabaseInitializer
 
     /// <summary>
     /// Migration yalnız sütun/indeks/tablo ekleyen işlemlerden oluşuyorsa ve bunlardan
-    /// en az biri veritabanında zaten varsa atlanır.
+    /// en az biri veritabanında zaten varsa atlanır; eksik kalanları çağıran oluşturur.
     /// </summary>
     private static async Task<bool> AtlanmaliMiAsync(
         DbConnection conn,
@@ -185,8 +198,8 @@ public static class DatabaseInitializer
                     return false;
             }
 
-            // One existing object is enough to mark the migration as satisfied. The rest of its
-            // objects are still probed but do not change the result.
+            // One existing object is enough to mark the migration as satisfied; the caller then
+            // creates the rest of its objects.
             if (mevcut) enAzBiriMevcut = true;
         }
 

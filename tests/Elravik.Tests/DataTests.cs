@@ -3,6 +3,8 @@ using Elravik.Data.Context;
 using Elravik.Data.Entities;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Elravik.Tests;
 
@@ -46,6 +48,43 @@ public class DataTests : IDisposable
         var ogrenci = await ctx2.Students.SingleAsync();
         Assert.Equal("Eski", ogrenci.NameSurname);
         Assert.Null(ogrenci.AbsentDate);
+    }
+
+    [DbContext(typeof(ElravikDbContext)), Migration("00000000000001_Ilk")]
+    private class IlkGoc : Migration
+    {
+        protected override void Up(MigrationBuilder m) { }
+    }
+
+    /// <summary>A later migration: a column on Students, and a table with its index.</summary>
+    [DbContext(typeof(ElravikDbContext)), Migration("00000000000002_Notlar")]
+    private class NotlarGocu : Migration
+    {
+        protected override void Up(MigrationBuilder m)
+        {
+            m.AddColumn<string>("Aciklama", "Students", nullable: true);
+            m.CreateTable("Notlar", t => new { Id = t.Column<int>(nullable: false), Metin = t.Column<string>(nullable: true) },
+                constraints: t => t.PrimaryKey("PK_Notlar", x => x.Id));
+            m.CreateIndex("IX_Notlar_Metin", "Notlar", "Metin");
+        }
+    }
+
+    [Fact]
+    public async Task EskiVeritabaniSonrakiGocunBirKisminiTasiyorsaEksikleriKurulur()
+    {
+        // The old schema already has the later migration's column, but not its table.
+        await using (var ctx = Baglam()) await ctx.Database.EnsureCreatedAsync();
+        Calistir("ALTER TABLE Students ADD COLUMN Aciklama TEXT NULL;");
+        SqliteConnection.ClearAllPools();
+
+        await using var ctx2 = new ElravikDbContext(new DbContextOptionsBuilder<ElravikDbContext>()
+            .UseSqlite($"Data Source={DbYolu}", o => o.MigrationsAssembly(typeof(DataTests).Assembly.GetName().Name)).Options);
+        var rapor = await DatabaseInitializer.InitializeAsync(ctx2);
+
+        Assert.Equal(DatabaseInitResult.Baselined, rapor.Result);
+        Assert.Contains("zaten uygulanmış: 00000000000002_Notlar", rapor.SchemaNotes);
+        Assert.Equal(2, await ctx2.Database.SqlQueryRaw<int>(
+            "SELECT COUNT(*) AS Value FROM sqlite_master WHERE name IN ('Notlar', 'IX_Notlar_Metin')").SingleAsync());
     }
 
     [Fact]

@@ -55,13 +55,15 @@ public class ReportsTests
         return (view, vm, quiz);
     }
 
-    /// <summary>A click on the detail grid's row of that item.</summary>
-    private static void SatiraTikla(ReportsView view, ReportDetailItem item)
+    /// <summary>A click on the detail grid's row of that item; gives the row.</summary>
+    private static DataGridRow SatiraTikla(ReportsView view, ReportDetailItem item)
     {
         var grid = view.FindControl<DataGrid>("DetailGrid")!;
         grid.ScrollIntoView(item, null);
         grid.UpdateLayout();
-        TestUygulamasi.Tikla(grid.GetVisualDescendants().OfType<DataGridRow>().First(r => r.DataContext == item));
+        var satir = grid.GetVisualDescendants().OfType<DataGridRow>().First(r => r.DataContext == item);
+        TestUygulamasi.Tikla(satir);
+        return satir;
     }
 
     [AvaloniaFact]
@@ -70,7 +72,9 @@ public class ReportsTests
         var (view, vm, quiz) = await AcAsync();
         Assert.StartsWith("15 - 6", vm.DetailItems.First(d => d.QuestionId == 2013).QuestionTitle);
 
-        SatiraTikla(view, vm.DetailItems.First(d => d.QuestionId == 2013));
+        var satir = SatiraTikla(view, vm.DetailItems.First(d => d.QuestionId == 2013));
+        // Ali's A against D: the status column says so.
+        Assert.Contains(satir.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Yanlış");
         Assert.Equal((true, 0, 1, 1, 0.0), (vm.HasSelectedQuestion, vm.QuestionCorrectCount, vm.QuestionWrongCount, vm.QuestionEmptyCount, vm.QuestionSuccessRate));
         Assert.All(vm.DetailItems, d => Assert.Equal(d.QuestionId == 2013, d.IsHighlighted));
         SatiraTikla(view, vm.DetailItems.First(d => d.QuestionId == 2011));

@@ -150,6 +150,17 @@ public class ShellTests
         await using (var ctx = TestUygulamasi.Db())
             Assert.Equal(2, await ctx.Classrooms.CountAsync());
 
+        // Taken off the window and put back, the view shows the table again, read anew.
+        await using (var ctx = TestUygulamasi.Db())
+        {
+            ctx.Classrooms.Add(new Classroom { Id = 13, SchoolId = 7, Name = "3-C" });
+            await ctx.SaveChangesAsync();
+        }
+        var icerik = TestUygulamasi.Pencere.FindControl<ContentControl>("RootContent")!;
+        icerik.Content = null;
+        icerik.Content = view;
+        await TestUygulamasi.BekleAsync(() => grid.ItemsSource?.Cast<object>().Count() == 3);
+
         TestUygulamasi.Tikla(TestUygulamasi.Dugme("Geri", view));
         Assert.IsType<SettingsView>(TestUygulamasi.Ekran);
     }

@@ -45,6 +45,7 @@ public class UpdateService : IDisposable
     private readonly UpdaterSettings _settings;
     private readonly ILogger<UpdateService> _logger;
     private Timer? _periodicTimer;
+    private int _periyodikSuruyor;
 
     public event Action<UpdateCheckResult>? UpdateAvailable;
     public event Action<int>? DownloadProgressChanged;
@@ -129,10 +130,10 @@ public class UpdateService : IDisposable
         {
             var localClean = Sadelestir(localVersion);
             var remoteClean = Sadelestir(remoteVersion);
-            // Version.Parse accepts 2 to 4 numeric parts; "1.11.0-beta" throws and drops to the
-            // string comparison below.
-            var local = Version.Parse(localClean);
-            var remote = Version.Parse(remoteClean);
+            // Version.Parse accepts 2 to 4 numeric parts; a pre-release suffix is left out, so
+            // "1.11.0-beta" compares as 1.11.0.
+            var local = Version.Parse(localClean.Split('-')[0]);
+            var remote = Version.Parse(remoteClean.Split('-')[0]);
             return remote.CompareTo(local) > 0;
         }
         catch
@@ -584,12 +585,21 @@ public class UpdateService : IDisposable
         _periodicTimer = new Timer(async _ =>
         {
             // Runs silently; CheckForUpdateAsync and DownloadUpdateAsync catch their own
-            // exceptions, so none escape this timer callback.
-            var result = await CheckForUpdateAsync(silent: true);
-            if (result.IsUpdateAvailable && !HasPendingUpdate())
+            // exceptions, so none escape this timer callback. A tick that comes while the previous
+            // one still checks or downloads is skipped, so two downloads never write one ZIP.
+            if (Interlocked.Exchange(ref _periyodikSuruyor, 1) == 1) return;
+            try
             {
-                // Arka planda indir
-                await DownloadUpdateAsync(result);
+                var result = await CheckForUpdateAsync(silent: true);
+                if (result.IsUpdateAvailable && !HasPendingUpdate())
+                {
+                    // Arka planda indir
+                    await DownloadUpdateAsync(result);
+                }
+            }
+            finally
+            {
+                _periyodikSuruyor = 0;
             }
         }, null, TimeSpan.FromSeconds(10), TimeSpan.FromMilliseconds(intervalMs));
 

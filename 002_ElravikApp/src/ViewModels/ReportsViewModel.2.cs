@@ -88,6 +88,8 @@ public partial class ReportsViewModel : ViewModelBase
 
     public async Task LoadAsync()
     {
+        // Ignored while a detail load runs, as ShowDetail is while any load runs.
+        if (IsLoading) return;
         IsShowingList = true;
         IsShowingDetail = false;
         LoadingText = "Raporlar yükleniyor...";
@@ -456,8 +458,9 @@ public partial class ReportsViewModel : ViewModelBase
 
             foreach (var a in answers)
             {
-                // The comparison ignores case, matching the list's correct count.
-                var dogru = string.Equals(a.Answer, a.CorrectAnswer, StringComparison.OrdinalIgnoreCase);
+                // Like the list's correct count: a non-empty answer, compared ignoring case.
+                var dogru = !string.IsNullOrEmpty(a.Answer) &&
+                            string.Equals(a.Answer, a.CorrectAnswer, StringComparison.OrdinalIgnoreCase);
                 DetailItems.Add(new ReportDetailItem
                 {
                     StudentId = a.StudentId,
@@ -525,7 +528,8 @@ public partial class ReportsViewModel : ViewModelBase
     [RelayCommand]
     private async Task Yenile()
     {
-        // LoadAsync always switches back to the list view and rebuilds it from the server.
+        // LoadAsync switches back to the list view and rebuilds it from the server, unless a load
+        // is running.
         await LoadAsync();
     }
 

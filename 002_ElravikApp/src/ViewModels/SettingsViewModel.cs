@@ -235,7 +235,9 @@ public partial class SettingsViewModel : ViewModelBase
             }
             // Settings is kept to a single row. Every existing row is deleted and saved before the
             // new one is added, so there is never more than one Setting after a successful login.
+            // Both saves are one transaction: if the second fails, the old row stays.
             await using var ctx = await _factory.CreateDbContextAsync();
+            await using var tx = await ctx.Database.BeginTransactionAsync();
             ctx.Settings.RemoveRange(ctx.Settings);
             await ctx.SaveChangesAsync();
             var setting = new Setting
@@ -256,6 +258,7 @@ public partial class SettingsViewModel : ViewModelBase
             };
             ctx.Settings.Add(setting);
             await ctx.SaveChangesAsync();
+            await tx.CommitAsync();
             // Token and session are filled before the license check below. An expired license
             // therefore still leaves the new row stored and the token set; only the sync and the
             // navigation are skipped.

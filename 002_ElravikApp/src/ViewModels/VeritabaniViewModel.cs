@@ -64,6 +64,8 @@ public partial class VeritabaniViewModel : ViewModelBase
         {
             var kolonlar = await Task.Run(() => SaltOkunurSorgu.KolonlariGetirAsync(_dbYolu, tablo));
             var veri = await Task.Run(() => SaltOkunurSorgu.TabloVerisiAsync(_dbYolu, tablo));
+            // Another table was chosen while this one loaded: its own load shows it.
+            if (SeciliTablo?.Ad != tablo) return;
             Kolonlar.Clear();
             foreach (var c in kolonlar) Kolonlar.Add(c);
             Sonuc = veri;

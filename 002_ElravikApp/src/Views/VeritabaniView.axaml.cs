@@ -16,7 +16,6 @@ public partial class VeritabaniView : UserControl
         _viewModel = App.Services.GetRequiredService<VeritabaniViewModel>();
         DataContext = _viewModel;
         _sonucGrid = this.FindControl<DataGrid>("SonucGrid")!;
-        _viewModel.PropertyChanged += OnViewModelPropertyChanged;
 
         // Ctrl+Enter: sorguyu çalıştır
         this.FindControl<TextBox>("SorguKutusu")?.AddHandler(KeyDownEvent, (_, e) =>
@@ -60,13 +59,14 @@ public partial class VeritabaniView : UserControl
     protected override async void OnLoaded(Avalonia.Interactivity.RoutedEventArgs e)
     {
         base.OnLoaded(e);
+        _viewModel.PropertyChanged += OnViewModelPropertyChanged;
         await _viewModel.LoadAsync();
     }
 
     protected override void OnUnloaded(Avalonia.Interactivity.RoutedEventArgs e)
     {
         base.OnUnloaded(e);
-        // Detaching here lets the view be released, but a view loaded again never re-subscribes.
+        // Detaching here lets the view be released; OnLoaded subscribes again.
         _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
     }
 }
