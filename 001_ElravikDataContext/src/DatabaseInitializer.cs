@@ -137,8 +137,8 @@ public static class DatabaseInitializer
                 // create-index and create-table operations. Any other operation keeps it pending.
                 if (await AtlanmaliMiAsync(conn, instance.UpOperations, ct))
                 {
-                    // The objects of a migration met only in part are created first: each
-                    // operation whose own object is missing runs alone.
+                    // A migration met only in part gets its missing objects first: each operation
+                    // is probed on its own, and those whose object is missing are run.
                     List<MigrationOperation> eksikler = new();
                     foreach (MigrationOperation op in instance.UpOperations)
                     {
