@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 #nullable disable
 
-namespace Elravik.Data.src.Migrations
+namespace Elravik.Data.Migrations
 {
     [DbContext(typeof(ElravikDbContext))]
     [Migration("20261214001406_Initial")]

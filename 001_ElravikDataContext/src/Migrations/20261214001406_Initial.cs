@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
 
-namespace Elravik.Data.src.Migrations
+namespace Elravik.Data.Migrations
 {
     /// <inheritdoc />
     public partial class Initial : Migration

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 #nullable disable
 
-namespace Elravik.Data.src.Migrations
+namespace Elravik.Data.Migrations
 {
     [DbContext(typeof(ElravikDbContext))]
     partial class ElravikDbContextModelSnapshot : ModelSnapshot
