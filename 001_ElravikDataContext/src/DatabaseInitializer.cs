@@ -219,8 +219,7 @@ public static class DatabaseInitializer
         DbConnection conn, string tur, string ad, CancellationToken ct)
     {
         // The caller must already have opened the connection; this helper does not open it.
-        DbCommand cmd = conn.CreateCommand();
-        await using var dispose = cmd;
+        await using DbCommand cmd = conn.CreateCommand();
 
         cmd.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type=$tur AND name=$ad";
         DbParameter p1 = cmd.CreateParameter(); p1.ParameterName = "$tur"; p1.Value = tur; cmd.Parameters.Add(p1);
@@ -297,8 +296,7 @@ public static class DatabaseInitializer
 
         try
         {
-            DbCommand cmd = conn.CreateCommand();
-            await using var dispose = cmd;
+            await using DbCommand cmd = conn.CreateCommand();
             cmd.CommandText = $"SELECT COUNT(*) FROM \"{HistoryTable}\" WHERE \"MigrationId\" = $id";
             DbParameter p = cmd.CreateParameter();
             p.ParameterName = "$id";
@@ -327,7 +325,7 @@ public static class DatabaseInitializer
     private static async Task<IReadOnlyList<string>> VerifyAndRepairSchemaAsync(
         ElravikDbContext ctx, CancellationToken ct)
     {
-        List<string> kontroller = new();
+        List<string> onarilanlar = new();
 
         DbConnection baglanti = ctx.Database.GetDbConnection();
         bool baglantiAcildi = baglanti.State != ConnectionState.Open;
@@ -388,12 +386,11 @@ public static class DatabaseInitializer
                         ? $"\"{sutun}\" {sqliteTipi} NULL"
                         : $"\"{sutun}\" {sqliteTipi} NOT NULL DEFAULT {VarsayilanLiteral(ozellik.ClrType)}";
 
-                    DbCommand komut = baglanti.CreateCommand();
-                    await using var komutDispose = komut;
+                    await using DbCommand komut = baglanti.CreateCommand();
                     komut.CommandText = $"ALTER TABLE \"{tablo}\" ADD COLUMN {sutunTanimi};";
 
                     await komut.ExecuteNonQueryAsync(ct);
-                    kontroller.Add($"{tablo}.{sutun}");
+                    onarilanlar.Add($"{tablo}.{sutun}");
                 }
 
                 // Eksik indeksleri oluştur
@@ -420,13 +417,12 @@ public static class DatabaseInitializer
                     string benzersiz = indeks.IsUnique ? "UNIQUE " : "";
                     string sutunlar = string.Join(", ", indeksSutunlari.Select(c => $"\"{c}\""));
 
-                    DbCommand komut = baglanti.CreateCommand();
-                    await using var komutDispose = komut;
+                    await using DbCommand komut = baglanti.CreateCommand();
                     komut.CommandText =
                         $"CREATE {benzersiz}INDEX IF NOT EXISTS \"{indeksAdi}\" ON \"{tablo}\" ({sutunlar});";
 
                     await komut.ExecuteNonQueryAsync(ct);
-                    kontroller.Add($"indeks {indeksAdi}");
+                    onarilanlar.Add($"indeks {indeksAdi}");
                 }
             }
         }
@@ -435,7 +431,7 @@ public static class DatabaseInitializer
             if (baglantiAcildi) await baglanti.CloseAsync();
         }
 
-        return kontroller;
+        return onarilanlar;
     }
 
     // Yardımcılar
@@ -446,14 +442,12 @@ public static class DatabaseInitializer
         // Column names are gathered ignoring case, to match SQLite's own identifier comparison.
         HashSet<string> sonuc = new(StringComparer.OrdinalIgnoreCase);
 
-        DbCommand komut = baglanti.CreateCommand();
-        await using var komutDispose = komut;
+        await using DbCommand komut = baglanti.CreateCommand();
         // The table name is quoted with double quotes here. Every caller checks it against
         // GuvenliAd first.
         komut.CommandText = $"PRAGMA table_info(\"{tablo}\");";
 
-        DbDataReader okuyucu = await komut.ExecuteReaderAsync(ct);
-        await using var okuyucuDispose = okuyucu;
+        await using DbDataReader okuyucu = await komut.ExecuteReaderAsync(ct);
         while (await okuyucu.ReadAsync(ct))
         {
             sonuc.Add(okuyucu.GetString(okuyucu.GetOrdinal("name")));
@@ -501,8 +495,7 @@ public static class DatabaseInitializer
 
         try
         {
-            DbCommand cmd = conn.CreateCommand();
-            await using var dispose = cmd;
+            await using DbCommand cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name=$name";
             var p = cmd.CreateParameter();
             p.ParameterName = "$name";
