@@ -15,8 +15,8 @@ public class DesignTimeDbContextFactory : IDesignTimeDbContextFactory<ElravikDbC
     /// </summary>
     public ElravikDbContext CreateDbContext(string[] args)
     {
-        var databasePath = System.IO.Path.Combine(
-            System.IO.Path.GetTempPath(),
+        var databasePath = Path.Combine(
+            Path.GetTempPath(),
             "elravik_designtime.db");
 
         // Only the provider matters for migration generation; the temp-folder file keeps the
