@@ -22,9 +22,9 @@ public partial class QuestionAnswerView : UserControl
     /// The student answer tile: name and answer time on the left, the pressed key and the
     /// correct/wrong icon on the right, over the item's Background colour.
     /// </summary>
-    private static class XamlClosure_3
+    private static class StudentAnswerTileTemplate
     {
-        public static object Build_1(IServiceProvider serviceProvider) => new Border
+        public static object Build(IServiceProvider serviceProvider) => new Border
         {
             [!Border.BackgroundProperty] = new Binding("Background"),
             CornerRadius = new CornerRadius(14),
@@ -200,7 +200,7 @@ public partial class QuestionAnswerView : UserControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("StudentAnswers"),
                 ItemTemplate = new FuncDataTemplate<StudentAnswerItem>(
-                    (_, _) => (Control)XamlClosure_3.Build_1(serviceProvider)),
+                    (_, _) => (Control)StudentAnswerTileTemplate.Build(serviceProvider)),
             },
         };
 
