@@ -24,7 +24,7 @@ public partial class QuestionAnswerView : UserControl
     /// </summary>
     private static class StudentAnswerTileTemplate
     {
-        public static object Build(IServiceProvider serviceProvider) => new Border
+        public static Control Build(IServiceProvider serviceProvider) => new Border
         {
             [!Border.BackgroundProperty] = new Binding("Background"),
             CornerRadius = new CornerRadius(14),
@@ -200,7 +200,7 @@ public partial class QuestionAnswerView : UserControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("StudentAnswers"),
                 ItemTemplate = new FuncDataTemplate<StudentAnswerItem>(
-                    (_, _) => (Control)StudentAnswerTileTemplate.Build(serviceProvider)),
+                    (_, _) => StudentAnswerTileTemplate.Build(serviceProvider)),
             },
         };
 

@@ -557,7 +557,7 @@ namespace Elravik.App.Views
                         Header = "Durum",
                         Width = new DataGridLength(100),
                         // Doğru / Yanlış / Boş rozeti (CevapDurumu, DurumColor, DurumBg).
-                        CellTemplate = new FuncDataTemplate<ReportDetailItem>((item, _) => (Control)StatusBadgeTemplate.Build(App.Services))
+                        CellTemplate = new FuncDataTemplate<ReportDetailItem>((item, _) => StatusBadgeTemplate.Build(App.Services))
                     },
                     new DataGridTextColumn
                     {

@@ -12,7 +12,7 @@ namespace Elravik.App.Views
     {
         private static class StatusBadgeTemplate
         {
-            public static object Build(IServiceProvider serviceProvider)
+            public static Control Build(IServiceProvider serviceProvider)
             {
                 Border badge = new Border();
                 // Bindings without a source resolve against the DataContext, so background, text
