@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Input;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Elravik.App.ViewModels;
@@ -43,7 +42,7 @@ public partial class SettingsView : UserControl
                 e.Handled = true;
                 // CanExecute is false while a previous login is still running, so repeated Enter
                 // presses never start a second login.
-                if (((ICommand)_vm.LoginCommand).CanExecute(null))
+                if (_vm.LoginCommand.CanExecute(null))
                     await _vm.LoginCommand.ExecuteAsync(null);
             };
         }
