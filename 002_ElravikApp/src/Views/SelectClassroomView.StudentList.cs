@@ -13,14 +13,14 @@ public partial class SelectClassroomView : UserControl
     /// The template builds a fresh WrapPanel per use because one control instance can have only one
     /// parent.
     /// </summary>
-    private static readonly FuncTemplate<Panel?> ClassroomItemsPanel = new(() => new WrapPanel
+    private static readonly FuncTemplate<Panel?> StudentsPanelTemplate = new(() => new WrapPanel
     {
         Orientation = Orientation.Horizontal,
         HorizontalAlignment = HorizontalAlignment.Center,
     });
 
     /// <summary>InitializeComponent'in öğrenci listesi için kullandığı panel.</summary>
-    private Panel? BuildStudentsPanel() => ClassroomItemsPanel.Build();
+    private Panel? BuildStudentsPanel() => StudentsPanelTemplate.Build();
 
     /// <summary>Öğrenci kartı; DataContext'i ItemsControl'ün verdiği StudentCard'dır.</summary>
     private Control? BuildStudentCard(StudentCard card, INameScope scope) => (Control)StudentCardTemplate.Build();
