@@ -60,14 +60,14 @@ public partial class TestSelectView : UserControl
         // These three keys are resource names the DataGrid theme looks up for its cell focus and
         // current-cell visuals. Defining them here overrides the theme's brushes inside this view
         // only.
-        view.Resources["DataGridCellFocusVisualPrimaryBrush"] = XamlClosure_6.Build_1(serviceProvider);
-        view.Resources["DataGridCellFocusVisualSecondaryBrush"] = XamlClosure_6.Build_2(serviceProvider);
-        view.Resources["DataGridCurrencyVisualPrimaryBrush"] = XamlClosure_6.Build_3(serviceProvider);
+        view.Resources["DataGridCellFocusVisualPrimaryBrush"] = GridParts.FocusVisualPrimaryBrush(serviceProvider);
+        view.Resources["DataGridCellFocusVisualSecondaryBrush"] = GridParts.FocusVisualSecondaryBrush(serviceProvider);
+        view.Resources["DataGridCurrencyVisualPrimaryBrush"] = GridParts.CurrencyVisualPrimaryBrush(serviceProvider);
         // The selected-row brushes are stored under keys that the row styles below read back at
         // style creation. Reordering these lines after the styles would make those setters receive
         // a missing resource.
-        view.Resources["SeciliSatirFirca"] = XamlClosure_6.Build_4(serviceProvider);
-        view.Resources["SeciliSatirHoverFirca"] = XamlClosure_6.Build_5(serviceProvider);
+        view.Resources["SeciliSatirFirca"] = GridParts.SelectedRowBrush(serviceProvider);
+        view.Resources["SeciliSatirHoverFirca"] = GridParts.SelectedRowHoverBrush(serviceProvider);
 
         // Header look for both grids in this view, since this style applies to every
         // DataGridColumnHeader under the view.
@@ -475,42 +475,42 @@ public partial class TestSelectView : UserControl
             {
                 new DataGridTemplateColumn
                 {
-                    // Every cell is built per row by a factory from the shared closure. The
+                    // Every cell is built per row by a factory from GridParts. The
                     // FuncDataTemplate type argument only admits TestListItem items, so items of
                     // any other type get no cell content from these templates.
                     Header = "Test Adı",
                     Width = new DataGridLength(1.1, DataGridLengthUnitType.Star),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)XamlClosure_6.Build_6(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)GridParts.TestNameCell(serviceProvider))
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "Kategori",
                     Width = new DataGridLength(1, DataGridLengthUnitType.Star),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)XamlClosure_6.Build_7(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)GridParts.CategoryCell(serviceProvider))
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "Seviye",
                     Width = new DataGridLength(115),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)XamlClosure_6.Build_8(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)GridParts.GradeLevelCell(serviceProvider))
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "Zorluk",
                     Width = new DataGridLength(115),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)XamlClosure_6.Build_9(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)GridParts.LevelCell(serviceProvider))
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "Soru",
                     Width = new DataGridLength(95),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)XamlClosure_6.Build_10(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)GridParts.QuestionCountCell(serviceProvider))
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "",
                     Width = new DataGridLength(180),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)XamlClosure_6.Build_11(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)GridParts.ShowQuestionsCell(serviceProvider))
                 }
             }
         };
@@ -1075,20 +1075,20 @@ public partial class TestSelectView : UserControl
     }
 
     /// <summary>
-    /// The view's brushes (Build_1..5) and the six cell templates of the tests grid (Build_6..11).
+    /// The view's brushes and the six cell templates of the tests grid.
     /// Each cell binds to its row, a TestListItem.
     /// </summary>
-    private static class XamlClosure_6
+    private static class GridParts
     {
         // Focus and current-cell marks are hidden by the styles; their brushes stay transparent.
-        public static object Build_1(IServiceProvider _) => Brushes.Transparent;
-        public static object Build_2(IServiceProvider _) => Brushes.Transparent;
-        public static object Build_3(IServiceProvider _) => Brushes.Transparent;
-        public static object Build_4(IServiceProvider _) => Solid(0xFFE0E7FF);
-        public static object Build_5(IServiceProvider _) => Solid(0xFFC7D2FE);
+        public static object FocusVisualPrimaryBrush(IServiceProvider _) => Brushes.Transparent;
+        public static object FocusVisualSecondaryBrush(IServiceProvider _) => Brushes.Transparent;
+        public static object CurrencyVisualPrimaryBrush(IServiceProvider _) => Brushes.Transparent;
+        public static object SelectedRowBrush(IServiceProvider _) => Solid(0xFFE0E7FF);
+        public static object SelectedRowHoverBrush(IServiceProvider _) => Solid(0xFFC7D2FE);
 
         /// <summary>Test name, led by the green check of the legend when the chosen class solved it.</summary>
-        public static object Build_6(IServiceProvider _) => new StackPanel
+        public static object TestNameCell(IServiceProvider _) => new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 8,
@@ -1116,7 +1116,7 @@ public partial class TestSelectView : UserControl
             }
         };
 
-        public static object Build_7(IServiceProvider _) => new TextBlock
+        public static object CategoryCell(IServiceProvider _) => new TextBlock
         {
             Classes = { "kategori" },
             [!TextBlock.TextProperty] = new Binding("CategoryNames"),
@@ -1126,11 +1126,11 @@ public partial class TestSelectView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
 
-        public static object Build_8(IServiceProvider _) => Metin("GradeLevel");
+        public static object GradeLevelCell(IServiceProvider _) => Metin("GradeLevel");
 
-        public static object Build_9(IServiceProvider _) => Metin("Level");
+        public static object LevelCell(IServiceProvider _) => Metin("Level");
 
-        public static object Build_10(IServiceProvider _) => new Border
+        public static object QuestionCountCell(IServiceProvider _) => new Border
         {
             Classes = { "soru-rozet" },
             CornerRadius = new CornerRadius(999),
@@ -1147,7 +1147,7 @@ public partial class TestSelectView : UserControl
         };
 
         /// <summary>"See questions": the command lives on the grid's DataContext, the row goes as parameter.</summary>
-        public static object Build_11(IServiceProvider _) => new Button
+        public static object ShowQuestionsCell(IServiceProvider _) => new Button
         {
             Classes = { "gor-sorular" },
             [!Button.CommandProperty] = new Binding("DataContext.SorulariGosterCommand")
