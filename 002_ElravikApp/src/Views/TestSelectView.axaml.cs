@@ -480,37 +480,37 @@ public partial class TestSelectView : UserControl
                     // any other type get no cell content from these templates.
                     Header = "Test Adı",
                     Width = new DataGridLength(1.1, DataGridLengthUnitType.Star),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)GridParts.TestNameCell(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.TestNameCell(serviceProvider))
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "Kategori",
                     Width = new DataGridLength(1, DataGridLengthUnitType.Star),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)GridParts.CategoryCell(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.CategoryCell(serviceProvider))
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "Seviye",
                     Width = new DataGridLength(115),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)GridParts.GradeLevelCell(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.GradeLevelCell(serviceProvider))
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "Zorluk",
                     Width = new DataGridLength(115),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)GridParts.LevelCell(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.LevelCell(serviceProvider))
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "Soru",
                     Width = new DataGridLength(95),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)GridParts.QuestionCountCell(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.QuestionCountCell(serviceProvider))
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "",
                     Width = new DataGridLength(180),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => (Control)GridParts.ShowQuestionsCell(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.ShowQuestionsCell(serviceProvider))
                 }
             }
         };
@@ -1081,14 +1081,14 @@ public partial class TestSelectView : UserControl
     private static class GridParts
     {
         // Focus and current-cell marks are hidden by the styles; their brushes stay transparent.
-        public static object FocusVisualPrimaryBrush(IServiceProvider _) => Brushes.Transparent;
-        public static object FocusVisualSecondaryBrush(IServiceProvider _) => Brushes.Transparent;
-        public static object CurrencyVisualPrimaryBrush(IServiceProvider _) => Brushes.Transparent;
-        public static object SelectedRowBrush(IServiceProvider _) => Solid(0xFFE0E7FF);
-        public static object SelectedRowHoverBrush(IServiceProvider _) => Solid(0xFFC7D2FE);
+        public static IBrush FocusVisualPrimaryBrush(IServiceProvider _) => Brushes.Transparent;
+        public static IBrush FocusVisualSecondaryBrush(IServiceProvider _) => Brushes.Transparent;
+        public static IBrush CurrencyVisualPrimaryBrush(IServiceProvider _) => Brushes.Transparent;
+        public static IBrush SelectedRowBrush(IServiceProvider _) => Solid(0xFFE0E7FF);
+        public static IBrush SelectedRowHoverBrush(IServiceProvider _) => Solid(0xFFC7D2FE);
 
         /// <summary>Test name, led by the green check of the legend when the chosen class solved it.</summary>
-        public static object TestNameCell(IServiceProvider _) => new StackPanel
+        public static Control TestNameCell(IServiceProvider _) => new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 8,
@@ -1116,7 +1116,7 @@ public partial class TestSelectView : UserControl
             }
         };
 
-        public static object CategoryCell(IServiceProvider _) => new TextBlock
+        public static Control CategoryCell(IServiceProvider _) => new TextBlock
         {
             Classes = { "kategori" },
             [!TextBlock.TextProperty] = new Binding("CategoryNames"),
@@ -1126,11 +1126,11 @@ public partial class TestSelectView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
 
-        public static object GradeLevelCell(IServiceProvider _) => Metin("GradeLevel");
+        public static Control GradeLevelCell(IServiceProvider _) => Metin("GradeLevel");
 
-        public static object LevelCell(IServiceProvider _) => Metin("Level");
+        public static Control LevelCell(IServiceProvider _) => Metin("Level");
 
-        public static object QuestionCountCell(IServiceProvider _) => new Border
+        public static Control QuestionCountCell(IServiceProvider _) => new Border
         {
             Classes = { "soru-rozet" },
             CornerRadius = new CornerRadius(999),
@@ -1147,7 +1147,7 @@ public partial class TestSelectView : UserControl
         };
 
         /// <summary>"See questions": the command lives on the grid's DataContext, the row goes as parameter.</summary>
-        public static object ShowQuestionsCell(IServiceProvider _) => new Button
+        public static Control ShowQuestionsCell(IServiceProvider _) => new Button
         {
             Classes = { "gor-sorular" },
             [!Button.CommandProperty] = new Binding("DataContext.SorulariGosterCommand")
