@@ -26,7 +26,7 @@ public partial class TestSelectView : UserControl
 
     public TestSelectView()
     {
-        Populate(App.Services, this);
+        Populate(this);
         _viewModel = App.Services.GetRequiredService<TestSelectViewModel>();
         DataContext = _viewModel;
     }
@@ -42,7 +42,7 @@ public partial class TestSelectView : UserControl
     /// the name scope. Styles read brushes back out of view.Resources, so the resources must be
     /// filled before the styles that use them are created.
     /// </summary>
-    private static void Populate(IServiceProvider serviceProvider, TestSelectView view)
+    private static void Populate(TestSelectView view)
     {
         // One scope holds every named element of this view. It gets attached to the view and
         // completed only at the very end, after all registrations.
@@ -60,14 +60,14 @@ public partial class TestSelectView : UserControl
         // These three keys are resource names the DataGrid theme looks up for its cell focus and
         // current-cell visuals. Defining them here overrides the theme's brushes inside this view
         // only.
-        view.Resources["DataGridCellFocusVisualPrimaryBrush"] = GridParts.FocusVisualPrimaryBrush(serviceProvider);
-        view.Resources["DataGridCellFocusVisualSecondaryBrush"] = GridParts.FocusVisualSecondaryBrush(serviceProvider);
-        view.Resources["DataGridCurrencyVisualPrimaryBrush"] = GridParts.CurrencyVisualPrimaryBrush(serviceProvider);
+        view.Resources["DataGridCellFocusVisualPrimaryBrush"] = GridParts.FocusVisualPrimaryBrush();
+        view.Resources["DataGridCellFocusVisualSecondaryBrush"] = GridParts.FocusVisualSecondaryBrush();
+        view.Resources["DataGridCurrencyVisualPrimaryBrush"] = GridParts.CurrencyVisualPrimaryBrush();
         // The selected-row brushes are stored under keys that the row styles below read back at
         // style creation. Reordering these lines after the styles would make those setters receive
         // a missing resource.
-        view.Resources["SeciliSatirFirca"] = GridParts.SelectedRowBrush(serviceProvider);
-        view.Resources["SeciliSatirHoverFirca"] = GridParts.SelectedRowHoverBrush(serviceProvider);
+        view.Resources["SeciliSatirFirca"] = GridParts.SelectedRowBrush();
+        view.Resources["SeciliSatirHoverFirca"] = GridParts.SelectedRowHoverBrush();
 
         // Header look for both grids in this view, since this style applies to every
         // DataGridColumnHeader under the view.
@@ -480,37 +480,37 @@ public partial class TestSelectView : UserControl
                     // any other type get no cell content from these templates.
                     Header = "Test Adı",
                     Width = new DataGridLength(1.1, DataGridLengthUnitType.Star),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.TestNameCell(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.TestNameCell())
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "Kategori",
                     Width = new DataGridLength(1, DataGridLengthUnitType.Star),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.CategoryCell(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.CategoryCell())
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "Seviye",
                     Width = new DataGridLength(115),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.GradeLevelCell(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.GradeLevelCell())
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "Zorluk",
                     Width = new DataGridLength(115),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.LevelCell(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.LevelCell())
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "Soru",
                     Width = new DataGridLength(95),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.QuestionCountCell(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.QuestionCountCell())
                 },
                 new DataGridTemplateColumn
                 {
                     Header = "",
                     Width = new DataGridLength(180),
-                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.ShowQuestionsCell(serviceProvider))
+                    CellTemplate = new FuncDataTemplate<TestListItem>((_, _) => GridParts.ShowQuestionsCell())
                 }
             }
         };
@@ -1081,14 +1081,14 @@ public partial class TestSelectView : UserControl
     private static class GridParts
     {
         // Focus and current-cell marks are hidden by the styles; their brushes stay transparent.
-        public static IBrush FocusVisualPrimaryBrush(IServiceProvider _) => Brushes.Transparent;
-        public static IBrush FocusVisualSecondaryBrush(IServiceProvider _) => Brushes.Transparent;
-        public static IBrush CurrencyVisualPrimaryBrush(IServiceProvider _) => Brushes.Transparent;
-        public static IBrush SelectedRowBrush(IServiceProvider _) => Solid(0xFFE0E7FF);
-        public static IBrush SelectedRowHoverBrush(IServiceProvider _) => Solid(0xFFC7D2FE);
+        public static IBrush FocusVisualPrimaryBrush() => Brushes.Transparent;
+        public static IBrush FocusVisualSecondaryBrush() => Brushes.Transparent;
+        public static IBrush CurrencyVisualPrimaryBrush() => Brushes.Transparent;
+        public static IBrush SelectedRowBrush() => Solid(0xFFE0E7FF);
+        public static IBrush SelectedRowHoverBrush() => Solid(0xFFC7D2FE);
 
         /// <summary>Test name, led by the green check of the legend when the chosen class solved it.</summary>
-        public static Control TestNameCell(IServiceProvider _) => new StackPanel
+        public static Control TestNameCell() => new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 8,
@@ -1116,7 +1116,7 @@ public partial class TestSelectView : UserControl
             }
         };
 
-        public static Control CategoryCell(IServiceProvider _) => new TextBlock
+        public static Control CategoryCell() => new TextBlock
         {
             Classes = { "kategori" },
             [!TextBlock.TextProperty] = new Binding("CategoryNames"),
@@ -1126,11 +1126,11 @@ public partial class TestSelectView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
 
-        public static Control GradeLevelCell(IServiceProvider _) => Metin("GradeLevel");
+        public static Control GradeLevelCell() => Metin("GradeLevel");
 
-        public static Control LevelCell(IServiceProvider _) => Metin("Level");
+        public static Control LevelCell() => Metin("Level");
 
-        public static Control QuestionCountCell(IServiceProvider _) => new Border
+        public static Control QuestionCountCell() => new Border
         {
             Classes = { "soru-rozet" },
             CornerRadius = new CornerRadius(999),
@@ -1147,7 +1147,7 @@ public partial class TestSelectView : UserControl
         };
 
         /// <summary>"See questions": the command lives on the grid's DataContext, the row goes as parameter.</summary>
-        public static Control ShowQuestionsCell(IServiceProvider _) => new Button
+        public static Control ShowQuestionsCell() => new Button
         {
             Classes = { "gor-sorular" },
             [!Button.CommandProperty] = new Binding("DataContext.SorulariGosterCommand")
