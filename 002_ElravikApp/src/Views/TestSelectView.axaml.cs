@@ -457,7 +457,7 @@ public partial class TestSelectView : UserControl
         };
 
         // The test list is read-only, single-select, and the user cannot sort it. Its selection is
-        // bound to SeciliTest, which the start and view-questions commands presumably act on.
+        // bound to SeciliTest, which the start command uses and the view-questions command falls back to.
         var testsGrid = new DataGrid
         {
             Name = "TestsGrid",
