@@ -30,29 +30,29 @@ public partial class SettingsViewModel : ViewModelBase
     private readonly INavigationService _nav;
     private readonly ILogger<SettingsViewModel> _logger;
 
-    [ObservablePropertyAttribute] private string _kurumKodu = string.Empty;
-    [ObservablePropertyAttribute] private string _sifre = string.Empty;
-    [ObservablePropertyAttribute] private string _statusMessage = string.Empty;
-    [ObservablePropertyAttribute] private string? _selectedPort;
-    [ObservablePropertyAttribute] private bool _isBusy;
-    [ObservablePropertyAttribute] private string _lastKeyPress = string.Empty;
-    [ObservablePropertyAttribute] private bool _hasLastKeyPress;
-    [ObservablePropertyAttribute] private string _lisansBilgisi = string.Empty;
-    [ObservablePropertyAttribute] private bool _hasLoginError;
-    [ObservablePropertyAttribute] private string _loginError = string.Empty;
+    [ObservableProperty] private string _kurumKodu = string.Empty;
+    [ObservableProperty] private string _sifre = string.Empty;
+    [ObservableProperty] private string _statusMessage = string.Empty;
+    [ObservableProperty] private string? _selectedPort;
+    [ObservableProperty] private bool _isBusy;
+    [ObservableProperty] private string _lastKeyPress = string.Empty;
+    [ObservableProperty] private bool _hasLastKeyPress;
+    [ObservableProperty] private string _lisansBilgisi = string.Empty;
+    [ObservableProperty] private bool _hasLoginError;
+    [ObservableProperty] private string _loginError = string.Empty;
 
     public string KumandaDurumColor => KumandaBagli ? "#047857" : "#BE123C";
     public string KumandaDurumBg => KumandaBagli ? "#D1FAE5" : "#FFE4E6";
 
-    [ObservablePropertyAttribute] private bool _kumandaBagli;
-    [ObservablePropertyAttribute] private string _kumandaDurumText = "Alıcı aranıyor...";
-    [ObservablePropertyAttribute] private string _kumandaPortAdi = string.Empty;
+    [ObservableProperty] private bool _kumandaBagli;
+    [ObservableProperty] private string _kumandaDurumText = "Alıcı aranıyor...";
+    [ObservableProperty] private string _kumandaPortAdi = string.Empty;
     public ObservableCollection<string> Portlar { get; } = new();
-    [ObservablePropertyAttribute] private bool _cikisOnayVisible;
-    [ObservablePropertyAttribute] private string _cikisUyari = string.Empty;
-    [ObservablePropertyAttribute] private string _updateStatus = string.Empty;
-    [ObservablePropertyAttribute] private bool _isCheckingUpdate;
-    [ObservablePropertyAttribute] private string _currentVersionText = string.Empty;
+    [ObservableProperty] private bool _cikisOnayVisible;
+    [ObservableProperty] private string _cikisUyari = string.Empty;
+    [ObservableProperty] private string _updateStatus = string.Empty;
+    [ObservableProperty] private bool _isCheckingUpdate;
+    [ObservableProperty] private string _currentVersionText = string.Empty;
 
     public bool IsLogged => _session.IsLogged;
     public bool LisansVar => !string.IsNullOrEmpty(LisansBilgisi);
@@ -123,7 +123,7 @@ public partial class SettingsViewModel : ViewModelBase
         YerelApi = aktifAyar.UseLocalApi;
     }
 
-    [RelayCommandAttribute] private void Veritabani() => _nav.NavigateTo<VeritabaniView>();
+    [RelayCommand] private void Veritabani() => _nav.NavigateTo<VeritabaniView>();
 
     public void LoadPorts()
     {
@@ -142,7 +142,7 @@ public partial class SettingsViewModel : ViewModelBase
             StatusMessage = "Oturumunuz sona erdi. Lütfen tekrar giriş yapın.";
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void PortlariYenile()
     {
         var keep = SelectedPort;
@@ -201,7 +201,7 @@ public partial class SettingsViewModel : ViewModelBase
         StatusMessage = mesaj;
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private async Task Login()
     {
         // Clear the previous error first, so a stale message is not shown while this attempt runs.
@@ -292,7 +292,7 @@ public partial class SettingsViewModel : ViewModelBase
         }
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private async Task CikisYap()
     {
         // Reset so that a count from an earlier logout attempt is not shown.
@@ -313,10 +313,10 @@ public partial class SettingsViewModel : ViewModelBase
         CikisOnayVisible = true;
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void CikisOnayHayir() => CikisOnayVisible = false;
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void CikisOnayEvet()
     {
         CikisOnayVisible = false;
@@ -344,7 +344,7 @@ public partial class SettingsViewModel : ViewModelBase
         StatusMessage = "Çıkış yapıldı.";
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void KumandaBaglan()
     {
         // Baslat's result decides the message, and the state is refreshed in either case so the
@@ -355,7 +355,7 @@ public partial class SettingsViewModel : ViewModelBase
         RefreshKumandaDurum();
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void KumandaKapat()
     {
         _kumanda.Durdur();
@@ -363,7 +363,7 @@ public partial class SettingsViewModel : ViewModelBase
         RefreshKumandaDurum();
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private async Task GuncellemeKontrol()
     {
         IsCheckingUpdate = true;
@@ -407,7 +407,7 @@ public partial class SettingsViewModel : ViewModelBase
         }
     }
 
-    [RelayCommandAttribute]
+    [RelayCommand]
     private void AnaSayfa()
     {
         // Without a session, the home screen is not opened and the user stays on settings.
