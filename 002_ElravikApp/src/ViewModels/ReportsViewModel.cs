@@ -126,8 +126,7 @@ public partial class ReportsViewModel : ViewModelBase
             // This must run before the grouping below, because it also fills _testSorulari.
             // QuestionCount reads that cache and falls back to 0 when the test is absent.
             var testAdlari = await LoadTestNamesAsync();
-            var ctx = await _factory.CreateDbContextAsync();
-            await using (ctx)
+            await using (var ctx = await _factory.CreateDbContextAsync())
             {
                 // Null names become "" so the length check below falls back to the numbered
                 // classroom label.
@@ -442,8 +441,7 @@ public partial class ReportsViewModel : ViewModelBase
     /// <summary>Yerel SQLite'tan detay kurar (sunucu geçemezse veya çevrimdışıyken).</summary>
     private async Task LoadDetailFromLocalAsync(ReportListItem item)
     {
-        var ctx = await _factory.CreateDbContextAsync();
-        await using (ctx)
+        await using (var ctx = await _factory.CreateDbContextAsync())
         {
             // Yalnızca bu quizin çözüm kayıtları
             var answers = await ctx.QuestionAnswers.AsNoTracking()
