@@ -97,13 +97,13 @@ public partial class VeritabaniViewModel : ViewModelBase
     /// Wraps every database action: shows loading, clears the previous error, logs failures and
     /// puts the message in Durum, and always ends loading.
     /// </summary>
-    private async Task GuvenliAsync(Func<Task> is_)
+    private async Task GuvenliAsync(Func<Task> islem)
     {
         IsLoading = true;
         HataVar = false;
         try
         {
-            await is_();
+            await islem();
         }
         catch (Exception ex)
         {
