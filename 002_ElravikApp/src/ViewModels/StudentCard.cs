@@ -56,7 +56,7 @@ public partial class StudentCard : ObservableObject
         }
     }
 
-    public System.Action<StudentCard>? AbsentToggleRequested { get; init; }
+    public Action<StudentCard>? AbsentToggleRequested { get; init; }
 
     [ObservableProperty]
     private bool _isHere;
