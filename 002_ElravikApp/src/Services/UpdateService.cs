@@ -154,11 +154,11 @@ public class UpdateService : IDisposable
         try
         {
             var json = await _http.GetStringAsync(_settings.VersionCheckUrl);
-            var options = new System.Text.Json.JsonSerializerOptions
+            var options = new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true
             };
-            var data = System.Text.Json.JsonSerializer.Deserialize<AppVersionsResponse>(json, options);
+            var data = JsonSerializer.Deserialize<AppVersionsResponse>(json, options);
             var platformKey = GetCurrentPlatformKey();
             var moduleName = _settings.ModuleName;
 
