@@ -88,7 +88,7 @@ public class App : Application
 
                 Log.Warning("Sunucu token'ı reddetti — giriş ekranına yönlendiriliyor");
 
-                Services.GetRequiredService<INavigationService>().NavigateTo<Views.SettingsView>();
+                Services.GetRequiredService<INavigationService>().NavigateTo<SettingsView>();
             }
             catch (Exception ex) { Log.Error(ex, "Oturum sona erdi yönlendirmesi başarısız"); }
         });
@@ -114,7 +114,7 @@ public class App : Application
             .MinimumLevel.Override("System",                      Serilog.Events.LogEventLevel.Warning)
             .WriteTo.Console()
             .WriteTo.File(
-                path: System.IO.Path.Combine(Elravik.Data.DbPaths.GetLogDirectory(), "app-.log"),
+                path: Path.Combine(Elravik.Data.DbPaths.GetLogDirectory(), "app-.log"),
                 rollingInterval: RollingInterval.Day,
                 fileSizeLimitBytes: 1_073_741_824L,   // 1 GB per dosya
                 retainedFileCountLimit: 31,           // 31 dosya saklanır
@@ -247,7 +247,7 @@ public class AppSession
 
     /// <summary>Test seçim akışında seçilen sınıf</summary>
     public Elravik.Data.Entities.Classroom? SelectedClassroom { get; set; }
-    public System.Collections.Generic.List<Elravik.Data.Entities.Student> SelectedStudents { get; set; } = new();
+    public List<Elravik.Data.Entities.Student> SelectedStudents { get; set; } = new();
     public Guid CurrentQuizId { get; set; }
 
     /// <summary>Server'daki TestDefinition ID</summary>
