@@ -101,19 +101,19 @@ public class UpdateService : IDisposable
     /// </summary>
     public static string GetLocalVersion()
     {
-        string appDir = Path.Combine(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar), "version.txt");
-        if (File.Exists(appDir))
+        string appDirVersionFile = Path.Combine(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar), "version.txt");
+        if (File.Exists(appDirVersionFile))
         {
-            var t = File.ReadAllText(appDir).Trim();
+            var t = File.ReadAllText(appDirVersionFile).Trim();
             if (!string.IsNullOrWhiteSpace(t))
                 return Sadelestir(t);
         }
 
-        string appData = Path.Combine(DbPaths.GetAppDataDirectory(), "version.txt");
+        string appDataVersionFile = Path.Combine(DbPaths.GetAppDataDirectory(), "version.txt");
         // Skips the second read when both locations resolve to the same file.
-        if (appData != appDir && File.Exists(appData))
+        if (appDataVersionFile != appDirVersionFile && File.Exists(appDataVersionFile))
         {
-            var t = File.ReadAllText(appData).Trim();
+            var t = File.ReadAllText(appDataVersionFile).Trim();
             if (!string.IsNullOrWhiteSpace(t))
                 return Sadelestir(t);
         }
