@@ -468,14 +468,14 @@ public class UpdateService : IDisposable
             }
 
             // Windows'ta bat dosyasını %TEMP%'e kopyala (self-overwrite koruması)
-            string batToRun = updaterPath;
+            string updaterToRun = updaterPath;
             // The running copy lives in the temp folder, so the updater can replace update.bat in
             // the app folder while it runs.
             if (isWindows)
             {
                 string tempBat = Path.Combine(Path.GetTempPath(), "elravik-update.bat");
                 File.Copy(updaterPath, tempBat, overwrite: true);
-                batToRun = tempBat;
+                updaterToRun = tempBat;
             }
 
             // The flag is removed before the updater starts, so if the update fails the next
@@ -498,12 +498,12 @@ public class UpdateService : IDisposable
                 psi.FileName = "cmd.exe";
                 // cmd /c strips the outer pair of quotes, leaving the script path and each
                 // argument individually quoted.
-                psi.Arguments = $"/c \"\"{batToRun}\" \"{zipPath}\" \"{appDir}\" \"{exePath}\" \"{version}\"\"";
+                psi.Arguments = $"/c \"\"{updaterToRun}\" \"{zipPath}\" \"{appDir}\" \"{exePath}\" \"{version}\"\"";
             }
             else
             {
                 psi.FileName = "/bin/bash";
-                psi.Arguments = $"\"{batToRun}\" \"{zipPath}\" \"{appDir}\" \"{exePath}\" \"{version}\"";
+                psi.Arguments = $"\"{updaterToRun}\" \"{zipPath}\" \"{appDir}\" \"{exePath}\" \"{version}\"";
             }
 
             // The process is not awaited; the updater is expected to work after this app exits.
