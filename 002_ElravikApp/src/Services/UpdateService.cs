@@ -26,7 +26,7 @@ namespace Elravik.App.Services;
 /// Otomatik güncelleme servisi.
 ///
 /// Akış:
-/// 1. Sunucudan versiyon.json indir
+/// 1. Sunucudan sürüm manifest'ini (VersionCheckUrl) indir
 /// 2. Local versiyon ile karşılaştır
 /// 3. Fark varsa ZIP'i pending_update/ altına indir
 /// 4. update.pending flag yaz, kullanıcıya uyar
